@@ -136,32 +136,32 @@ public static class InfoPanel {
             : $"St{pf.StateMachineState}";
         var stamina = new StringBuilder();
         stamina.Append($"Stamina: {pf.Stamina:F2} ");
-        if (pf.Has(StatusFlag.OnGroundWallRight)) stamina.Append("Wall-R ");
-        if (pf.Has(StatusFlag.OnGroundWallLeft)) stamina.Append("Wall-L ");
+        if (pf.Has(StatusBit.WallRight)) stamina.Append("Wall-R ");
+        if (pf.Has(StatusBit.WallLeft)) stamina.Append("Wall-L ");
         stamina.Append(stateName);
         texts.Add(stamina.ToString());
 
         if (pf.HasStatus) {
             var flags = new List<string>();
             if (pf.FreezeFrames > 0) flags.Add($"Frozen({pf.FreezeFrames})");
-            if (pf.Has(StatusFlag.ControlFlags)) {
-                if (pf.Has(StatusFlag.CanDash)) flags.Add("CanDash");
+            if (pf.Has(StatusBit.InControl)) {
+                if (pf.Has(StatusBit.CanDash)) flags.Add("CanDash");
                 if (pf.CoyoteFrames > 0) flags.Add($"Coyote({pf.CoyoteFrames})");
                 if (pf.JumpFrames > 0) flags.Add($"Jump({pf.JumpFrames})");
                 if (pf.StateMachineState == Player.StNormal) {
                     // MaxFall is shown only in the normal state, while falling or under
                     // duck-freeze.
-                    if (pf.SpeedY > 0 || pf.Has(StatusFlag.DuckFreeze)) flags.Add($"MaxFall({Unit(pf.MaxFall):0.##})");
+                    if (pf.SpeedY > 0 || pf.Has(StatusBit.HoldingSlowFall)) flags.Add($"MaxFall({Unit(pf.MaxFall):0.##})");
                 }
                 if (pf.ForceMoveFrames > 0) flags.Add($"ForceMove{(pf.ForceMoveDir > 0 ? "R" : pf.ForceMoveDir < 0 ? "L" : "N")}({pf.ForceMoveFrames})");
             }
             else
                 flags.Add(pf.NoControlFrames > 0 ? $"NoControl({pf.NoControlFrames})" : "NoControl");
 
-            if (pf.Has(StatusFlag.CantPauseBinary)) flags.Add("CantPause");
-            if (pf.Has(StatusFlag.Dead)) flags.Add("Dead");
-            if (pf.Has(StatusFlag.Cutscene)) flags.Add("Cutscene");
-            if (pf.Has(StatusFlag.GrabbingBinary)) flags.Add("Grab");
+            if (pf.Has(StatusBit.Dying)) flags.Add("CantPause");
+            if (pf.Has(StatusBit.Dead)) flags.Add("Dead");
+            if (pf.Has(StatusBit.InCutscene)) flags.Add("Cutscene");
+            if (pf.Has(StatusBit.CanGrabHoldable)) flags.Add("Grab");
             if (flags.Count > 0) texts.Add(string.Join(" ", flags));
             if (pf.DashCooldownFrames > 0) texts.Add($"DashCD({pf.DashCooldownFrames})");
         }

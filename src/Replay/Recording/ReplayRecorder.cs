@@ -880,7 +880,7 @@ public static class ReplayRecorder
         // A white tint is the default and sets neither the flag nor the colors.
         if (te.Sprite is { Color: var tint } && tint != Color.White)
         {
-            frame.Flags |= EntityFrameFlags.Tinted;
+            frame.Flags |= EntityFrame.FlagHasTint;
             frame.TintR = tint.R;
             frame.TintG = tint.G;
             frame.TintB = tint.B;
@@ -888,7 +888,7 @@ public static class ReplayRecorder
         if (entity.Get<PlayerHair>() is { } mhair)
         {
             var hair = mhair.GetHairColor(0);
-            frame.Flags |= EntityFrameFlags.Haired;
+            frame.Flags |= EntityFrame.FlagHasHair;
             frame.HairR = hair.R;
             frame.HairG = hair.G;
             frame.HairB = hair.B;

@@ -136,7 +136,7 @@ public static class ReplaySerializer
         using (var bw = new BinaryWriter(file, Encoding.UTF8, leaveOpen: true))
         {
             bw.Write(Encoding.ASCII.GetBytes(ReplayMagic.Container));
-            bw.Write(replay.Version);
+            bw.Write(ReplayMagic.ContainerVersion);
         }
         file.Write(compressed, 0, compressedLen);
         return file.ToArray();
