@@ -101,10 +101,10 @@ public partial class CelesteRankedModule : EverestModule
 
         switch (CelesteRankedModule.Match.State)
         {
-            case MatchState.BeforeCountdown:
+            case MatchState.Generating:
             case MatchState.Countdown:
-            case MatchState.Playing:
-            case MatchState.Finished:
+            case MatchState.Active:
+            case MatchState.Finishing:
                 ServerEventHandlers.AddSystemChatMessage("Server restart planned at " + text2 + ", we will wait for you to finish your match");
                 break;
         }

@@ -117,7 +117,7 @@ public partial class CelesteRankedModule : EverestModule
         return orig(self);
     }
 
-    private static void MakeFrankenTilesets(RankedSettings settings) {
+    internal static void MakeFrankenTilesets(RankedSettings settings) {
         var foregroundDecals = new List<string>();
         var backgroundDecals = new List<string>();
         var animDecals = new List<string>();

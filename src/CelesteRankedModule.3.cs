@@ -79,15 +79,15 @@ public partial class CelesteRankedModule : EverestModule
             cursor.Index++;
             cursor.EmitDelegate(TransitionAwareBounds);
         }
+    }
 
-        // Outside a transition or outside ranked, the room bounds pass through unchanged. During a
-        // ranked transition the map-wide bounds are used instead.
-        static Rectangle TransitionAwareBounds(Level level, Rectangle bounds)
-        {
-            if (!level.Transitioning || !InRanked) return bounds;
+    // Outside a transition or outside ranked, the room bounds pass through unchanged. During a
+    // ranked transition the map-wide bounds are used instead.
+    private static Rectangle TransitionAwareBounds(Level level, Rectangle bounds)
+    {
+        if (!level.Transitioning || !InRanked) return bounds;
 
-            return level.Session.MapData.Bounds;
-        }
+        return level.Session.MapData.Bounds;
     }
 
     // -------------------------------------------------------------- qol 

@@ -1,8 +1,5 @@
 using Celeste.Mod.CelesteRanked;
-using Celeste.Mod.CelesteRanked.Leaderboards;
 using Celeste.Mod.CelesteRanked.Mods;
-using Celeste.Mod.CelesteRanked.Recording;
-using Celeste.Mod.CelesteRanked.Steam;
 using Celeste.Mod.CelesteRanked.UI;
 using Celeste;
 using Celeste.Mod;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Celeste.Mod.CelesteRanked.Mechanics;
 using Celeste.Mod.CelesteRanked.Net;
-using Celeste.Mod.CelesteRanked.QoL;
 using Celeste.Mod.CelesteRanked.UI;
 using Monocle;
 using Mono.Cecil;

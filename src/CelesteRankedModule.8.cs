@@ -104,20 +104,20 @@ public partial class CelesteRankedModule : EverestModule
         Client.OnConnected += Match.HandleConnected;
         Client.OnConnected += Lobby.HandleConnected;
 
-        Client.OnConnected += ServerEventHandlers.OnConnected;
+        Client.OnConnected += CachedLambdas.Instance.RetryUploadsOnConnected;
         Client.OnConnected += MapPools.OnConnected;
-        Client.OnQueueStats += MatchQueueCard.OnQueueStats;
+        Client.OnQueueStats += CachedLambdas.Instance.StoreQueueStats;
         Client.OnQueueStats += QueuePause.OnQueueStats;
-        Client.OnConnected += ServerEventHandlers.OnOnlineConnected;
+        Client.OnConnected += CachedLambdas.Instance.CheckWhitelistOnConnected;
         Client.OnUsernameSet += Match.HandleUsernameSet;
         Client.OnDisconnected += Match.HandleDisconnected;
         Client.OnDisconnected += Lobby.HandleDisconnected;
         Client.OnMatchFound += Match.HandleMatchFound;
-        Client.OnMatchFound += ServerEventHandlers.OnMatchFound;
+        Client.OnMatchFound += CachedLambdas.Instance.PlayMatchFoundSound;
         Client.OnMatchStart += Match.HandleMatchStart;
         Client.OnOpponentProgress += Match.HandleOpponentProgress;
         Client.OnOpponentFinished += Match.HandleOpponentFinished;
-        Client.OnOpponentForfeited += ServerEventHandlers.OnOpponentForfeited;
+        Client.OnOpponentForfeited += CachedLambdas.Instance.AnnounceOpponentForfeit;
         Client.OnOpponentDisconnected += Match.HandleOpponentDisconnected;
         Client.OnOpponentReconnected += Match.HandleOpponentReconnected;
         Client.OnChatMessage += Match.HandleChatMessage;
@@ -130,7 +130,7 @@ public partial class CelesteRankedModule : EverestModule
         Client.OnSkipRoomOffered += RoomSkip.OnOffered;
         Client.OnSkipRoomResolved += RoomSkip.OnResolved;
         Client.OnSkipRoomRefused += RoomSkip.OnRefused;
-        Client.OnOpponentLeftResults += ServerEventHandlers.OnOpponentLeftResults;
+        Client.OnOpponentLeftResults += CachedLambdas.Instance.AnnounceOpponentLeftResults;
         Client.OnLobbySkipRoomOffered += RoomSkip.OnLobbyOffered;
         Client.OnLobbySkipRoomResolved += RoomSkip.OnLobbyResolved;
         Client.OnMatchAbandoned += Match.HandleMatchAbandoned;
@@ -139,7 +139,7 @@ public partial class CelesteRankedModule : EverestModule
         Client.OnMatchVoid += ServerEventHandlers.OnMatchVoid;
         Client.OnLobbyCreated += Lobby.HandleLobbyCreated;
         Client.OnLobbyJoined += Lobby.HandleLobbyJoined;
-        Client.OnLobbyJoined += ServerEventHandlers.OnLobbyJoined;
+        Client.OnLobbyJoined += CachedLambdas.Instance.EnterLobbyOnJoined;
         Client.OnLobbyPlayerJoined += Lobby.HandlePlayerJoined;
         Client.OnLobbyPlayerLeft += Lobby.HandlePlayerLeft;
         Client.OnLobbyPlayerBanned += Lobby.HandlePlayerBanned;
@@ -166,22 +166,23 @@ public partial class CelesteRankedModule : EverestModule
         Client.OnError += ReplayManager.OnReplayFetchError;
 
         // Queue navigation.
-        Client.OnQueueJoined += NavigationFlow.Instance.OnQueueJoinedCmd;
-        Client.OnQueueLeft += NavigationFlow.Instance.OnQueueLeftCmd;
+        Client.OnQueueJoined += HandleQueueJoined;
+        Client.OnQueueLeft += HandleQueueLeft;
         Client.OnError += ServerEventHandlers.OnQueueRefused;
-        Client.OnError += NavigationFlow.Instance.OnErrorCmd;
+        Client.OnError += LogServerError;
 
-        Client.OnSeasonStatus += NavigationFlow.Instance.OnSeasonStatusCmd;
+        Client.OnSeasonStatus += HandleSeasonStatus;
         // OnError has several subscribers in this method, and each one is invoked for every error
         // the client raises. Adding or removing one leaves the others still receiving all errors.
         Client.OnError += OnUnrecoverableConnectionError;
-        Client.OnError += NavigationFlow.Instance.OnCapacityCmd;
-        Client.OnError += NavigationFlow.Instance.OnDispatchErrorCmd;
-        Client.OnError += NavigationFlow.Instance.OnGenerationFailedServerCmd;
+        Client.OnError += HandleAlphaLockedError;
+        Client.OnError += HandleChatModerationError;
+        Client.OnError += HandleFinishingError;
+        Client.OnError += HandleSeasonBreakError;
 
         // Local map generator results.
         RankedMapGenerator.OnSuccess = GenerationFlow.Instance.OnGenerationSuccess;
-        RankedMapGenerator.OnError = NavigationFlow.Instance.LocalGenerationFailed;
+        RankedMapGenerator.OnError = HandleGenerationFailed;
 
         // Match gameplay hooks (Everest events + On.Celeste patches) drive the
         // race progress reporting and the completion-time HUD.
@@ -240,7 +241,7 @@ public partial class CelesteRankedModule : EverestModule
         RaceStartCountdown.Load();
         PlaybackHud.Load();
         HudHost.Load();
-        Achievements.Load();
+        UI.Achievements.Load();
         HubGuideArrow.Load();
         LiveGhosts.Load();
         HudHints.Load();

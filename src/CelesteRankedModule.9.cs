@@ -136,12 +136,6 @@ public partial class CelesteRankedModule : EverestModule {
     private static readonly FieldInfo _titleScreenUpdateAlphaField = typeof(OuiTitleScreen).GetField("updateAlpha",
         BindingFlags.Instance | BindingFlags.NonPublic);
 
-    /// <summary>
-    /// Looks up a public method of Mirror by name and imports it through the context so IL can
-    /// reference it. GetMethod(name) returns null when no such public method exists and throws
-    /// AmbiguousMatchException when the name is overloaded.
-    /// </summary>
-    private static MethodReference ImportMirrorMethod(string name, ref cm context) => context.il.Import(typeof(Mirror).GetMethod(name));
     private static readonly string[] OshiroXMethods = new[] { "Added", "Update", "OnPlayer", "ChaseUpdate", "ChargeUpUpdate", "AttackUpdate", "WaitingUpdate", "HurtUpdate" };
 
     /// <summary>
@@ -234,7 +228,7 @@ public partial class CelesteRankedModule : EverestModule {
         RaceStartCountdown.Unload();
         PlaybackHud.Unload();
         HudHost.Unload();
-        Achievements.Unload();
+        UI.Achievements.Unload();
         LiveGhosts.UnLoad();
         MatchChat.Unload();
         HudHints.Unload();

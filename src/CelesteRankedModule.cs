@@ -2,11 +2,8 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Celeste.Mod.CelesteRanked;
-using Celeste.Mod.CelesteRanked.AuthenticationUi;
 using Celeste.Mod.CelesteRanked.Lobby;
 using Celeste.Mod.CelesteRanked.Match;
-using Celeste.Mod.CelesteRanked.Match.Races;
-using Celeste.Mod.CelesteRanked.ModSettings;
 using Celeste.Mod.CelesteRanked.Net;
 using Celeste.Mod.CelesteRanked.Patches;
 using Celeste.Mod.CelesteRanked.UI;
@@ -16,36 +13,22 @@ using Mono.Cecil.Cil;
 using Monocle;
 using Celeste;
 using System.IO;
-using Celeste.Mod.CelesteRanked.Back.Ranker;
-using Celeste.Mod.CelesteRanked.GhostRacing;
-using Celeste.Mod.CelesteRanked.Loadouts;
-using Celeste.Mod.CelesteRanked.Back.Network;
-using Celeste.Mod.CelesteRanked.ClipReview;
-using Celeste.Mod.CelesteRanked.Replays;
-using Celeste.Mod.CelesteRanked.Generation.Disco;
-using Celeste.Mod.CelesteRanked.Lobby.LobbyFsm;
+using static Celeste.Mod.CelesteRanked.Lobby.LobbyFsm;
 using System.Text.RegularExpressions;
 using YamlDotNet.Core.Tokens;
 using Celeste.Mod.CelesteRanked.Generation;
 using Celeste.Pico8;
-using FrostHelper;
 using Celeste.Mod.CelesteRanked.Guards;
 using System.Net.Http;
-using Celeste.Mod.CelesteRanked.Match.Ranked;
-using Celeste.Mod.CelesteRanked.Match.ScoreAttack;
 using static YamlDotNet.Core.Tokens.Scalar;
 using Steamworks;
 using System.Net.Http.Headers;
-using KeraLua;
 using MonoMod.RuntimeDetour;
 using MonoMod.Utils;
 using MonoMod.RuntimeDetour.HookGen;
-using Celeste.Mod.CelesteRanked.Match.Config;
 using System.Text.Json;
 using Celeste.Mod.CelesteRanked.Diagnostics;
 using System.Text.Json.Serialization;
-using Celeste.Mod.CelesteRanked.Ggpo;
-using Celeste.Mod.CelesteRanked.Lobby.LobbyFsm.Configs;
 
 namespace Celeste.Mod.CelesteRanked {
     public partial class CelesteRankedModule : EverestModule {
@@ -84,9 +67,6 @@ namespace Celeste.Mod.CelesteRanked {
         private const string InstanceEnvVar = "CELESTE_RANKED_INSTANCE";
 
         public static S2C_SeasonStatusPayload SeasonStatus;
-        public static string PendingConnectionNotice;
-        public static string PendingConnectionNoticeDetail;
-        private const string DefaultApiBaseUrl = "https://api.match-server.example";
 
         internal static string HeartColorName(HeartGem heart)
         {
@@ -110,16 +90,16 @@ namespace Celeste.Mod.CelesteRanked {
 
         /// <summary>
         /// Arms are tested in order, so each `&lt;=` bound only catches values above the previous
-        /// arm. Anything above Magnificent is Platinum. This never yields "Moonberry", so purple
+        /// arm. Anything above D12 is Platinum. This never yields "Moonberry", so purple
         /// only comes from GeneratingTier or a map override.
         /// </summary>
         private static string TierFromDifficulty(Difficulty? difficulty) => difficulty switch
         {
             null => null,
-            <= Difficulty.Normal => "Berry",
-            <= Difficulty.Hot => "Bronze",
-            <= Difficulty.Greater => "Silver",
-            <= Difficulty.Magnificent => "Gold",
+            <= Difficulty.D3 => "Berry",
+            <= Difficulty.D6 => "Bronze",
+            <= Difficulty.D9 => "Silver",
+            <= Difficulty.D12 => "Gold",
             _ => "Platinum",
         };
 
@@ -144,9 +124,9 @@ namespace Celeste.Mod.CelesteRanked {
         };
 
         /// <summary>
-        /// False when Match is null. Unlike InRankedRun, Starting does not count.
+        /// False when Match is null. Unlike InRankedRun, Countdown does not count.
         /// </summary>
-        private static bool InLiveMatch => Match?.State is MatchState.Active or MatchState.Paused;
+        private static bool InLiveMatch => Match?.State is MatchState.Active;
 
         internal static void ShowForCollectedHeart(Level level)
         {
@@ -237,7 +217,7 @@ namespace Celeste.Mod.CelesteRanked {
         }
 
         private static bool InRankedRun =>
-                Match?.State is MatchState.Starting or MatchState.Active or MatchState.Paused ||
+                Match?.State is MatchState.Countdown or MatchState.Active ||
            Lobby?.Stage == RaceStage.Active;
 
         private static RankedSettings InRankedSettings
@@ -265,7 +245,7 @@ namespace Celeste.Mod.CelesteRanked {
             {
                 Logger.Log(LogLevel.Error, "CelesteRanked",
                     $"[Mechanics] Failed to install patch '{name}'. This feature is disabled, continuing mod load. {e}");
-                CrashReporter.Report("mechanics-patch:" + name, e, fatal: false);
+                CrashReporter.Report("mechanics-patch:" + name, e, userAllowed: false);
             }
             finally
             {
@@ -291,7 +271,6 @@ namespace Celeste.Mod.CelesteRanked {
         private void LoadRankedMechanics()
         {
             TrySetup("OnTransitionTo", () => Everest.Events.Level.OnTransitionTo += OnRankedTransition);
-            TrySetup("OnLoadLevel event", () => Everest.Events.Level.OnLoadLevel += OnRankedLoadLevel);
             TrySetup("OnLoadLevel event", () => Everest.Events.Level.OnLoadLevel += OnRankedLoadLevel);
             TrySetup(nameof(IsolateAfterTransition), () => On.Celeste.Level.TransitionRoutine += IsolateAfterTransition);
             TrySetup("OnExit event", () => Everest.Events.Level.OnExit += OnRankedLevelExit);

@@ -127,7 +127,7 @@ namespace Celeste.Mod.CelesteRanked.Diagnostics
             try
             {
                 // A failed report is logged and never blocks the reset or the return to the menu.
-                CrashReporter.Report($"crit-error:{context}", handler.Error.SourceException, includeVideo: true);
+                CrashReporter.Report($"crit-error:{context}", handler.Error.SourceException, userAllowed: true);
             }
             catch (Exception ex)
             {
@@ -144,7 +144,7 @@ namespace Celeste.Mod.CelesteRanked.Diagnostics
             MatchState state = CelesteRankedModule.Match.State;
             // Any state other than these two counts as a match, Queuing and Results included.
             // Match takes precedence over lobby, then replay.
-            if (state != MatchState.Disconnected && state != MatchState.NotQueueing) return "match";
+            if (state != MatchState.Disconnected && state != MatchState.Idle) return "match";
             if (CelesteRankedModule.Lobby.LobbyId != null) return "lobby";
             if (ReplayPlayer.IsPlaying) return "replay";
             return "other";
@@ -205,7 +205,7 @@ namespace Celeste.Mod.CelesteRanked.Diagnostics
                     if (lobby.LobbyId != null)
                         ReplayManager.HoldLobbyReplayOnExit(lobby.LobbyId, lobby.CurrentMapIndex);
                     else
-                        ReplayManager.FinishMatchRecording(CelesteRankedModule.Match.MatchId, playerWon: true);
+                        ReplayManager.FinishMatchRecording(CelesteRankedModule.Match.MatchId, forfeit: false);
                 }
             }
             catch (Exception ex)

@@ -344,7 +344,7 @@ internal static class HubGuide
 
     // Middle of the hole: the side's starting corner, moved along the side by
     // (LowBound + Size/2) tiles of 8px.
-    private static Vector2 ExitCenter(Rectangle bounds, Hole hole) =>
+    internal static Vector2 ExitCenter(Rectangle bounds, Hole hole) =>
         hole.Side switch
         {
             ScreenDirection.Up or ScreenDirection.Left => new Vector2(bounds.Left, bounds.Top),

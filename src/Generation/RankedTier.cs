@@ -116,3 +116,8 @@ public static class TierMappings
         return Resolve(parsedTier, parsedSubTier);
     }
 }
+
+public enum RankedTier { Berry, Bronze, Silver, Gold, Platinum, Moonberry }
+
+/// <summary>Parsed from the server's "1", "2" and "3".</summary>
+public enum RankedSubTier { I = 1, II = 2, III = 3 }

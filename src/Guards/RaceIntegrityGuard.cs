@@ -204,10 +204,10 @@ public static class RaceIntegrityGuard
     public static bool ShouldStripVanillaMenus()
     {
         var match = CelesteRankedModule.Match;
-        // This relies on the enum order: every state from Countdown through Cancelled, inclusive,
+        // This relies on the enum order: every state from Countdown through Results, inclusive,
         // counts as in a match.
         if (match is { State: (>= Match.MatchState.Countdown
-            and <= Match.MatchState.Cancelled) })
+            and <= Match.MatchState.Results) })
             return true;
         // A match that was interrupted by a disconnect is back at Idle
         // but still counts.

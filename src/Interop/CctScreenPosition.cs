@@ -84,7 +84,7 @@ internal static class CctScreenPosition {
         Store(madeline != null, madeline == null ? Vector2.Zero : madeline.Position - self.Camera.Position);
     }
 
-    private static void OnLevelEnd(Level level, Scene nextScene, ref bool shouldReloadPortraits, ref bool shouldDissociateEntities) {
+    private static void OnLevelEnd(Level level, Monocle.Scene nextScene, ref bool shouldReloadPortraits, ref bool shouldDissociateEntities) {
         // After a level ends, requests get the player-not-found error until the next level update
         // stores a position.
         _hasPlayer = false;

@@ -204,7 +204,7 @@ public static class DiscordPresence {
             partyMax = lobby.MaxPlayers;
             state = lobby.Stage switch {
                 LobbyFsm.RaceStage.Generating => "Loading Lobby...",
-                LobbyFsm.RaceStage.Countdown or LobbyFsm.RaceStage.Racing => "Racing in Lobby",
+                LobbyFsm.RaceStage.Countdown or LobbyFsm.RaceStage.Active => "Racing in Lobby",
                 _ => "In Lobby",
             };
             return;

@@ -213,7 +213,7 @@ public static class LiveGhosts
     /// match, or while it is in a lobby.
     /// </summary>
     public static bool ShouldStreamGhosts()
-        => CelesteRankedModule.Match.State is MatchState.WaitingRace or MatchState.AllReady or MatchState.Running
+        => CelesteRankedModule.Match.State is MatchState.Countdown or MatchState.Active
            || CelesteRankedModule.Lobby.LobbyId != null;
 
     private static void PollToggle()

@@ -17,7 +17,7 @@ public static class LobbyPauseMenu
         bool finished = CelesteRankedModule.Lobby.Stage == LobbyFsm.RaceStage.MapOver;
 
         // Restart Map is kept only when the race has a room to restart to.
-        RankedMenus.KeepOnlyCoreItems(menu, keepRestart: !finished,
+        RankedMenus.KeepOnlyCoreItems(menu, keepRetry: !finished,
             keepRestartMap: MatchPauseMenu.RaceRestartRoom() != null);
 
         if (!finished)
@@ -33,7 +33,7 @@ public static class LobbyPauseMenu
                 // Jump straight to the journal tab of the player-data panel: that's where
                 // every player's pause-journal edits live, and the overlay already has the
                 // toggle to check them.
-                Celeste.Mod.CelesteRanked.UI.LobbyJournal.OpenFromOverlay(0);
+                global::Celeste.Mod.CelesteRanked.UI.LobbyJournal.OpenFromOverlay(0);
             }));
         }
 

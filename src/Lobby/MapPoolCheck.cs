@@ -49,8 +49,8 @@ internal static class MapPoolCheck
         // Configs are loaded and settings parsed on the calling thread. The task only generates.
         RankedMapGenerator.LoadConfigs();
         TierGenerationParams genParams = TierMappings.Resolve(tier, subTier);
-        // An unparseable dash setting falls back to On, and unparseable berries fall back to None.
-        NumDashes numDashes = Enum.TryParse(dashes, out NumDashes d) ? d : NumDashes.On;
+        // An unparseable dash setting falls back to One, and unparseable berries fall back to None.
+        NumDashes numDashes = Enum.TryParse(dashes, out NumDashes d) ? d : NumDashes.One;
         StrawberryDensity density = Enum.TryParse(berries, out StrawberryDensity s) ? s : StrawberryDensity.None;
 
         System.Threading.Tasks.Task.Run(() =>

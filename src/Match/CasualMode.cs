@@ -1,6 +1,5 @@
 using Celeste.Mod.CelesteRanked.Generation;
 using Celeste.Mod.CelesteRanked.Lobby;
-using Celeste.Mod.CelesteRanked.Mm;
 using Celeste.Mod.CelesteRanked.Net;
 using System;
 using System.Collections.Generic;
@@ -231,11 +230,11 @@ public static class CasualMode
     }
 
     public static void AddSystemMessage(string text) =>
-        AddMessage(new ChatMessage("", "", text, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), System: true));
+        AddMessage(new ChatMessage("", "", text, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), IsSystem: true));
 
     public static void AddOwnMessage(string username, string text) =>
         AddMessage(new ChatMessage(CelesteRankedModule.Match?.PlayerId ?? "", username, text,
-            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), System: false));
+            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), IsSystem: false));
 
     private static void AddMessage(ChatMessage message)
     {

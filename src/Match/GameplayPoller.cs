@@ -249,7 +249,7 @@ public static class GameplayPoller
     {
         if (!(Engine.Scene is Level level)) return;
         bool mapOver = CelesteRankedModule.Lobby.Stage == LobbyFsm.RaceStage.MapOver
-                       || CelesteRankedModule.Match.State is MatchState.Results or MatchState.Dismissed;
+                       || CelesteRankedModule.Match.State is MatchState.Results;
         if (mapOver)
         {
             // Re-applied on every frame while the map is over.
@@ -288,7 +288,7 @@ public static class GameplayPoller
         // After a collected heart during results, the collect sequence continues and only the time
         // rate is restored. Any other collect is aborted.
         if (CelesteRankedModule.HeartCollected
-            && CelesteRankedModule.Match.State is MatchState.Results or MatchState.Dismissed)
+            && CelesteRankedModule.Match.State is MatchState.Results)
         {
             Engine.TimeRate = 1f;
             return;
@@ -311,7 +311,7 @@ public static class GameplayPoller
     private static void PollLobbyCountdownEntry()
     {
         LobbyFsm lobby = CelesteRankedModule.Lobby;
-        if (lobby.PendingExitReason != LobbyFsm.LobbyExitReason.None) return;
+        if (lobby.PendingExitReason != LobbyFsm.ExitReason.None) return;
         GenerationFlow flow = GenerationFlow.Instance;
         // Compared with local time, not ServerNow.
         if (lobby.Stage == LobbyFsm.RaceStage.Generating && flow.LobbyEnterPending &&

@@ -224,7 +224,7 @@ public sealed class MatchFsm
                 }
 
                 if (ReplayRecorder.IsRecording)
-                    ReplayManager.FinishMatchRecording(goneMatchId, keep: true);
+                    ReplayManager.FinishMatchRecording(goneMatchId, forfeit: false);
 
                 Transition(MatchState.Idle, "reconnected: match no longer live server-side");
             }

@@ -66,14 +66,14 @@ public static class QueuePause
     public static void Tick()
     {
         MatchFsm? fsm = CelesteRankedModule.Match;
-        var room = (Monocle.Engine.Scene as Celeste.Level)?.Session;
+        var room = (Monocle.Engine.Scene as global::Celeste.Level)?.Session;
         bool roomIsQueue = QLWaitingRoom.IsQueue(room);
         if (fsm is not { State: MatchState.Queuing })
         {
             if (Paused || _leaveGymToResume) Reset();
             // In the queue room while the FSM isn't queuing (or there is no match):
             // after a second of that, leave the room.
-            bool stranded = roomIsQueue && fsm?.State is not (MatchState.None or MatchState.MatchFound or MatchState.Loading);
+            bool stranded = roomIsQueue && fsm?.State is not (MatchState.Disconnected or MatchState.Generating or MatchState.Countdown);
             // Keeps the first stranded time while the condition holds and clears it as soon as it
             // stops.
             _strandedSince = stranded ? _strandedSince ?? DateTime.UtcNow : null;
@@ -135,7 +135,7 @@ public static class QueuePause
         if (p.InQueue != false
             || fsm?.State != MatchState.Queuing
             || Paused || _awaitingAck
-            || !QLWaitingRoom.IsQueue((Monocle.Engine.Scene as Celeste.Level)?.Session))
+            || !QLWaitingRoom.IsQueue((Monocle.Engine.Scene as global::Celeste.Level)?.Session))
         {
             _notQueuedReplies = 0;
             return;

@@ -91,11 +91,11 @@ public static class RaceClock
         _state = ClockState.Idle;
     }
 
-    private static void OnHeartCollect(On.Celeste.HeartGem.orig_Collect orig, HeartGem self, Celeste.Player player)
+    private static void OnHeartCollect(On.Celeste.HeartGem.orig_Collect orig, HeartGem self, global::Celeste.Player player)
     {
 		// A real heart collected outside a custom warp: carry the session time on from this instant in this room.
-		var level = self.SceneAs<Celeste.Level>();
-		bool customWarp = level != null && new DynData<Celeste.LevelData>(level.Session.LevelData).Get<string>("CustomWarp") != null;
+		var level = self.SceneAs<global::Celeste.Level>();
+		bool customWarp = level != null && new DynData<global::Celeste.LevelData>(level.Session.LevelData).Get<string>("CustomWarp") != null;
 		if (ShouldDrive && !self.IsFake && !customWarp && _state == ClockState.Running)
 		{
 			// Heart timing continues from the last stopwatch value computed.
@@ -118,10 +118,10 @@ public static class RaceClock
     }
 
     /// <summary>Match from loading through the finish.</summary>
-    private static bool InMatch => CelesteRankedModule.Match?.State is MatchState.Loading or MatchState.Countdown or MatchState.Active or MatchState.Finished;
+    private static bool InMatch => CelesteRankedModule.Match?.State is MatchState.Countdown or MatchState.Active or MatchState.Finishing;
 
-    /// <summary>A lobby race in flight: countdown, running or paused.</summary>
-    private static bool InLobbyRace => CelesteRankedModule.Lobby?.Stage is LobbyFsm.RaceStage.Countdown or LobbyFsm.RaceStage.Active or LobbyFsm.RaceStage.Paused;
+    /// <summary>A lobby race in flight: countdown or running.</summary>
+    private static bool InLobbyRace => CelesteRankedModule.Lobby?.Stage is LobbyFsm.RaceStage.Countdown or LobbyFsm.RaceStage.Active;
 
     /// <summary>Driving window: a match, a lobby race, or a casual duel's launch + race.</summary>
     private static bool ShouldDrive => !Replay.Playback.ReplayPlayer.IsPlaying

@@ -4,6 +4,8 @@ using Celeste.Mod.CelesteRanked.Net;
 
 namespace Celeste.Mod.CelesteRanked.Mods;
 
+internal enum ModRequirementStatus { Missing, Satisfied, Outdated }
+
 /// <summary>
 /// Compares the mods the ranked instance needs against what you have installed.
 /// </summary>

@@ -812,7 +812,7 @@ public sealed class RankedClient : IDisposable
     public void SendReplayUploadRequest(string matchId, string format, int sizeBytes) => Send("replay.upload_request", new C2S_ReplayUploadRequestPayload(matchId, format, sizeBytes));
     public void SendReplayDownloadRequest(string matchId, string playerId) => Send("replay.download_request", new C2S_ReplayDownloadRequestPayload(matchId, playerId));
     public void SendMapLookup(string code) => Send("map.lookup", new C2S_MapLookupPayload(code));
-    public void SendMapBlueprint(string matchId, string blueprint, string lobbyId, int? mapIndex) => Send("map.blueprint", new C2S_MapBlueprintPayload(matchId, blueprint, lobbyId, mapIndex));
+    public void SendMapBlueprint(string matchId, string blueprint, string lobbyId = null, int? mapIndex = null) => Send("map.blueprint", new C2S_MapBlueprintPayload(matchId, blueprint, lobbyId, mapIndex));
     public void SendLeaderboardRequest(int? page = null, string tier = null, string search = null) => Send("leaderboard.request", new C2S_LeaderboardRequestPayload(page, tier, search));
     public void SendProfileRequest(string playerId = null, string username = null) => Send("profile.request", new C2S_ProfileRequestPayload(playerId, username));
     public void SendSetUsername(string username) => Send("profile.set_username", new C2S_SetUsernamePayload(username));

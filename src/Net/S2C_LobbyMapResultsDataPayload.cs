@@ -1,5 +1,3 @@
-using YamlDotNet.Serialization;
-
 namespace Celeste.Mod.CelesteRanked.Net;
 
 /// <summary>

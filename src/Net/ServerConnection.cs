@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Celeste.Mod.CelesteRanked.Match;
 using Celeste.Mod.CelesteRanked.Navigation;
-using Celeste.Mod.CelesteRanked.Sm64;
 using Monocle;
 using Steamworks;
-using Logger = Celeste.Logger;
-using LogLevel = Celeste.LogLevel;
+using Logger = Celeste.Mod.Logger;
+using LogLevel = Celeste.Mod.LogLevel;
 
 namespace Celeste.Mod.CelesteRanked.Net;
 

@@ -7,13 +7,10 @@ using Celeste.Mod.CelesteRanked.Mods;
 using Celeste.Mod.CelesteRanked.Match;
 using Celeste.Mod.CelesteRanked.Replay;
 using Celeste.Mod.CelesteRanked.Replay.Recording;
-using Celeste.Mod.CelesteRanked.Rooms;
-using Celeste.Mod.CelesteRanked.Settings;
-using Celeste.Mod.CelesteRanked.Sm64;
 using Celeste.Mod.CelesteRanked.UI;
 using Monocle;
-using Logger = Celeste.Logger;
-using LogLevel = Celeste.LogLevel;
+using Logger = Celeste.Mod.Logger;
+using LogLevel = Celeste.Mod.LogLevel;
 
 namespace Celeste.Mod.CelesteRanked.Net;
 
@@ -152,7 +149,7 @@ public static class ServerEventHandlers
 
         // A final time of zero or less closes the replay as voided.
         bool countedForLeaderboard = CelesteRankedModule.Match.FinalTimeMs > 0;
-        ReplayManager.FinishMatchRecording(CelesteRankedModule.Match.MatchId, voided: !countedForLeaderboard);
+        ReplayManager.FinishMatchRecording(CelesteRankedModule.Match.MatchId, forfeit: !countedForLeaderboard);
     }
 
     internal static void ShowEndScreens(S2C_MatchOverPayload p, MatchFsm match, bool isDraw, bool won)
@@ -176,7 +173,7 @@ public static class ServerEventHandlers
             // Moonberry matches on tier alone, while other tiers must match the sub tier too. No
             // rank or no ladder match shows the result directly.
             int rankIndex = up == null ? -1 : Array.FindIndex(RankIcon.Ladder,
-                r => r.tier == up.Tier && (r.tier == "Moonberry" || r.sub == up.SubTier));
+                r => r.tier == up.Tier && (r.tier == "Moonberry" || r.subTier == up.SubTier));
             if (rankIndex < 0) { ShowResult(); return; }
             level.Add(new RankUpScreen(rankIndex, up.FromTier, up.FromSubTier, p.MatchId,
                 () => MatchHud.ShowResult(p, match, isDraw, won, 0.85f)));
@@ -209,7 +206,7 @@ public static class ServerEventHandlers
         // The replay is closed as voided only if one is being recorded, before the match handles
         // the void.
         if (ReplayRecorder.IsRecording)
-            ReplayManager.FinishMatchRecording(p.MatchId, voided: true);
+            ReplayManager.FinishMatchRecording(p.MatchId, forfeit: true);
 
         CelesteRankedModule.Match.HandleMatchVoid(p);
         AddSystemChatMessage("Your match was ended by the server. You can queue again.");

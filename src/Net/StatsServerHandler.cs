@@ -1,11 +1,3 @@
-using System.Net.WebSockets;
-using Celeste.Mod.CelesteRanked.Net;
-using Celeste.Mod.CelesteRanked.Profile;
-using Celeste.Mod.CelesteRanked.Stats;
-using Celeste.Mod.CelesteRanked.UI;
-using Microsoft.Xna.Framework;
-using Monocle;
-
 namespace Celeste.Mod.CelesteRanked.Net
 {
     /// <summary>

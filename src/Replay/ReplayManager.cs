@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Celeste.Mod.CelesteRanked.Generation;
 using Celeste.Mod.CelesteRanked.Net;
 using Celeste.Mod.CelesteRanked.Replay.Recording;
-using Celeste.Mod.CelesteRanked.States;
 
 namespace Celeste.Mod.CelesteRanked.Replay;
 

@@ -91,12 +91,12 @@ internal sealed class AvatarView
 		{
 			if (Input.MenuDown.Pressed && !_linkFocused)
 			{
-				Audio.Play(Sfx.ui_main_rollover_down);
+				Audio.Play(SFX.ui_main_rollover_down);
 				_linkFocused = true;
 			}
 			else if (Input.MenuUp.Pressed && _linkFocused)
 			{
-				Audio.Play(Sfx.ui_main_rollover_up);
+				Audio.Play(SFX.ui_main_rollover_up);
 				_linkFocused = false;
 			}
 		}
@@ -112,13 +112,13 @@ internal sealed class AvatarView
 
 	private void Back()
 	{
-		Audio.Play(Sfx.ui_main_button_back);
+		Audio.Play(SFX.ui_main_button_back);
 		Close();
 	}
 
 	private void OpenLink()
 	{
-		Audio.Play(WebLink.TryOpen(_credit.Url) ? Sfx.ui_main_button_select : Sfx.ui_main_button_invalid);
+		Audio.Play(WebLink.TryOpen(_credit.Url) ? SFX.ui_main_button_select : SFX.ui_main_button_invalid);
 	}
 
 	public void Render(float a, float x, float y, float width)

@@ -6,7 +6,7 @@ namespace Celeste.Mod.CelesteRanked.UI;
 // and a button that quits the run
 public static class CasualPauseMenu {
     public static void Apply(Level level, TextMenu menu, bool minimal) {
-        RankedMenus.KeepOnlyCoreItems(menu, keepMapSettings: true, includeBackButton: false);
+        RankedMenus.KeepOnlyCoreItems(menu, keepRetry: true);
         MatchPauseMenu.AddModOptionsUnderOptions(level, menu, minimal);
 
         // leaves the run, closing the pause menu first

@@ -113,7 +113,7 @@ public sealed class DetailFocusNav
 				if (SelectedIndex > 0)
 				{
 					SelectedIndex--;
-					Audio.Play(Sfx.ui_main_rollover_up);
+					Audio.Play(SFX.ui_main_rollover_up);
 					EnsureVisible(visibleRows);
 				}
 				else
@@ -121,7 +121,7 @@ public sealed class DetailFocusNav
 					// Up from the top row goes to the left player name when there is one,
 					// otherwise to Back.
 					Current = hasPlayerColumn ? Focus.PlayerLeft : Focus.Back;
-					Audio.Play(Sfx.ui_main_rollover_up);
+					Audio.Play(SFX.ui_main_rollover_up);
 				}
 				return;
 			}
@@ -129,7 +129,7 @@ public sealed class DetailFocusNav
 			if (PressedOrRepeating(Input.MenuDown) && SelectedIndex < rowCount - 1)
 			{
 				SelectedIndex++;
-				Audio.Play(Sfx.ui_main_rollover_down);
+				Audio.Play(SFX.ui_main_rollover_down);
 				EnsureVisible(visibleRows);
 				return;
 			}
@@ -141,7 +141,7 @@ public sealed class DetailFocusNav
 			if (Pressed(Input.MenuCancel))
 			{
 				Input.MenuCancel.ConsumePress();
-				Audio.Play(Sfx.ui_main_button_back);
+				Audio.Play(SFX.ui_main_button_back);
 				onBack();
 				return;
 			}
@@ -159,17 +159,17 @@ public sealed class DetailFocusNav
 				if (Current == Focus.Download)
 				{
 					Current = Focus.Watch;
-					Audio.Play(Sfx.ui_main_rollover_up);
+					Audio.Play(SFX.ui_main_rollover_up);
 				}
 				else if (Current == Focus.Watch)
 				{
 					Current = Focus.Back;
-					Audio.Play(Sfx.ui_main_rollover_up);
+					Audio.Play(SFX.ui_main_rollover_up);
 				}
 				else
 				{
 					// Left on Back acts as the back action.
-					Audio.Play(Sfx.ui_main_button_back);
+					Audio.Play(SFX.ui_main_button_back);
 					onBack();
 				}
 				return;
@@ -177,8 +177,8 @@ public sealed class DetailFocusNav
 			if (Pressed(Input.MenuRight))
 			{
 				// Chain Back -> Watch -> Download, then the right column.
-				if (Current == Focus.Back && hasWatch && watchReachable) { Current = Focus.Watch; Audio.Play(Sfx.ui_main_rollover_down); }
-				else if (Current == Focus.Watch && hasDownload && downloadReachable) { Current = Focus.Download; Audio.Play(Sfx.ui_main_rollover_down); }
+				if (Current == Focus.Back && hasWatch && watchReachable) { Current = Focus.Watch; Audio.Play(SFX.ui_main_rollover_down); }
+				else if (Current == Focus.Watch && hasDownload && downloadReachable) { Current = Focus.Download; Audio.Play(SFX.ui_main_rollover_down); }
 				else enterRightColumn();
 				return;
 			}
@@ -187,7 +187,7 @@ public sealed class DetailFocusNav
 				// Down from Back goes to the left name. Down from Watch or Download goes to the
 				// right name.
 				Current = Current == Focus.Back ? Focus.PlayerLeft : Focus.PlayerRight;
-				Audio.Play(Sfx.ui_main_rollover_down);
+				Audio.Play(SFX.ui_main_rollover_down);
 				return;
 			}
 			if (Pressed(Input.MenuDown) && rowCount > 0)
@@ -198,13 +198,13 @@ public sealed class DetailFocusNav
 			if (Pressed(Input.MenuCancel))
 			{
 				Input.MenuCancel.ConsumePress();
-				Audio.Play(Sfx.ui_main_button_back);
+				Audio.Play(SFX.ui_main_button_back);
 				onBack();
 				return;
 			}
 			if (Pressed(Input.MenuConfirm))
 			{
-				if (Current == Focus.Back) { Audio.Play(Sfx.ui_main_button_back); onBack(); }
+				if (Current == Focus.Back) { Audio.Play(SFX.ui_main_button_back); onBack(); }
 				else if (Current == Focus.Watch) onWatch();
 				else if (Current == Focus.Download) onDownload();
 				return;
@@ -218,7 +218,7 @@ public sealed class DetailFocusNav
 		// Selects the top visible row. Math.Clamp throws when rowCount is 0 because max would be
 		// below min, so every caller checks rowCount > 0 first.
 		SelectedIndex = Math.Clamp((int)Scroll, 0, rowCount - 1);
-		Audio.Play(Sfx.ui_main_rollover_down);
+		Audio.Play(SFX.ui_main_rollover_down);
 		EnsureVisible(visibleRows);
 	}
 
@@ -231,7 +231,7 @@ public sealed class DetailFocusNav
 			// Up from the left name goes to Back. Up from the right name goes to Watch when it is
 			// usable, otherwise to Back.
 			Current = left || !watchUsable ? Focus.Back : Focus.Watch;
-			Audio.Play(Sfx.ui_main_rollover_up);
+			Audio.Play(SFX.ui_main_rollover_up);
 		}
 		else if (Pressed(Input.MenuDown) && rowCount > 0)
 		{
@@ -242,7 +242,7 @@ public sealed class DetailFocusNav
 			if (left)
 			{
 				Current = Focus.PlayerRight;
-				Audio.Play(Sfx.ui_main_rollover_down);
+				Audio.Play(SFX.ui_main_rollover_down);
 			}
 			else
 			{
@@ -252,17 +252,17 @@ public sealed class DetailFocusNav
 		else if (Pressed(Input.MenuLeft) && !left)
 		{
 			Current = Focus.PlayerLeft;
-			Audio.Play(Sfx.ui_main_rollover_up);
+			Audio.Play(SFX.ui_main_rollover_up);
 		}
 		else if (Pressed(Input.MenuCancel))
 		{
 			Input.MenuCancel.ConsumePress();
-			Audio.Play(Sfx.ui_main_button_back);
+			Audio.Play(SFX.ui_main_button_back);
 			onBack();
 		}
 		else if (Pressed(Input.MenuConfirm))
 		{
-			Audio.Play(Sfx.ui_main_button_select);
+			Audio.Play(SFX.ui_main_button_select);
 			onOpenPlayer(left ? 0 : 1);
 		}
 	}
@@ -345,23 +345,23 @@ public sealed class DetailFocusNav
 			// The wheel moves the view, not the selection. A positive wheel lowers Scroll. For
 			// example, 20 rows with 8 visible keep Scroll within 0..12.
 			Scroll = Math.Max(0f, Math.Min(Scroll - wheel, rowCount - visibleRows));
-			Audio.Play(wheel > 0 ? Sfx.ui_main_rollover_up : Sfx.ui_main_rollover_down);
+			Audio.Play(wheel > 0 ? SFX.ui_main_rollover_up : SFX.ui_main_rollover_down);
 		}
 		if (!JournalCursor.TryClick(out var kind, out int index)) return false;
 		switch (kind)
 		{
 			case JournalCursor.Kind.DetailBack:
-				Audio.Play(Sfx.ui_main_button_back);
+				Audio.Play(SFX.ui_main_button_back);
 				onBack();
 				return true;
 			case JournalCursor.Kind.DetailWatch:
-				Audio.Play(Sfx.ui_main_button_select);
+				Audio.Play(SFX.ui_main_button_select);
 				// The action hitbox runs whichever action the header currently shows.
 				if (Current == Focus.Download) onDownload();
 				else onWatch();
 				return true;
 			case JournalCursor.Kind.DetailWatchPrev or JournalCursor.Kind.DetailWatchNext:
-				Audio.Play(Sfx.ui_main_rollover_down);
+				Audio.Play(SFX.ui_main_rollover_down);
 				// Both arrows toggle between the two actions. From any focus other than Download,
 				// they go to Download.
 				Current = Current == Focus.Download ? Focus.Watch : Focus.Download;
@@ -370,7 +370,7 @@ public sealed class DetailFocusNav
 			// returns false.
 			case JournalCursor.Kind.DetailPlayer when onOpenPlayer != null:
 				Current = index == 0 ? Focus.PlayerLeft : Focus.PlayerRight;
-				Audio.Play(Sfx.ui_main_button_select);
+				Audio.Play(SFX.ui_main_button_select);
 				onOpenPlayer(index);
 				return true;
 			case JournalCursor.Kind.LobbyDetailRow:
@@ -379,7 +379,7 @@ public sealed class DetailFocusNav
 				if (index < 0 || index >= rowCount) return true;
 				Current = Focus.List;
 				SelectedIndex = index;
-				Audio.Play(Sfx.ui_main_button_select);
+				Audio.Play(SFX.ui_main_button_select);
 				onConfirmRow(index);
 				return true;
 			default:

@@ -165,6 +165,11 @@ namespace Celeste.Mod.CelesteRanked.UI {
 			return "...";
 		}
 
+		// A HUD group over rect that fades with Occlusion under key; drawn at full alpha by callers,
+		// it is composited when disposed.
+		public static HudLayer.Group Win(string key, Rectangle rect) =>
+			HudLayer.Begin(Occlusion.Alpha(key, rect, Engine.DeltaTime), out _);
+
 		// Fades a HUD rect down while it overlaps the player, unless the cursor hovers it;
 		// the result is scaled by the HUD opacity setting.
 		internal static class Occlusion {

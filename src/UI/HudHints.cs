@@ -210,8 +210,7 @@ namespace Celeste.Mod.CelesteRanked.UI {
             MatchFsm match = CelesteRankedModule.Match;
             // A null match gives a null State, which matches none of these states, so no match
             // lines are added.
-            bool inMatch = match?.State is MatchState.WaitingForPeer or MatchState.Countdown or MatchState.Racing
-                or MatchState.AwaitingResult;
+            bool inMatch = match?.State is MatchState.Countdown or MatchState.Active or MatchState.Finishing;
             if (inMatch) {
                 _lines.Add(new(s.ChatToggle, "to chat"));
                 AddGhostLine(s);

@@ -1,5 +1,3 @@
-using Celeste.Mod.CelesteRanked.Domain;
-using Celeste.Mod.CelesteRanked.Services;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Monocle;

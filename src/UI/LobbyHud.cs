@@ -52,7 +52,7 @@ namespace Celeste.Mod.CelesteRanked.UI
 
         public static void LeaveLobbyFromJournal(LobbyFsm lobby)
         {
-            Celeste.Audio.Play("event:/ui/main/button_back");
+            global::Celeste.Audio.Play("event:/ui/main/button_back");
             // With no client, no leave message is sent, but the local lobby is still reset and the
             // scene still changes.
             CelesteRankedModule.Client?.SendLobbyLeave();
@@ -115,13 +115,13 @@ namespace Celeste.Mod.CelesteRanked.UI
                     match?.PlayerElo);
 
             // Elapsed = wall-clock since entering the waiting room; the session timer once racing.
-            if (lobby.Stage == LobbyFsm.RaceStage.Waiting && _waitingRoomEnteredAt != null)
+            if (lobby.Stage == LobbyFsm.RaceStage.None && _waitingRoomEnteredAt != null)
                 RaceHud.DrawClock((long)(DateTimeOffset.UtcNow - _waitingRoomEnteredAt.Value).TotalMilliseconds, 0f);
             else if (lobby.Stage == LobbyFsm.RaceStage.Active)
                 RaceHud.DrawClock(level.Session.Time / TimeSpan.TicksPerMillisecond, 0f);
 
             // Upper-right: the join code while waiting, as sub-text when possible.
-            if (lobby.Stage == LobbyFsm.RaceStage.Waiting && lobby.Code != null && !RaceHud.TryDrawSubText(lobby.Code))
+            if (lobby.Stage == LobbyFsm.RaceStage.None && lobby.Code != null && !RaceHud.TryDrawSubText(lobby.Code))
                 // Otherwise as a standalone banner.
                 DrawCodeBanner(lobby.Code);
             // While racing: own progress line on vanilla, the standings panel otherwise.

@@ -910,7 +910,7 @@ public static class LobbyJournal {
             string text = message.IsSystem ? $"[{time}] {message.Text}" : $"[{time}] {message.Username}: {message.Text}";
             Color color = message.IsSystem ? new Color(0.55f, 0.32f, 0f) : Ink;
 
-            JournalRow.DrawShade(JournalRow.Bounds(x, y, PageW - Pad * 2, ChatRowH), PageScale, (i - start) % 2 == 1, hover: false);
+            JournalRow.DrawShade(JournalRow.Bounds(x, y, PageW - Pad * 2, ChatRowH), PageScale, (i - start) % 2 == 1, highlight: false);
             ActiveFont.Draw(text, new Vector2(x, y), Vector2.Zero, Vector2.One * 0.4f * PageScale, color);
             y += ChatRowH;
         }
@@ -1299,7 +1299,7 @@ public static class LobbyJournal {
                 primarySplits[i].TimeMs, hasComparison && secondarySplits != null ? secondarySplits[i].TimeMs : null,
                 InkSoft, null);
 
-            JournalRow.DrawShade(JournalRow.Bounds(x, y, w, 40f), PageScale, (i - start) % 2 == 1, hover: false);
+            JournalRow.DrawShade(JournalRow.Bounds(x, y, w, 40f), PageScale, (i - start) % 2 == 1, highlight: false);
             ActiveFont.Draw(pTime, new Vector2(x, y), Vector2.Zero, Vector2.One * 0.36f * PageScale, pColor);
 
             // Skipped rooms get a trailing " *" and a fainter colour.

@@ -8,6 +8,9 @@ using static Celeste.TextMenuExt;
 
 namespace Celeste.Mod.CelesteRanked.UI;
 
+/// <summary>Where the checklist edits a pool: in the queue the base game stays locked on.</summary>
+internal enum MapPoolMenuMode { Queue, Lobby }
+
 // The pool checklist: a tree of toggleable sets, groups and maps. On close
 // the exclusions are folded to the smallest list of paths and handed back.
 // Spec strings the menu has no row for are kept as they are.

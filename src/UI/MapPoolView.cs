@@ -84,9 +84,9 @@ internal sealed class MapPoolView
         if (_nav.ScrollBy(wheel, _rows.Count, VisibleRows))
             Audio.Play(wheel > 0 ? SFX.ui_main_rollover_up : SFX.ui_main_rollover_down);
 
-        // Activating, the only live action, closes the view; all other callbacks do nothing.
-        _nav.Update(_rows.Count, leftPress: false, rightPress: false, pgPress: false, homeEndPress: false,
-            VisibleRows, onActivate: Close, () => { }, () => { }, _ => { }, () => { }, null);
+        // Backing out, the only live action, closes the view; all other callbacks do nothing.
+        _nav.Update(_rows.Count, hasWatch: false, watchReachable: false, hasDownload: false, downloadReachable: false,
+            VisibleRows, onBack: Close, () => { }, () => { }, _ => { }, () => { }, null);
         return true;
     }
 
@@ -94,7 +94,7 @@ internal sealed class MapPoolView
     {
         if (!IsOpen) return;
 
-        DetailFocusNav.DrawHeader(x, y, x + width, alpha, _nav.Current, inputMode: false, keyboardMode: false);
+        DetailFocusNav.DrawHeader(x, y, x + width, alpha, _nav.Current, hasWatch: false, hasDownload: false);
         y += 60f;
 
         ActiveFont.Draw(_username.Length > 0 ? _username + " map pool:" : "Map pool:",

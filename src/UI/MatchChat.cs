@@ -126,7 +126,7 @@ public static class MatchChat
     }
 
     private static bool IsEligible(MatchState state) => state is
-        MatchState.Loaded or MatchState.Ready or MatchState.Countdown or MatchState.Active or MatchState.Finished;
+        MatchState.Countdown or MatchState.Active or MatchState.Finishing;
 
     /// <summary>
     /// orig runs first, then chat input. If the context drops to None, both overlays close on their
@@ -504,7 +504,7 @@ public static class MatchChat
                 AddLocalSystemMessage(ctx, $"{arg} isn't muted");
                 return true;
             }
-            ChatMute.Unmute(muted.Value.PlayerId);
+            ChatMute.Unmute(muted.Value.Id);
             AddLocalSystemMessage(ctx, $"You unmuted {muted.Value.Username}");
         }
         return true;

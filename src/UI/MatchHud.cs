@@ -382,7 +382,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             // With the HUD hidden, Generating and Loading still pass, but DrawHud then draws only
             // in Generating; Loading shows nothing.
             bool canUse = fsm != null && Engine.Scene is Level
-                && (!hideHud || fsm.State is MatchState.Generating or MatchState.Loading);
+                && (!hideHud || fsm.State is MatchState.Generating or MatchState.Countdown);
             bool visible = canUse;
             // The results screen needs a live match object as well as an active result, and draws
             // over any scene type, not only a Level.
@@ -692,10 +692,10 @@ namespace Celeste.Mod.CelesteRanked.UI
             HudBanner.DrawMonospaceText(totalPart, new Vector2(x + width - 22f, midY),
                 0.42f, color * BannerSlideTime * alpha, new Vector2(1f, 0.5f));
             float totalFracW = HudBanner.MeasureMonospaceText(totalPart, 0.42f);
-            float doneW = ActiveFont.Measure(donePart).X * 0.42f;
+            float labelW = ActiveFont.Measure(donePart).X * 0.42f;
             // The label's left edge is placed so that label plus fraction end 22px from the inner
             // edge.
-            ActiveFont.DrawOutline(donePart, new Vector2(x + width - 22f - totalFracW - doneW, midY),
+            ActiveFont.DrawOutline(donePart, new Vector2(x + width - 22f - totalFracW - labelW, midY),
                 new Vector2(0f, 0.5f), Vector2.One * 0.42f, color * BannerSlideTime * alpha, 1.5f, Color.Black * 0.6f * alpha);
         }
 

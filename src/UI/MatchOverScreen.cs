@@ -109,7 +109,7 @@ internal class MatchOverScreen : Entity
 
         // If Show was never called and the match isn't ending, a heart screen has nothing to show
         // and leaves.
-        if (_onDone is null && CelesteRankedModule.Match.State is not (MatchState.Finishing or MatchState.Finished or MatchState.Closed))
+        if (_onDone is null && CelesteRankedModule.Match.State is not (MatchState.Finishing or MatchState.Results))
         {
             Finish();
             return;

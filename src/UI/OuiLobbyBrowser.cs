@@ -899,7 +899,7 @@ public class OuiLobbyBrowser : Oui {
             !_codeBoxFocused && _detailFocus == DetailFocus.Back,
             !_codeBoxFocused && _detailFocus == DetailFocus.Action,
             JournalCursor.Kind.BrowserBack, JournalCursor.Kind.BrowserJoin,
-            joinEnabled: !_joiningSelected);
+            actionEnabled: !_joiningSelected);
 
         // Only drawn when a hold is required, which also keeps the fraction from dividing by zero.
         if (JoinHoldSeconds > 0f)

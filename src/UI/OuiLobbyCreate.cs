@@ -336,7 +336,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                 }));
             menu.Add(_mapPoolButton);
 
-            _customSelectionLabel = new CenteredSubHeader(CustomSelectionSummary(lobby), small: true);
+            _customSelectionLabel = new CenteredSubHeader(CustomSelectionSummary(lobby), topPadding: false);
             menu.Add(_customSelectionLabel);
             _browseButton = new TextMenu.Button(Indent(Dialog.Clean("RANKED_LOBBY_BROWSE_MAPS"))) { AlwaysCenter = true };
             _browseButton.Pressed(() =>
@@ -541,8 +541,8 @@ namespace Celeste.Mod.CelesteRanked.UI
             {
                 // Maps that already load are skipped. Unloaded maps with no known owner are left
                 // out. Dedupe here is case-sensitive.
-                if (AreaData.Get(pick.sid) != null) continue;
-                string owner = OuiLobbyCustomMapBrowser.OwningModFor(pick.sid);
+                if (AreaData.Get(pick.Sid) != null) continue;
+                string owner = OuiLobbyCustomMapBrowser.OwningModFor(pick.Sid);
                 if (owner != null && !missing.Contains(owner)) missing.Add(owner);
             }
             return missing;
@@ -566,8 +566,8 @@ namespace Celeste.Mod.CelesteRanked.UI
                 Lobby = new CustomMapRelaunch.LobbyDraft
                 {
                     MapSource = lobby.PendingMapSource,
-                    MapSids = lobby.PendingCustomMaps.ConvertAll(m => m.sid),
-                    MapSides = lobby.PendingCustomMaps.ConvertAll(m => m.side.ToString()),
+                    MapSids = lobby.PendingCustomMaps.ConvertAll(m => m.Sid),
+                    MapSides = lobby.PendingCustomMaps.ConvertAll(m => m.Side.ToString()),
                 },
             };
             Audio.Play(SFX.ui_main_button_select);
@@ -594,30 +594,31 @@ namespace Celeste.Mod.CelesteRanked.UI
             if (lobby.PendingMapSource == "ranked_maps")
             {
                 mapSettings = new LobbyMapSettings(
-                    seeded: lobby.PendingSeeded,
-                    code: lobby.PendingSeeded ? lobby.PendingMapCode : null,
-                    tier: lobby.PendingTier,
-                    subTier: lobby.PendingSubTier,
-                    dashes: lobby.PendingDashes,
-                    berries: lobby.PendingBerries,
-                    excludedMaps: lobby.PendingSeeded ? null : lobby.PendingExcludedMaps.ToArray());
+                    Seeded: lobby.PendingSeeded,
+                    MapCode: lobby.PendingSeeded ? lobby.PendingMapCode : null,
+                    Tier: lobby.PendingTier,
+                    SubTier: lobby.PendingSubTier,
+                    Dashes: lobby.PendingDashes,
+                    Berries: lobby.PendingBerries,
+                    ExcludedMaps: lobby.PendingSeeded ? null : lobby.PendingExcludedMaps.ToArray(),
+                    Mode: null, Sid: null, Side: null, Maps: null, PointTally: null);
             }
             else
             {
                 // Custom picks go as a fixed set, with sides as strings.
-                mapSettings = new LobbyMapSettings(
-                    customMode: "set",
-                    customMaps: lobby.PendingCustomMaps
-                        .ConvertAll(m => new CustomMap(m.sid, m.side.ToString()))
+                mapSettings = new LobbyMapSettings(null, null, null, null, null, null, null,
+                    Mode: "set", Sid: null, Side: null,
+                    Maps: lobby.PendingCustomMaps
+                        .ConvertAll(m => new CustomMap(m.Sid, m.Side.ToString()))
                         .ToArray(),
-                    ignoreClean: true);
+                    PointTally: null);
             }
             CelesteRankedModule.Client.SendLobbyCreate(
                 lobby.PendingMapSource,
                 mapSettings,
                 requiredMods: RequiredModsFor(lobby),
                 finishType: lobby.PendingFinishType,
-                finishTimeout: lobby.PendingFinishTimeoutSeconds,
+                finishTimeoutSeconds: lobby.PendingFinishTimeoutSeconds,
                 replaysEnabled: lobby.PendingReplaysEnabled,
                 maxPlayers: lobby.PendingMaxPlayers,
                 raceType: lobby.PendingRaceType,
@@ -640,7 +641,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             var mods = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var pick in lobby.PendingCustomMaps)
             {
-                var scanned = ScanInstalledMods.Find(pick.sid);
+                var scanned = ScanInstalledMods.Find(pick.Sid);
                 string modName = scanned?.ModName;
                 // Picks that resolve to no mod name, or to a name already listed, add nothing.
                 if (string.IsNullOrEmpty(modName) || mods.ContainsKey(modName)) continue;

@@ -110,7 +110,7 @@ public class OuiLobbyCustomMapBrowser : Oui
         _menu.Alpha = 0f;
         _menu.Focused = false;
 
-        TextInputField.Begin(OnCharTyped, blockEditKeys: true);
+        TextInputField.Begin(OnCharTyped, blockGameInput: true);
 
         yield return OuiFade.In(_menu);
     }
@@ -122,7 +122,7 @@ public class OuiLobbyCustomMapBrowser : Oui
             _menu.Focused = false;
         }
 
-        TextInputField.End(OnCharTyped, blockEditKeys: true);
+        TextInputField.End(OnCharTyped, restoreGameInput: true);
 
         yield return OuiFade.Out(_menu);
 
@@ -135,7 +135,7 @@ public class OuiLobbyCustomMapBrowser : Oui
     public override void Removed(Scene scene)
     {
         // Also ends text input when the scene removes this page without going through Leave.
-        TextInputField.End(OnCharTyped, blockEditKeys: true);
+        TextInputField.End(OnCharTyped, restoreGameInput: true);
 
         base.Removed(scene);
     }

@@ -230,7 +230,7 @@ public class OuiRanked : Oui
     {
         // Needs a match state past Unauthed and a live connection; anything else just plays the
         // invalid sound.
-        if (CelesteRankedModule.Match is { State: not MatchState.Unauthed } && CelesteRankedModule.Client.IsConnected)
+        if (CelesteRankedModule.Match is { State: not MatchState.Disconnected } && CelesteRankedModule.Client.IsConnected)
             return false;
         Logger.Log(LogLevel.Warn, "CelesteRanked", "[UI] Not connected to server");
         Audio.Play("event:/ui/main/button_invalid");
@@ -377,7 +377,7 @@ public class OuiRanked : Oui
             ActiveFont.DrawOutline("Restart the game to install the update.", new Vector2(960f, footnoteY + 34f),
                 new Vector2(0.5f, 0f), Vector2.One * 0.38f, Color.White * 0.6f * a, 1f, Color.Black * 0.4f * a);
         }
-        else if (fsm is { State: MatchState.Unauthed })
+        else if (fsm is { State: MatchState.Disconnected })
         {
             ActiveFont.DrawOutline("Not connected to server. Retrying...", new Vector2(960f, footnoteY),
                 new Vector2(0.5f, 0f), Vector2.One * 0.42f, Color.Gray * a, 1f, Color.Black * 0.4f * a);

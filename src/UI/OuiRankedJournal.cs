@@ -131,7 +131,7 @@ public class OuiRankedJournal : Oui {
             _sharedLeaderboard = new(
                 onOpenProfile: (id, name) => _current?.OpenProfile(id, name),
                 paging,
-                renderShell: (a, title) => _current?.RenderJournalPageShell(a, title)
+                renderPageShell: (a, title) => _current?.RenderJournalPageShell(a, title)
             );
         }
 
@@ -142,11 +142,11 @@ public class OuiRankedJournal : Oui {
     // journal that is currently alive.
     private static SearchProfilePage NewProfilePage(bool isMine, JournalBase.Paging paging) => new(
         isMine: isMine,
-        onOpenProfile: (id, name) => _current?.OpenProfile(id, name),
+        openProfile: (id, name) => _current?.OpenProfile(id, name),
         paging,
-        renderShell: (a, title) => _current?.RenderJournalPageShell(a, title),
-        goReport: () => _current?.Overworld.Goto<OuiReportPlayer>(),
-        goRename: () => _current?.Overworld.Goto<OuiUsernamePicker>()
+        renderPageShell: (a, title) => _current?.RenderJournalPageShell(a, title),
+        gotoReportPlayer: () => _current?.Overworld.Goto<OuiReportPlayer>(),
+        gotoUsernamePickerEdit: () => _current?.Overworld.Goto<OuiUsernamePicker>()
     );
 
     // Your own profile opens on the My Profile page with its list focused, after the search

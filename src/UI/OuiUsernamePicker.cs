@@ -218,7 +218,7 @@ public class OuiUsernamePicker : Oui
 
     private void OpenCountryPicker()
     {
-        Audio.Play(Sfx.ui_main_button_select);
+        Audio.Play(SFX.ui_main_button_select);
         SetFocus(Field.Country);
         while (_typed.TryDequeue(out _)) { }
         _countryPicker.Open(_country);
@@ -231,7 +231,7 @@ public class OuiUsernamePicker : Oui
     {
         // Only one link request may be outstanding at a time.
         if (_avatarLinkWait >= 0f) return;
-        Audio.Play(Sfx.ui_main_button_select);
+        Audio.Play(SFX.ui_main_button_select);
         _avatarLinkWait = AvatarLinkTimeoutSeconds;
         _avatarNote = "Opening browser...";
         CelesteRankedModule.Client.SendAvatarLinkRequest();
@@ -311,7 +311,7 @@ public class OuiUsernamePicker : Oui
     {
         _submitting = false;
         _saveWait = -1f;
-        Audio.Play(Sfx.ui_main_button_select);
+        Audio.Play(SFX.ui_main_button_select);
         if (_mode == Mode.Edit)
         {
             OuiRankedJournal.RequestedPage = 3;
@@ -325,7 +325,7 @@ public class OuiUsernamePicker : Oui
 
     private void CancelEdit()
     {
-        Audio.Play(Sfx.ui_main_button_back);
+        Audio.Play(SFX.ui_main_button_back);
         OuiRankedJournal.RequestedPage = 3;
         Overworld.Goto<OuiRankedJournal>();
     }
@@ -353,7 +353,7 @@ public class OuiUsernamePicker : Oui
         _countryPending = false;
         _saveWait = -1f;
         _error = p.Message;
-        Audio.Play(Sfx.ui_main_button_invalid);
+        Audio.Play(SFX.ui_main_button_invalid);
     }
 
     /// <summary>
@@ -410,7 +410,7 @@ public class OuiUsernamePicker : Oui
             {
                 _submitting = _pronounsPending = _countryPending = false;
                 _error = "The server didn't answer, try again.";
-                Audio.Play(Sfx.ui_main_button_invalid);
+                Audio.Play(SFX.ui_main_button_invalid);
             }
         }
 
@@ -460,7 +460,7 @@ public class OuiUsernamePicker : Oui
             if (Input.MenuDown.Pressed)
             {
                 Input.MenuDown.ConsumePress();
-                Audio.Play(Sfx.ui_main_rollover_down);
+                Audio.Play(SFX.ui_main_rollover_down);
                 SetFocus(Field.Username);
             }
             else if (Input.MenuConfirm.Pressed)
@@ -475,12 +475,12 @@ public class OuiUsernamePicker : Oui
             if (_mode == Mode.Edit && RawMenuInput.MenuCancelWhileTyping()) { CancelEdit(); return; }
             if (RawMenuInput.MenuUpWhileTyping())
             {
-                Audio.Play(Sfx.ui_main_rollover_up);
+                Audio.Play(SFX.ui_main_rollover_up);
                 SetFocus(Field.Pronouns);
             }
             else if (RawMenuInput.MenuDownWhileTyping())
             {
-                Audio.Play(Sfx.ui_main_rollover_down);
+                Audio.Play(SFX.ui_main_rollover_down);
                 SetFocus(Field.Confirm);
             }
             else if (RawMenuInput.MenuConfirmWhileTyping()) OpenCountryPicker();
@@ -496,7 +496,7 @@ public class OuiUsernamePicker : Oui
             if (Input.MenuUp.Pressed)
             {
                 Input.MenuUp.ConsumePress();
-                Audio.Play(Sfx.ui_main_rollover_up);
+                Audio.Play(SFX.ui_main_rollover_up);
                 SetFocus(Field.Country);
             }
             else if (Input.MenuConfirm.Pressed && UsernameReady)
@@ -505,7 +505,7 @@ public class OuiUsernamePicker : Oui
                 _submitting = true;
                 _saveWait = SaveTimeoutSeconds;
                 _error = "";
-                Audio.Play(Sfx.ui_main_button_select);
+                Audio.Play(SFX.ui_main_button_select);
                 // The username is skipped only when unchanged and either in Edit mode or already
                 // saved on this visit. In Oobe an untouched suggested name is still sent, because
                 // the suggestion is not yet the player's saved name.
@@ -556,17 +556,17 @@ public class OuiUsernamePicker : Oui
             // Down or Confirm moves Username to Pronouns and Pronouns to Country.
             if (RawMenuInput.MenuDownWhileTyping() || RawMenuInput.MenuConfirmWhileTyping())
             {
-                Audio.Play(Sfx.ui_main_rollover_down);
+                Audio.Play(SFX.ui_main_rollover_down);
                 SetFocus(_focus == Field.Username ? Field.Pronouns : Field.Country);
             }
             else if (RawMenuInput.MenuUpWhileTyping() && _focus == Field.Pronouns)
             {
-                Audio.Play(Sfx.ui_main_rollover_up);
+                Audio.Play(SFX.ui_main_rollover_up);
                 SetFocus(Field.Username);
             }
             else if (RawMenuInput.MenuUpWhileTyping() && _focus == Field.Username)
             {
-                Audio.Play(Sfx.ui_main_rollover_up);
+                Audio.Play(SFX.ui_main_rollover_up);
                 SetFocus(Field.Avatar);
             }
         }

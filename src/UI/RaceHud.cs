@@ -30,7 +30,7 @@ public static class RaceHud
         if (IsVanilla)
             VanillaRaceHud.DrawProgressLine(roomsDone, roomsTotal, deaths);
         else
-            MatchHud.DrawPlayerPanel(name, roomsDone, roomsTotal, deaths, opponentSide: false, nameColor);
+            MatchHud.DrawPlayerPanel(name, roomsDone, roomsTotal, deaths, rightAlign: false, nameColor);
     }
 
     public static void DrawOpponentProgress(string name, int roomsDone, int roomsTotal, int deaths,
@@ -38,7 +38,7 @@ public static class RaceHud
     {
         // Vanilla style has no opponent row, so nothing is drawn for it.
         if (!IsVanilla)
-            MatchHud.DrawPlayerPanel(name, roomsDone, roomsTotal, deaths, opponentSide: true, nameColor);
+            MatchHud.DrawPlayerPanel(name, roomsDone, roomsTotal, deaths, rightAlign: true, nameColor);
     }
 
     /// Callers pass a string only vanilla can show; panels have their own text.

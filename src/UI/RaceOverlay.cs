@@ -56,7 +56,7 @@ public static class RaceOverlay
 
     private static bool InMatch =>
         CelesteRankedModule.Match?.State
-            is MatchState.Countdown or MatchState.Running or MatchState.Completed or MatchState.Disconnected;
+            is MatchState.Countdown or MatchState.Active or MatchState.Finishing or MatchState.Disconnected;
 
     private static bool ContextActive =>
         Engine.Scene is Level
@@ -196,7 +196,7 @@ public static class RaceOverlay
             // If there is no match player id, no local row is added and every participant is
             // listed from Participants.
             var myId = match?.PlayerId;
-            var live = lobby.Stage is LobbyFsm.RaceStage.InProgress or LobbyFsm.RaceStage.Completed;
+            var live = lobby.Stage is LobbyFsm.RaceStage.Active or LobbyFsm.RaceStage.MapOver;
 
             if (!live)
             {
@@ -259,7 +259,7 @@ public static class RaceOverlay
         var rows = BuildRows();
         if (rows.Count == 0) return;
 
-        Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp,
+        Monocle.Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp,
             null, null, null, Engine.ScreenMatrix);
         // The finally block makes sure End always pairs with Begin. Without it, the next frame's
         // Begin would throw.
@@ -268,7 +268,7 @@ public static class RaceOverlay
             DrawPanel(rows);
             if (_cursorOwned) Cursor.Render();
         }
-        finally { Draw.SpriteBatch.End(); }
+        finally { Monocle.Draw.SpriteBatch.End(); }
     }
 
     private static void DrawPanel(List<Row> rows)
@@ -285,7 +285,7 @@ public static class RaceOverlay
         var x = (1920f - PanelW) / 2f;
         var y = IsVanilla ? 12f : 66f;
 
-        Draw.Rect(x, y, PanelW, panelH, Color.Black * 0.62f * a);
+        Monocle.Draw.Rect(x, y, PanelW, panelH, Color.Black * 0.62f * a);
 
         var mapName = CurrentMapName();
         if (mapName.Length > 0)
@@ -296,7 +296,7 @@ public static class RaceOverlay
             // Centered; inset from the panel edges.
             var ruleW = Math.Min(Measure(mapName).X * HeaderScale + PadX, PanelW - 48f);
             // The rule sits 8 px above the bottom of the header.
-            Draw.Rect(x + (PanelW - ruleW) / 2f, y + HeaderH - 8f, ruleW, 2f, Color.White * 0.45f * a);
+            Monocle.Draw.Rect(x + (PanelW - ruleW) / 2f, y + HeaderH - 8f, ruleW, 2f, Color.White * 0.45f * a);
         }
 
         // Width is measured from the largest rank on screen, so every name starts in the same
@@ -319,7 +319,7 @@ public static class RaceOverlay
         var text = (row.IsMe ? Color.White : Color.White * 0.78f) * a;
         var textY = y + RowH / 2f;
 
-        Draw.Rect(x + RowInset, y, PanelW - RowInset * 2f, RowH - RowGap,
+        Monocle.Draw.Rect(x + RowInset, y, PanelW - RowInset * 2f, RowH - RowGap,
             Color.White * (row.IsMe ? 0.17f : 0.07f) * a);
 
         DrawOutline($"{rank}.", new Vector2(x + PadX, textY), new Vector2(0f, 0.5f),

@@ -30,7 +30,7 @@ public static class RaceStartCountdown
         if (level == null) return (Kind.None, 0, "");
 
         var match = CelesteRankedModule.Match;
-        if (match is { State: MatchState.Countdown or MatchState.Running or MatchState.Completed })
+        if (match is { State: MatchState.Countdown or MatchState.Active or MatchState.Finishing })
         {
             // Once the start is confirmed, count down to the shared start time. Before that, only
             // the Countdown state shows the waiting text.
@@ -45,7 +45,7 @@ public static class RaceStartCountdown
         // The lobby countdown is shown only once a start time is set, and never inside the waiting
         // room.
         if (lobby.CountdownStartAtMs > 0
-            && lobby.Stage is LobbyFsm.RaceStage.Counting or LobbyFsm.RaceStage.InProgress
+            && lobby.Stage is LobbyFsm.RaceStage.Countdown or LobbyFsm.RaceStage.Active
             && !QLWaitingRoom.IsLobby(level.Session))
             return (Kind.Start, lobby.CountdownStartAtMs, "About to start!");
 

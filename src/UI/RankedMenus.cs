@@ -77,7 +77,7 @@ public static class RankedMenus
 		// Matching is done on localized text, so it depends on the Dialog language currently
 		// loaded.
 		string speedrunLabel = global::Celeste.Dialog.Clean("options_speedrun", (global::Celeste.Language)null);
-		global::System.Int32 sliderIndex = items.FindIndex(new System.Predicate<Celeste.TextMenu.Item>((global::Celeste.TextMenu.Item it) => {
+		global::System.Int32 sliderIndex = items.FindIndex(new System.Predicate<global::Celeste.TextMenu.Item>((global::Celeste.TextMenu.Item it) => {
 			global::Celeste.TextMenu.Slider a = it as global::Celeste.TextMenu.Slider;
 			return (a != null) && (a.Label == speedrunLabel);
 		}));
@@ -181,7 +181,7 @@ public static class RankedMenus
 			string userDisplayString;
 			switch ((ReplayInputMode)i)
 			{
-				case ReplayInputMode.Off:
+				case ReplayInputMode.Hidden:
 					userDisplayString = "RANKED_OFF";
 					break;
 				case ReplayInputMode.Analog:
@@ -308,7 +308,7 @@ public static class RankedMenus
     }
 
 	// options / retry / restart only, hides checkpoints, load level, swap character, assist
-	public static void KeepOnlyCoreItems(TextMenu menu, bool keepRetry, bool keepRestart = false)
+	public static void KeepOnlyCoreItems(TextMenu menu, bool keepRetry, bool keepRestartMap = false)
 	{
 		List<TextMenu.Item> items = menu.Items;
 		// Iterates backwards so that removing an item doesn't skip the one after it.
@@ -320,7 +320,7 @@ public static class RankedMenus
 				continue;
 			}
 			String label = (items[i] as TextMenu.Button)?.Label;
-			Boolean keep = label != null && (CorePauseKeys.Any(k => label == Dialog.Clean(k, null)) || (keepRetry && label == Dialog.Clean("menu_pause_retry", null)) || (keepRestart && label == Dialog.Clean("menu_pause_restartarea", null)));
+			Boolean keep = label != null && (CorePauseKeys.Any(k => label == Dialog.Clean(k, null)) || (keepRetry && label == Dialog.Clean("menu_pause_retry", null)) || (keepRestartMap && label == Dialog.Clean("menu_pause_restartarea", null)));
 			// Skip cutscene is dropped whenever retry isn't kept, even though it is in
 			// CorePauseKeys.
 			if (label == Dialog.Clean("menu_pause_skip_cutscene", null) && (!keepRetry))

@@ -1375,7 +1375,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                     ? p.Avatar.Deadpan
                     : p.Avatar.Normal);
             else
-                _portrait.Load(animated: false, pose: onLosingStreak ? "deadpan" : "normal");
+                _portrait.Load(useOwnSkin: false, expression: onLosingStreak ? "deadpan" : "normal");
         }
 
         public void OnClientError(S2C_ErrorPayload p)
@@ -1546,7 +1546,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                     !ClientConnected ? "Not connected to the server."
                                  : (_spProfileLoading || _isMine) ? "Loading..."
                                  : "Search for a player, or select from the Leaderboard.",
-                    new Vector2(x, y), Vector2.Zero, Vector2.One * 0.56f * UIScale, LbInkFaint * a);
+                    new Vector2(x, y), Vector2.Zero, Vector2.One * 0.56f * LbScale, LbInkFaint * a);
                 return;
             }
 
@@ -1559,7 +1559,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                 // Stats has no renderer here and lands on this placeholder.
                 default:
                     ActiveFont.Draw("Coming soon.", new Vector2(x, y),
-                        Vector2.Zero, Vector2.One * 0.56f * UIScale, LbInkFaint * a);
+                        Vector2.Zero, Vector2.One * 0.56f * LbScale, LbInkFaint * a);
                     break;
             }
         }
@@ -1604,7 +1604,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             if (p.Rank != null)
             {
                 ActiveFont.Draw(rankStr, new Vector2(col2X, py), Vector2.Zero,
-                    Vector2.One * nameUiScale * UIScale, LbInkSoft * a);
+                    Vector2.One * nameUiScale * LbScale, LbInkSoft * a);
                 // The rank's width plus a space pushes the flag and name right. With no rank, they
                 // start at the column edge.
                 userX += ActiveFont.Measure($"{rankStr} ").X * nameUiScale;
@@ -1614,7 +1614,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             userX += CountryFlag.RenderBeforeText(p.Country, userX, py, nameUiScale, a);
             
 
-            ActiveFont.Draw(p.Username, new Vector2(userX, py), Vector2.Zero, Vector2.One * nameUiScale * UIScale, LbInk * a);
+            ActiveFont.Draw(p.Username, new Vector2(userX, py), Vector2.Zero, Vector2.One * nameUiScale * LbScale, LbInk * a);
             if (!String.IsNullOrEmpty(p.Pronouns))
             {
                 const float pronounScale = 0.36f;
@@ -1622,7 +1622,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                 // Centred against the larger name by half the line-height difference: LineHeight *
                 // (0.62 - 0.36) / 2.
                 ActiveFont.Draw(p.Pronouns,new Vector2(userX + usernameW + 20, py + ActiveFont.LineHeight * (nameUiScale - pronounScale) / 2f),
-                         Vector2.Zero, Vector2.One * pronounScale * UIScale, LbInkFaint * a);
+                         Vector2.Zero, Vector2.One * pronounScale * LbScale, LbInkFaint * a);
             }
             
             py += 52;
@@ -1632,7 +1632,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             float iconWidth = RankIcon.RenderFromLeftSharp(p.Tier, p.SubTier, col2X, divIconTop,
                 RankIconScale, a);
             float divX = col2X + iconWidth + RankIconTextGap;
-            ActiveFont.Draw(divText, new Vector2(divX, py), Vector2.Zero, Vector2.One * divScale * UIScale,
+            ActiveFont.Draw(divText, new Vector2(divX, py), Vector2.Zero, Vector2.One * divScale * LbScale,
                 TierColor(p.Tier) * a);
 
             if (p.PlacementMatchesRemaining == 0)
@@ -1640,7 +1640,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                 // Elo and peak elo appear only once no placement matches remain.
                 ActiveFont.Draw($" ({MatchHud.RankText(p.Elo)} elo)  ·  {MatchHud.RankText(p.SeasonPeakElo)} peak elo",
                     new Vector2(divX + ActiveFont.Measure(divText).X * divScale, py),
-                    Vector2.Zero, Vector2.One * divScale * UIScale,
+                    Vector2.Zero, Vector2.One * divScale * LbScale,
                     LbInkSoft * a);
             }
 
@@ -1649,7 +1649,7 @@ namespace Celeste.Mod.CelesteRanked.UI
 
             py += 38;
             ActiveFont.Draw($"Record: {p.Wins}W - {p.Losses}L - {p.Draws}D   ({p.WinRate * 100f:0}%)",
-                new Vector2(col2X, py), Vector2.Zero, Vector2.One * RowTimeScale * UIScale,
+                new Vector2(col2X, py), Vector2.Zero, Vector2.One * RowTimeScale * LbScale,
                 LbInkSoft * a);
 
             py += 38;
@@ -1659,7 +1659,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                 var h2h = p.HeadToHead;
                 // The counts are crossed over: Losses fill the W slot and Wins the L slot.
                 ActiveFont.Draw($"Vs you: {h2h.Losses}W - {h2h.Wins}L - {h2h.Draws}D",
-                    new Vector2(col2X, py), Vector2.Zero, Vector2.One * RowTimeScale * UIScale,
+                    new Vector2(col2X, py), Vector2.Zero, Vector2.One * RowTimeScale * LbScale,
                     LbInkSoft * a);
                 py += 38;
             }
@@ -1681,7 +1681,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                 JournalCursor.AddPage(aBounds, JournalCursor.Kind.SpEditProfile, 0);
                 actionHovered = JournalCursor.HoverPage(aBounds);
             }
-            ActiveFont.Draw(actionText, new Vector2(x, y), Vector2.Zero, Vector2.One * actionScale * UIScale,
+            ActiveFont.Draw(actionText, new Vector2(x, y), Vector2.Zero, Vector2.One * actionScale * LbScale,
                             (reportConfirming ? SpWinColor
                              : actionHovered ? DetailFocusNav.HighlightColor : LbInkFaint) * a);
 
@@ -1691,14 +1691,14 @@ namespace Celeste.Mod.CelesteRanked.UI
             Vector2 poolSize = ActiveFont.Measure("Map pool (M)") * actionScale;
             Rectangle poolBounds = new Rectangle((int)poolX, (int)y, (int)poolSize.X, (int)poolSize.Y);
             JournalCursor.AddPage(poolBounds, JournalCursor.Kind.SpMapPool, 0);
-            ActiveFont.Draw("Map pool (M)", new Vector2(poolX, y), Vector2.Zero, Vector2.One * actionScale * UIScale,
+            ActiveFont.Draw("Map pool (M)", new Vector2(poolX, y), Vector2.Zero, Vector2.One * actionScale * LbScale,
                 (JournalCursor.HoverPage(poolBounds) ? DetailFocusNav.HighlightColor : LbInkFaint) * a);
             py = y + 34f;
 
             py += 20f;
 
             ActiveFont.Draw("RECENT MATCHES",
-                new Vector2(x, py), Vector2.Zero, Vector2.One * 0.38f * UIScale,
+                new Vector2(x, py), Vector2.Zero, Vector2.One * 0.38f * LbScale,
                 LbInkFaint * a);
             py += 42f;
             RenderSpMatchRows(a, x, py, p.RecentMatches, _spGeneralSelected);
@@ -1752,7 +1752,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             {
                 bool anyLoading = _spMatchesLoading || _spLobbiesLoading;
                 ActiveFont.Draw(anyLoading ? "Loading..." : "No matches yet.",
-                    new Vector2(x, y), Vector2.Zero, Vector2.One * 0.56f * UIScale, LbInkFaint * a);
+                    new Vector2(x, y), Vector2.Zero, Vector2.One * 0.56f * LbScale, LbInkFaint * a);
                 return;
             }
             RenderHistoryRows(a, x, y, rows, _spMatchesSelected);
@@ -1784,7 +1784,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                     // Lobby rows: a "P" mark stands in for the W/L column, and a points race shows
                     // its points where a match shows its time.
                     ActiveFont.Draw("P", new Vector2(x, y), Vector2.Zero,
-                        Vector2.One * RowNameScale * UIScale * selScale, LbInkSoft * a);
+                        Vector2.One * RowNameScale * LbScale * selScale, LbInkSoft * a);
                     string placementText = l.RaceType switch
                     {
                         "head_to_head" => "Head to Head",
@@ -1794,18 +1794,18 @@ namespace Celeste.Mod.CelesteRanked.UI
                     string prefix = l.Status == "void" ? "Private (VOID) - " : "Private - ";
                     ActiveFont.Draw(
                         prefix + placementText,
-                        new Vector2(x + 46f, y), Vector2.Zero, Vector2.One * 0.38f * UIScale * selScale,
+                        new Vector2(x + 46f, y), Vector2.Zero, Vector2.One * 0.38f * LbScale * selScale,
                         LbInk * a);
                     if (l.RaceType == "points")
                     {
                         // A points race with no points recorded shows 0 pts.
                         ActiveFont.Draw($"{l.Points ?? 0} pts", new Vector2(x + 560, y), Vector2.Zero,
-                            Vector2.One * RowDateScale * UIScale * selScale, LbInkSoft * a);
+                            Vector2.One * RowDateScale * LbScale * selScale, LbInkSoft * a);
                     }
 
                     string ldateStr = IsoTime.Parse(l.CompletedAt)?.LocalDateTime.ToString("MM/dd  HH:mm") ?? "-";
                     ActiveFont.Draw(ldateStr, new Vector2(x + 800, y), Vector2.Zero,
-                        Vector2.One * 0.32f * UIScale * selScale, LbInkFaint * a);
+                        Vector2.One * 0.32f * LbScale * selScale, LbInkFaint * a);
                 }
                 else
                 {
@@ -1819,14 +1819,14 @@ namespace Celeste.Mod.CelesteRanked.UI
                         _ => LbInkSoft
                     };
                     ActiveFont.Draw(letter, new Vector2(x, y), Vector2.Zero,
-                        Vector2.One * RowNameScale * UIScale * selScale, resultColor * a);
+                        Vector2.One * RowNameScale * LbScale * selScale, resultColor * a);
                     ActiveFont.Draw(m.Forfeit ? $"vs {m.OpponentUsername} (forfeit)" : $"vs {m.OpponentUsername}",
-                        new Vector2(x + 46, y), Vector2.Zero, Vector2.One * RowNameScale * UIScale * selScale, LbInk * a);
+                        new Vector2(x + 46, y), Vector2.Zero, Vector2.One * RowNameScale * LbScale * selScale, LbInk * a);
                     
                     ActiveFont.Draw(
                         TimeFormat.Run(m.YourTimeMs),
                         new Vector2(x + 560, y), Vector2.Zero,
-                        Vector2.One * RowTimeScale * UIScale * selScale, LbInkSoft * a);
+                        Vector2.One * RowTimeScale * LbScale * selScale, LbInkSoft * a);
                     ActiveFont.Draw(
                         m.CompletedAt != null
                             ? DateTimeOffset.FromUnixTimeMilliseconds(m.CompletedAt.Value)
@@ -1834,7 +1834,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                                    .ToString("MM/dd  HH:mm")
                             : "-",
                         new Vector2(x + 800, y), Vector2.Zero,
-                        Vector2.One * RowDateScale * UIScale * selScale, LbInkFaint * a);
+                        Vector2.One * RowDateScale * LbScale * selScale, LbInkFaint * a);
                 }
                 y += rowH;
             }
@@ -1924,13 +1924,13 @@ namespace Celeste.Mod.CelesteRanked.UI
                 float selScale = SelScale(isSelected);
                 DrawSpRowBackground(x, y, rowH, a, isSelected, i, 0);
                 ActiveFont.Draw(SavedFolders[i], new Vector2(x, y), Vector2.Zero,
-                    Vector2.One * 0.46f * UIScale * selScale, LbInk * a);
+                    Vector2.One * 0.46f * LbScale * selScale, LbInk * a);
                 // The count sits at the row's right end, the blurb under the name.
                 ActiveFont.Draw($"{LocalReplayIndex.Count(SavedFolders[i])} saved",
                     new Vector2(x + 1111.5f - 10f, y), new Vector2(1f, 0f),
-                    Vector2.One * AchievementNameScale * UIScale, LbInkFaint * a);
+                    Vector2.One * AchievementNameScale * LbScale, LbInkFaint * a);
                 ActiveFont.Draw(SavedFolderBlurbs[i], new Vector2(x, y + 30f),
-                    Vector2.Zero, Vector2.One * 0.30f * UIScale, LbInkFaint * a);
+                    Vector2.Zero, Vector2.One * 0.30f * LbScale, LbInkFaint * a);
                 y += rowH;
             }
         }
@@ -1945,7 +1945,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             if (entries.Count == 0)
             {
                 ActiveFont.Draw("Nothing saved here yet!",
-                    new Vector2(x, y), Vector2.Zero, Vector2.One * 0.5f * UIScale, LbInkFaint * a);
+                    new Vector2(x, y), Vector2.Zero, Vector2.One * 0.5f * LbScale, LbInkFaint * a);
                 return;
             }
 
@@ -1964,17 +1964,17 @@ namespace Celeste.Mod.CelesteRanked.UI
                 DrawSpRowBackground(x, y, rowH, a, isSelected, i, start);
                 ActiveFont.Draw(
                     string.IsNullOrEmpty(e.Opponent) ? e.PlayerName : $"{e.PlayerName} vs {e.Opponent}",
-                    new Vector2(x, y), Vector2.Zero, Vector2.One * RowNameScale * UIScale * selScale, LbInk * a);
+                    new Vector2(x, y), Vector2.Zero, Vector2.One * RowNameScale * LbScale * selScale, LbInk * a);
                 ActiveFont.Draw(
                     TimeFormat.Run((long)(e.TotalTimeSeconds * 1000f)),
                     new Vector2(x + 560, y), Vector2.Zero,
-                    Vector2.One * RowTimeScale * UIScale * selScale,
+                    Vector2.One * RowTimeScale * LbScale * selScale,
                     (e.Completed ? LbInkSoft : LbInkFaint) * a);
                 // Saved replays carry unix seconds, while match rows carry unix milliseconds.
                 ActiveFont.Draw(DateTimeOffset.FromUnixTimeSeconds(e.RecordedAtUnix).LocalDateTime
                                              .ToString("MM/dd  HH:mm"),
                     new Vector2(x + 800, y), Vector2.Zero,
-                    Vector2.One * RowDateScale * UIScale * selScale, LbInkFaint * a);
+                    Vector2.One * RowDateScale * LbScale * selScale, LbInkFaint * a);
                 y += rowH;
             }
         }
@@ -2005,18 +2005,18 @@ namespace Celeste.Mod.CelesteRanked.UI
                     _ => LbInkSoft
                 };
                 ActiveFont.Draw(letter, new Vector2(x, y), Vector2.Zero,
-                    Vector2.One * RowNameScale * UIScale * selScale, resultColor * a);
+                    Vector2.One * RowNameScale * LbScale * selScale, resultColor * a);
                 ActiveFont.Draw(m.Forfeit ? $"vs {m.OpponentUsername} (forfeit)" : $"vs {m.OpponentUsername}",
-                    new Vector2(x + 46, y), Vector2.Zero, Vector2.One * RowNameScale * UIScale * selScale, LbInk * a);
+                    new Vector2(x + 46, y), Vector2.Zero, Vector2.One * RowNameScale * LbScale * selScale, LbInk * a);
                 ActiveFont.Draw(TimeFormat.Run(m.YourTimeMs), new Vector2(x + 560, y), Vector2.Zero,
-                    Vector2.One * RowTimeScale * UIScale * selScale, LbInkSoft * a);
+                    Vector2.One * RowTimeScale * LbScale * selScale, LbInkSoft * a);
                 ActiveFont.Draw(
                     m.CompletedAt != null
                         ? DateTimeOffset.FromUnixTimeMilliseconds(m.CompletedAt.Value).LocalDateTime
                             .ToString("MM/dd  HH:mm")
                         : "-",
                     new Vector2(x + 800, y), Vector2.Zero,
-                    Vector2.One * RowDateScale * UIScale * selScale, LbInkFaint * a);
+                    Vector2.One * RowDateScale * LbScale * selScale, LbInkFaint * a);
 
                 y += rowH;
             }
@@ -2031,7 +2031,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             if (achievements.Length == 0)
             {
                 ActiveFont.Draw(Dialog.Clean("RANKED_ACHIEVEMENTS_EMPTY"),
-                    new Vector2(x, y), Vector2.Zero, Vector2.One * 0.56f * UIScale, LbInkFaint * a);
+                    new Vector2(x, y), Vector2.Zero, Vector2.One * 0.56f * LbScale, LbInkFaint * a);
                 return;
             }
 
@@ -2088,7 +2088,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             if (_spDetailLoading || _spDetail == null)
             {
                 ActiveFont.Draw("Loading...", new Vector2(x, y),
-                    Vector2.Zero, Vector2.One * 0.56f * UIScale, LbInkFaint * a);
+                    Vector2.Zero, Vector2.One * 0.56f * LbScale, LbInkFaint * a);
                 return;
             }
 
@@ -2108,7 +2108,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             if (_download.ActiveMessage is string downloadMsg)
             {
                 ActiveFont.Draw(downloadMsg, new Vector2(rightX, y + 34f),
-                    new Vector2(1f, 0f), Vector2.One * 0.32f * UIScale, LbInkSoft * a);
+                    new Vector2(1f, 0f), Vector2.One * 0.32f * LbScale, LbInkSoft * a);
             }
             y += 54f;
 
@@ -2125,19 +2125,19 @@ namespace Celeste.Mod.CelesteRanked.UI
                 RowNameScale, p1Won ? SpWinColor : LbInk, _spDetailNav.Current == DetailFocusNav.Focus.PlayerLeft,
                 0, a);
             ActiveFont.Draw(dateStr, new Vector2(midX, y), new Vector2(0.5f, 0f),
-                Vector2.One * 0.30f * UIScale, LbInkFaint * a);
+                Vector2.One * 0.30f * LbScale, LbInkFaint * a);
             DetailFocusNav.DrawPlayerName(d.Player2.Username, new Vector2(rightX, y), new Vector2(1f, 0f),
                 RowNameScale, p2Won ? SpWinColor : LbInk, _spDetailNav.Current == DetailFocusNav.Focus.PlayerRight,
                 1, a);
             y += 40f;
 
             ActiveFont.Draw(d.MapCode ?? "CR-????????", new Vector2(midX, y), new Vector2(0.5f, 0f),
-                Vector2.One * 0.28f * UIScale, LbInkFaint * a);
+                Vector2.One * 0.28f * LbScale, LbInkFaint * a);
             y += 30f;
             ActiveFont.Draw(FormatSpEloLine(d.Player1),
-                new Vector2(lX, y), Vector2.Zero, Vector2.One * 0.32f * UIScale, LbInkSoft * a);
+                new Vector2(lX, y), Vector2.Zero, Vector2.One * 0.32f * LbScale, LbInkSoft * a);
             ActiveFont.Draw(FormatSpEloLine(d.Player2),
-                new Vector2(rightX, y), new Vector2(1f, 0f), Vector2.One * 0.32f * UIScale, LbInkSoft * a);
+                new Vector2(rightX, y), new Vector2(1f, 0f), Vector2.One * 0.32f * LbScale, LbInkSoft * a);
             y += 38f;
             
             Draw.Rect(x, y, 1111.5f, 1, LbInkFaint * a);
@@ -2168,7 +2168,7 @@ namespace Celeste.Mod.CelesteRanked.UI
                         Color.Black * 0.08f * a);
                 }
                 ActiveFont.Draw(t1, new Vector2(lX, y), Vector2.Zero,
-                    Vector2.One * RowDateScale * UIScale, c1 * a);
+                    Vector2.One * RowDateScale * LbScale, c1 * a);
                 
                 Color roomColor = rowSelected ? new Color(0.85f, 0.65f, 0.1f) : LbInkFaint;
                 if (room.Skipped)
@@ -2181,9 +2181,9 @@ namespace Celeste.Mod.CelesteRanked.UI
                 else
                     ActiveFont.Draw(MapNames.RoomName(room.Room) + (room.Skipped ? " *" : ""),
                         new Vector2(midX, y), new Vector2(0.5f, 0f),
-                        Vector2.One * 0.32f * UIScale, roomColor * a);
+                        Vector2.One * 0.32f * LbScale, roomColor * a);
                 ActiveFont.Draw(t2, new Vector2(rightX, y), new Vector2(1f, 0f),
-                    Vector2.One * RowDateScale * UIScale, c2 * a);
+                    Vector2.One * RowDateScale * LbScale, c2 * a);
                 y += splitRowH;
             }
         }
@@ -2262,10 +2262,10 @@ namespace Celeste.Mod.CelesteRanked.UI
                     Draw.Rect(x - 10, y - 8, LbSearchW + 10, 50, new Color(0.85f, 0.65f, 0.1f) * 0.2f * a);
                 Color tabColor = isTab ? LbInk : LbInkSoft;
                 ActiveFont.Draw(spTabNames[i], new Vector2(x, y), Vector2.Zero,
-                    Vector2.One * 0.46f * UIScale * selScale, tabColor * a);
+                    Vector2.One * 0.46f * LbScale * selScale, tabColor * a);
                 if (isTab)
                 {
-                    float lineW = ActiveFont.Measure(spTabNames[i]).X * 0.46f * UIScale * selScale;
+                    float lineW = ActiveFont.Measure(spTabNames[i]).X * 0.46f * LbScale * selScale;
                     Draw.Rect(x, y + 36, lineW, 2, LbInk * a);
                 }
                 y += 56f;

@@ -56,7 +56,7 @@ namespace Celeste.Mod.CelesteRanked.UI
         /// maxLength caps the whole text, not the insert position. At the limit the character is
         /// dropped and false is returned.
         /// </summary>
-        public bool Insert(char c, int maxLength)
+        public bool Insert(char c, int maxLength = int.MaxValue)
         {
             if (_text.Length >= maxLength) return false;
             _text.Insert(InputCursor, c);

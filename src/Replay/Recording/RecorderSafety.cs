@@ -32,7 +32,7 @@ namespace Celeste.Mod.CelesteRanked.Replay.Recording
 
                 Logger.Log(LogLevel.Error, "CelesteRanked",
                     $"[Recorder] Failed to record {what}. Live effect unaffected, but this event will be missing in replay. {exception}");
-                CrashReporter.Report($"recorder:{what}", exception, notifyGhost: false);
+                CrashReporter.Report($"recorder:{what}", exception, userAllowed: false);
             }
         }
     }

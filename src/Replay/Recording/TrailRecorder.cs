@@ -25,7 +25,7 @@ public static class TrailRecorder
         // Puppet sprites are skipped so trails drawn during playback are not recorded again. A
         // null sprite passes this check and is logged. Hair, frozenUpdate and useRawDeltaTime are
         // not kept.
-        if (ReplayRecorder.IsRecording && sprite?.Entity is not Celeste.Mod.CelesteRanked.Replay.Playback.PlayerPuppet)
+        if (ReplayRecorder.IsRecording && sprite?.Entity is not global::Celeste.Mod.CelesteRanked.Replay.Playback.PlayerPuppet)
         {
             RecorderSafety.TryRecord("trail", () =>
                 ReplayRecorder.OnTrail(position, scale, color, depth, duration));
