@@ -56,6 +56,44 @@ public partial class CelesteRankedModule : EverestModule
         orig(self, player);
     }
 
+    // Keys Spawn with an AutoBubble
+    static void PatchNewKey(On.Celeste.Key.orig_ctor_EntityData_Vector2_EntityID orig, Key self, EntityData data, Vector2 offset, EntityID id)
+    {
+        orig(self, data, offset, id);
+        PatchAutoBubble(self, data);
+    }
+
+    // Berries Spawn with an AutoBubble
+    static void PatchNewBerry(On.Celeste.Strawberry.orig_ctor orig, Strawberry self, EntityData data, Vector2 offset, EntityID gid)
+    {
+        orig(self, data, offset, gid);
+        PatchAutoBubble(self, data);
+    }
+
+    /// <summary>
+    /// Marks an item the generator placed where the player can't come back from (its EntityData
+    /// has rankedAutoBubble), so that picking it up bubbles her back.
+    /// </summary>
+    static void PatchAutoBubble(Entity entity, EntityData data)
+    {
+        if (data.Bool("rankedAutoBubble")) new DynData<Entity>(entity).Set("RankedAutoBubble", true);
+    }
+
+    /// <summary>
+    /// The first pickup of a marked item flies the player in a cassette bubble back to where she
+    /// entered the room.
+    /// </summary>
+    static void PerformAutoBubble(Entity entity)
+    {
+        var data = new DynData<Entity>(entity);
+        Player player = entity.Scene?.Tracker.GetEntity<Player>();
+        if (!data.Get<bool>("RankedAutoBubble") || player is null || entity.Scene is not Level level) return;
+        // Cleared so that touching the item again, while it follows her, does not bubble again.
+        data.Set("RankedAutoBubble", false);
+        Vector2 target = level.Session.RespawnPoint ?? player.Position;
+        player.StartCassetteFly(target, (player.Position + target) / 2f);
+    }
+
     // Bubble current leader followers berry count for room transitions
     static void StoreBerries(ILContext il)
     {

@@ -547,8 +547,8 @@ public partial class CelesteRankedModule : EverestModule
         // Clears every solid cell in a 6-tile ring around the room. x and y are map tile
         // coordinates, and subtracting map.X/map.Y gives grid indices: map.X = -10 and x = 14 give
         // gridX 24.
-        for (int x = room.Left - 6; x < room.Right + 6; x++)
-        for (int y = room.Top - 6; y < room.Bottom + 6; y++)
+        for (int x = room.Left - IsolationRing; x < room.Right + IsolationRing; x++)
+        for (int y = room.Top - IsolationRing; y < room.Bottom + IsolationRing; y++)
         {
             if (room.Contains(x, y))
                 continue;
@@ -586,7 +586,7 @@ public partial class CelesteRankedModule : EverestModule
         {
             bool top = Solid(x, room.Top);
             bool bottom = Solid(x, room.Bottom - 1);
-            for (int i = 1; i <= 3; i++)
+            for (int i = 1; i <= VanillaBleed; i++)
             {
                 if (top) Fill(x, room.Top - i);
                 if (bottom) Fill(x, room.Bottom - 1 + i);
@@ -594,11 +594,11 @@ public partial class CelesteRankedModule : EverestModule
         }
         // Spans room.Top - 4 to room.Bottom + 3, so it reads the cells the row pass filled and
         // extends them sideways into the corners. That is why it must run second.
-        for (int y = room.Top - 3 - 1; y < room.Bottom + 3 + 1; y++)
+        for (int y = room.Top - VanillaBleed - 1; y < room.Bottom + VanillaBleed + 1; y++)
         {
             bool left = Solid(room.Left, y);
             bool right = Solid(room.Right - 1, y);
-            for (int i = 1; i <= 3; i++)
+            for (int i = 1; i <= VanillaBleed; i++)
             {
                 if (left) Fill(room.Left - i, y);
                 if (right) Fill(room.Right - 1 + i, y);

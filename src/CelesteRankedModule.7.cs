@@ -6,7 +6,6 @@ using Monocle;
 using Mono.Cecil;
 using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
-using Steamworks;
 
 namespace Celeste.Mod.CelesteRanked;
 

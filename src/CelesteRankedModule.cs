@@ -15,20 +15,12 @@ using Celeste;
 using System.IO;
 using static Celeste.Mod.CelesteRanked.Lobby.LobbyFsm;
 using System.Text.RegularExpressions;
-using YamlDotNet.Core.Tokens;
 using Celeste.Mod.CelesteRanked.Generation;
-using Celeste.Pico8;
 using Celeste.Mod.CelesteRanked.Guards;
-using System.Net.Http;
-using static YamlDotNet.Core.Tokens.Scalar;
-using Steamworks;
-using System.Net.Http.Headers;
 using MonoMod.RuntimeDetour;
 using MonoMod.Utils;
 using MonoMod.RuntimeDetour.HookGen;
-using System.Text.Json;
 using Celeste.Mod.CelesteRanked.Diagnostics;
-using System.Text.Json.Serialization;
 
 namespace Celeste.Mod.CelesteRanked {
     public partial class CelesteRankedModule : EverestModule {
@@ -275,7 +267,6 @@ namespace Celeste.Mod.CelesteRanked {
             TrySetup(nameof(IsolateAfterTransition), () => On.Celeste.Level.TransitionRoutine += IsolateAfterTransition);
             TrySetup("OnExit event", () => Everest.Events.Level.OnExit += OnRankedLevelExit);
             TrySetup("Level.LoadLevel", () => On.Celeste.Level.LoadLevel += OnRankedLoadLevelHook);
-            TrySetup("LevelLoader.LoadingThread", () => On.Celeste.LevelLoader.LoadingThread += OnRankedLoadingThread);
             // The two EnforceBounds edits are installed separately, so one failing signature does
             // not disable the other.
             TrySetup(nameof(DisableUpTransition), () => IL.Celeste.Level.EnforceBounds += DisableUpTransition);
@@ -287,12 +278,12 @@ namespace Celeste.Mod.CelesteRanked {
             // it.
             TrySetup("CutsceneWarpMirrorFakeBSide", () => SpecialHooksMechanics.Add(new ILHook(
                 typeof(CS04_MirrorPortal).GetMethod("Cutscene", BindingFlags.NonPublic | BindingFlags.Instance).GetStateMachineTarget(),
-                CutsceneWarpMirrorFakeBSide)));
+                CutsceneWarpTarget)));
             // Nested types and lambda methods are looked up by exact name. If one is absent, the
             // null reference throws inside TrySetup and only this hook is lost.
             TrySetup("CutsceneWarpTargetMirror (MirrorPortal)", () => SpecialHooksMechanics.Add(new ILHook(
                 typeof(CS04_MirrorPortal).GetNestedType("<>c__DisplayClass9_0", BindingFlags.NonPublic).GetMethod("<OnEnd>b__0", BindingFlags.NonPublic | BindingFlags.Instance),
-                CutsceneWarpTargetMirror)));
+                CutsceneWarpTarget)));
 
             TrySetup("StoreBerries", () => IL.Celeste.CS06_StarJumpEnd.OnBegin += StoreBerries);
 
@@ -303,7 +294,7 @@ namespace Celeste.Mod.CelesteRanked {
                 CutsceneWarpTarget)));
             TrySetup("CutsceneWarpTargetFall (b__1)", () => SpecialHooksMechanics.Add(new ILHook(
                 typeof(CS06_StarJumpEnd).GetNestedType("<>c__DisplayClass40_0", BindingFlags.NonPublic).GetMethod("<OnEnd>b__1", BindingFlags.NonPublic | BindingFlags.Instance),
-                CutsceneWarpTargetFall)));
+                CutsceneWarpTarget)));
             TrySetup("RestoreBerries (b__0)", () => SpecialHooksMechanics.Add(new ILHook(
                 typeof(CS06_StarJumpEnd).GetNestedType("<>c__DisplayClass40_0", BindingFlags.NonPublic).GetMethod("<OnEnd>b__0", BindingFlags.NonPublic | BindingFlags.Instance),
                 RestoreBerries)));
@@ -312,7 +303,7 @@ namespace Celeste.Mod.CelesteRanked {
                 RestoreBerries)));
             TrySetup("SpecificWarpTarget", () => SpecialHooksMechanics.Add(new ILHook(
                 typeof(EventTrigger).GetNestedType("<>c__DisplayClass10_0", BindingFlags.NonPublic).GetMethod("<OnEnter>b__0", BindingFlags.NonPublic | BindingFlags.Instance),
-                SpecificWarpTarget)));
+                CutsceneWarpTarget)));
             TrySetup("GenericCutsceneWarp", () => On.Celeste.Level.TeleportTo += GenericCutsceneWarp);
 
             TrySetup("PatchNewKey", () => On.Celeste.Key.ctor_EntityData_Vector2_EntityID += PatchNewKey);
@@ -473,6 +464,229 @@ namespace Celeste.Mod.CelesteRanked {
             // unchanged.
             if (InRanked) nextRoom = LookupWarpTarget(nextRoom);
             orig(scene, player, nextRoom, sameRelativePosition, positionX, positionY);
+        }
+
+        /// <summary>
+        /// The isolated ring around the room is put back before the camera moves, so both rooms
+        /// show and collide whole during the transition.
+        /// </summary>
+        private static void OnRankedTransition(Level level, LevelData next, Vector2 direction) => RestoreIsolatedTiles(level);
+
+        private static System.Collections.IEnumerator IsolateAfterTransition(On.Celeste.Level.orig_TransitionRoutine orig, Level self, LevelData next, Vector2 direction)
+        {
+            System.Collections.IEnumerator routine = orig(self, next, direction);
+            while (routine.MoveNext()) yield return routine.Current;
+            if (InRanked) IsolateRoomTiles(self);
+        }
+
+        private void OnRankedLoadLevel(Level level, Player.IntroTypes playerIntro, bool isFromLoader)
+        {
+            if (!InRanked) return;
+            // A room entered by transition is isolated once the camera has arrived, by
+            // IsolateAfterTransition.
+            if (playerIntro != Player.IntroTypes.Transition) IsolateRoomTiles(level);
+            // Once per map entry, before its first room is played, variants left by triggers go
+            // back to their defaults.
+            if (_variantsResetFor == level.Session.Area.SID) return;
+            _variantsResetFor = level.Session.Area.SID;
+            ResetMapVariants(level.Session.MapData);
+        }
+
+        /// <summary>
+        /// Leaving the level, even to restart the same map, makes its next entry reset variants
+        /// again.
+        /// </summary>
+        private void OnRankedLevelExit(Level level, LevelExit exit, LevelExit.Mode mode, Session session, HiresSnow snow) => _variantsResetFor = null;
+
+        /// <summary>
+        /// A warp asked for by WarpToRoom starts the player on the spawn it chose, whatever spawn
+        /// TeleportTo picked.
+        /// </summary>
+        private static void OnRankedLoadLevelHook(On.Celeste.Level.orig_LoadLevel orig, Level self, Player.IntroTypes playerIntro, bool isFromLoader)
+        {
+            if (ExplicitWarpTarget == self.Session.Level) self.Session.RespawnPoint = ExplicitWarpSpawn;
+            ExplicitWarpTarget = null;
+            ExplicitWarpSpawn = null;
+            orig(self, playerIntro, isFromLoader);
+        }
+
+        /// <summary>
+        /// Moves the player into room next of the running level at spawn, as a teleport: no
+        /// transition, no split and no change to the session's time.
+        /// </summary>
+        internal static void WarpToRoom(Level level, Player player, LevelData next, Vector2 spawn, Player.IntroTypes intro)
+        {
+            ExplicitWarpTarget = next.Name;
+            ExplicitWarpSpawn = spawn;
+            level.TeleportTo(player, next.Name, intro, spawn);
+        }
+
+        /// <summary>
+        /// True when the generator joined the two rooms: one of them is entered through a hole on
+        /// the edge they share, so its RankedEntryPoint touches the other's bounds.
+        /// </summary>
+        private static bool Joined(LevelData a, LevelData b) => EntersFrom(a, b) || EntersFrom(b, a);
+
+        private static bool EntersFrom(LevelData room, LevelData from)
+        {
+            Rectangle edge = from.Bounds;
+            edge.Inflate(1, 1);
+            return new DynData<LevelData>(room).Get<Vector2?>("RankedEntryPoint") is Vector2 entry && edge.Contains(entry);
+        }
+
+        /// <summary>
+        /// Whether a move out of the room at the given point may go into the room found there:
+        /// always outside a generated map, else only into a room the generator joined to this one.
+        /// </summary>
+        private static bool VerticalTransitionAllowed(Level level, Vector2 at)
+        {
+            if (!InRanked) return true;
+            LevelData next = level.Session.MapData.GetAt(at);
+            return next != null && Joined(level.Session.LevelData, next);
+        }
+
+        /// <summary>
+        /// In a generated map a room that merely lies above is a ceiling: the up transition is
+        /// refused unless the generator joined the two rooms.
+        /// </summary>
+        private static void DisableUpTransition(ILContext il) => GateTransitions(il, nameof(DisableUpTransition), UpTransitionAllowed);
+
+        /// <summary>
+        /// In a generated map a room that merely lies below is a pit (see PitDeath): the down
+        /// transition is refused unless the generator joined the two rooms.
+        /// </summary>
+        private static void DisableDownTransition(ILContext il) => GateTransitions(il, nameof(DisableDownTransition), DownTransitionAllowed);
+
+        /// <summary>
+        /// Passes every MapData.CanTransitionTo answer in the method, with the level and the player
+        /// (EnforceBounds' this and first argument), through the gate.
+        /// </summary>
+        private static void GateTransitions(ILContext il, string what, Func<bool, Level, Player, bool> gate)
+        {
+            var cursor = new ILCursor(il);
+            int count = 0;
+            while (cursor.TryGotoNext(MoveType.After, i => i.MatchCallvirt<MapData>("CanTransitionTo") || i.MatchCall<MapData>("CanTransitionTo")))
+            {
+                cursor.Emit(OpCodes.Ldarg_0);
+                cursor.Emit(OpCodes.Ldarg_1);
+                cursor.EmitDelegate(gate);
+                count++;
+            }
+            if (count == 0) MissingPatchPoint(what);
+        }
+
+        private static bool UpTransitionAllowed(bool can, Level level, Player player) =>
+            can && (player.Top >= level.Bounds.Top || VerticalTransitionAllowed(level, new Vector2(player.CenterX, level.Bounds.Top - 1)));
+
+        private static bool DownTransitionAllowed(bool can, Level level, Player player) =>
+            can && (player.Bottom <= level.Bounds.Bottom || VerticalTransitionAllowed(level, new Vector2(player.CenterX, level.Bounds.Bottom)));
+
+        /// <summary>
+        /// A player fallen out below a generated room dies, unless the room below is joined to it.
+        /// </summary>
+        private static void PitDeath(On.Celeste.Level.orig_EnforceBounds orig, Level self, Player player)
+        {
+            if (!self.Transitioning && player.Top > self.Bounds.Bottom
+                && !VerticalTransitionAllowed(self, new Vector2(player.CenterX, self.Bounds.Bottom)))
+            {
+                player.Die(Vector2.Zero);
+                return;
+            }
+            orig(self, player);
+        }
+
+        /// <summary>
+        /// Sends each room name the method stores into Session.Level through LookupWarpTarget, so a
+        /// cutscene lands in the generated map's copy of its room.
+        /// </summary>
+        private static void CutsceneWarpTarget(ILContext il)
+        {
+            var cursor = new ILCursor(il);
+            int count = 0;
+            while (cursor.TryGotoNext(MoveType.After, i => i.OpCode == OpCodes.Ldstr && i.Next != null && i.Next.MatchStfld<Session>("Level")))
+            {
+                cursor.EmitDelegate<Func<string, string>>(LookupWarpTarget);
+                count++;
+            }
+            if (count == 0) MissingPatchPoint(nameof(CutsceneWarpTarget) + " " + il.Method.Name);
+        }
+
+        private static void GenericCutsceneWarp(On.Celeste.Level.orig_TeleportTo orig, Level self, Player player, string nextLevel, Player.IntroTypes introType, Vector2? nearestSpawn)
+        {
+            orig(self, player, LookupWarpTarget(nextLevel), introType, nearestSpawn);
+        }
+
+        /// <summary>
+        /// A heart in a generated room that warps on is not the finish: its collect routine reads it
+        /// as fake there, as RaceClock and ShowForCollectedHeart do.
+        /// </summary>
+        private static void FakeoutHeart(ILContext il)
+        {
+            var cursor = new ILCursor(il);
+            int count = 0;
+            while (cursor.TryGotoNext(MoveType.After, i => i.MatchLdfld<HeartGem>("IsFake")))
+            {
+                cursor.EmitDelegate<Func<bool, bool>>(FakeInWarpRoom);
+                count++;
+            }
+            if (count == 0) MissingPatchPoint(nameof(FakeoutHeart));
+        }
+
+        private static bool FakeInWarpRoom(bool isFake) => isFake || LookupCustomwarpTarget() != null;
+
+        /// <summary>
+        /// The room the current room's custom warp leads to in the generated map, or null.
+        /// </summary>
+        private static string LookupCustomwarpTarget()
+        {
+            LevelData room = SaveData.Instance?.CurrentSession?.LevelData;
+            return room == null ? null : new DynData<LevelData>(room).Get<string>("CustomWarp");
+        }
+
+        /// <summary>
+        /// The generated map's room for a warp target: the current room's WarpMapping entry for that
+        /// source room, else the name itself when it is a room of this map, else where the current
+        /// room's custom warp leads. Outside a generated map the name is kept.
+        /// </summary>
+        private static string LookupWarpTarget(string nextRoom)
+        {
+            Session session = SaveData.Instance?.CurrentSession;
+            LevelData room = session?.LevelData;
+            if (room == null) return nextRoom;
+            if (new DynData<LevelData>(room).Get<Dictionary<string, string>>("WarpMapping") is { } mapping
+                && mapping.TryGetValue(nextRoom, out string mapped)) return mapped;
+            if (session.MapData.Get(nextRoom) != null) return nextRoom;
+            return LookupCustomwarpTarget() ?? nextRoom;
+        }
+
+        private void UnloadRankedMechanics()
+        {
+            Everest.Events.Level.OnTransitionTo -= OnRankedTransition;
+            Everest.Events.Level.OnLoadLevel -= OnRankedLoadLevel;
+            On.Celeste.Level.TransitionRoutine -= IsolateAfterTransition;
+            Everest.Events.Level.OnExit -= OnRankedLevelExit;
+            On.Celeste.Level.LoadLevel -= OnRankedLoadLevelHook;
+            IL.Celeste.Level.EnforceBounds -= DisableUpTransition;
+            IL.Celeste.Level.EnforceBounds -= DisableDownTransition;
+            On.Celeste.Level.EnforceBounds -= PitDeath;
+            IL.Celeste.CS02_DreamingPhonecall.OnEnd -= CutsceneWarpTarget;
+            IL.Celeste.CS06_StarJumpEnd.OnBegin -= StoreBerries;
+            On.Celeste.Level.TeleportTo -= GenericCutsceneWarp;
+            On.Celeste.Key.ctor_EntityData_Vector2_EntityID -= PatchNewKey;
+            On.Celeste.Strawberry.ctor -= PatchNewBerry;
+            On.Celeste.SummitGem.ctor -= PatchNewGem;
+            On.Celeste.Key.OnPlayer -= PatchCollectKey;
+            On.Celeste.Strawberry.OnPlayer -= PatchCollectBerry;
+            On.Celeste.SummitGem.SmashRoutine -= PatchCollectGem;
+            On.Celeste.TempleGate.TheoIsNearby -= TheoGateBW;
+
+            // Disposing removes each ILHook and Hook, including DelayedLoadRankedMechanics' ones.
+            // Clearing afterwards lets a later load start with an empty list.
+            foreach (IDisposable hook in SpecialHooksMechanics)
+            {
+                hook.Dispose();
+            }
+            SpecialHooksMechanics.Clear();
         }
     }
 }

@@ -205,7 +205,7 @@ public static class RandoLogic
         var offered = pool.Select(r => random.Next(100) < mirrorChance ? RoomMirror.Shifted(r, RoomMirror.ShiftFor(r, bigWorth)) ?? r : r).ToList();
 
         var map = new LinkedMap();
-        var starts = offered.Where(r => (target == 1 || r.Level.Spawns.Count > 0 && !IsEnd(r)) && spec?.StartRoom?.Matches(r) != false).ToList();
+        var starts = offered.Where(r => (target == 1 || r.Level.Spawns.Count > 0 && !IsEnd(r) && CanPlace(map, r)) && spec?.StartRoom?.Matches(r) != false).ToList();
         if (starts.Count == 0) return null;
         LinkedRoom room = new LinkedRoom(starts[random.Next(starts.Count)], Vector2.Zero);
         map.AddRoom(room);

@@ -204,13 +204,13 @@ public static class GameplayHooks
 
     public static void OnRoomTransition(Level level, LevelData next, Microsoft.Xna.Framework.Vector2 direction)
     {
+        if (RoomSkip.HandleRoomEntered(level, next.Name)) return;
         int totalRooms = level.Session.MapData?.Levels?.Count ?? 0;
         // An empty current room means there is no known previous room, and none is reported.
         string? previousRoomName = CurrentRoom.Length > 0 ? CurrentRoom : null;
         CurrentRoom = next.Name;
 
         bool counts = CelesteRankedModule.Match.RecordRoomTransition(next.Name, totalRooms);
-        RoomSkip.HandleRoomEntered(level, next.Name);
 
         if (CelesteRankedModule.Match.IsRacing)
         {

@@ -3,8 +3,8 @@ namespace Celeste.Mod.CelesteRanked.Replay;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Celeste.Mod.CelesteRanked.Net;
-using Celeste.Mod.CelesteRanked.Replay.Recording;
+using global::Celeste.Mod.CelesteRanked.Net;
+using global::Celeste.Mod.CelesteRanked.Replay.Recording;
 
 /// <summary>
 /// On-demand replay loader. The historical solo-knockout design streamed the whole match replay

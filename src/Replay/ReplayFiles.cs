@@ -2,8 +2,8 @@ namespace Celeste.Mod.CelesteRanked.Replay;
 
 using System;
 using System.IO;
-using Celeste.Mod.CelesteRanked.Replay.Recording;
-using Celeste.Mod.CelesteRanked.Restart;
+using global::Celeste.Mod.CelesteRanked.Replay.Recording;
+using global::Celeste.Mod.CelesteRanked.Restart;
 
 // Paths and on-disk scanning for the saved-replay library. The Browse Replays overlay used to do
 // this inline; the val-console commands need the same view (list / load / info / find) without

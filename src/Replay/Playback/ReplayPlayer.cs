@@ -321,7 +321,6 @@ public static class ReplayPlayer
     public static uint CursorFrame => _cursor;
     public static uint LengthFrames => TotalFrames;
     internal static bool Seeking => _seeking;
-    public static bool ShowHitboxes { get; private set; }
     public static bool ShowInfoHud { get; private set; }
 
     /// <summary>Set by the opener when it had to drop something it could not place; shown once playback is up.</summary>
@@ -1954,7 +1953,7 @@ public static class ReplayPlayer
 
     private static void HandleDebugToolInput()
     {
-        if (RankedKeys.Hitboxes.Pressed) ShowHitboxes = !ShowHitboxes;
+        if (RankedKeys.Hitboxes.Pressed) TAS.Module.TasSettings.ShowHitboxes = !TAS.Module.TasSettings.ShowHitboxes;
         if (RankedKeys.InfoHud.Pressed) ShowInfoHud = !ShowInfoHud;
     }
 
@@ -1972,7 +1971,7 @@ public static class ReplayPlayer
     /// <summary>
     /// Seeks move 300 frames, five seconds at the 60 frames per second the spike timing also uses.
     /// </summary>
-    public static void SeekBackward() => SeekTo(_cursor - 300);
+    public static void SeekBackward() => SeekTo((long)_cursor - 300);
     public static void SeekForward() => SeekTo(_cursor + 300);
 
     public static void StepForwardOneFrame(Level level)
@@ -1986,7 +1985,7 @@ public static class ReplayPlayer
     public static void StepBackOneFrame(Level level)
     {
         _paused = true;
-        SeekTo(_cursor - 1);
+        SeekTo((long)_cursor - 1);
         Engine.Commands.Open = false;
     }
 

@@ -1,0 +1,9 @@
+// Stand-in for MMHOOK_Celeste's On.Celeste.Spikes: the hook events the mod subscribes (MonoMod delegate shapes).
+namespace On.Celeste {
+    public static partial class Spikes {
+        public delegate void orig_Render(global::Celeste.Spikes self);
+        public delegate void hook_Render(orig_Render orig, global::Celeste.Spikes self);
+        internal static hook_Render _Render;
+        public static event hook_Render Render { add => _Render += value; remove => _Render -= value; }
+    }
+}
