@@ -40,7 +40,7 @@ public partial class CelesteRankedModule : EverestModule
     }
 
     /// <summary>
-    /// Gets current IGT in centiseconds (100ths of a second).
+    /// Gets current IGT in milliseconds.
     /// Returns 0 unless a race is in progress in a level.
     /// </summary>
     public static long CurrentIgt

@@ -31,7 +31,7 @@ namespace Celeste {
             (IEnumerator)On.HookChain.Invoke(On.Celeste.OuiTitleScreen._Enter, (On.Celeste.OuiTitleScreen.orig_Enter)((self, f) => self.orig_Enter(f)), this, from);
 
         public IEnumerator orig_Enter(Oui from) {
-            for (float p = 0f; p < 1f; p += Engine.DeltaTime * 2f) {
+            for (float p = 0f; p < 1f; p += Engine.DeltaTime * 4f) {
                 alpha = p;
                 yield return null;
             }
