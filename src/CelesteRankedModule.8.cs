@@ -5,6 +5,7 @@ using Celeste.Mod.CelesteRanked.Guards;
 using Celeste.Mod.CelesteRanked.Interop;
 using Celeste.Mod.CelesteRanked.Lobby;
 using Celeste.Mod.CelesteRanked.Match;
+using Celeste.Mod.CelesteRanked.Mods;
 using Celeste.Mod.CelesteRanked.Navigation;
 using Celeste.Mod.CelesteRanked.Net;
 using Celeste.Mod.CelesteRanked.LiveGhost;
@@ -74,6 +75,10 @@ public partial class CelesteRankedModule : EverestModule
         RankedRestart.PrefetchWhitelist();
 
         RankedRestart.RemoveStaleBlacklistMarker();
+        // Every start is the reboot after a restart: read our restart flag, blacklist what the
+        // downloader fetched for ranked before it.
+        RankedDeps.ReadRestartFlag();
+        RankedDeps.BlacklistNewDownloads();
 
         // Everything above this point runs in every instance. Everything below, including all
         // server events, gameplay hooks and replay components, is installed only in a ranked
@@ -90,6 +95,8 @@ public partial class CelesteRankedModule : EverestModule
         RestoreCustomMapRelaunch();
 
         OuiLobbyCustomMapBrowser.PrefetchHelperMods();
+        // The startup mod update check: the main menu applies it once the whitelist is in.
+        ModUpdateCheck.Start();
 
         // FSM event handlers — only the ranked instance drives matches / lobbies.
         Match.GenerateRequested += GenerationFlow.Instance.OnGenerateRequested;

@@ -228,6 +228,7 @@ public partial class CelesteRankedModule : EverestModule {
         RaceStartCountdown.Unload();
         PlaybackHud.Unload();
         HudHost.Unload();
+        HudLayer.Unload();
         UI.Achievements.Unload();
         LiveGhosts.UnLoad();
         MatchChat.Unload();

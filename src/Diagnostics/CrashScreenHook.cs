@@ -48,12 +48,14 @@ namespace Celeste.Mod.CelesteRanked.Diagnostics
             string[] lines = { EverestReportLine, EverestDiscordLine };
             foreach (var line in lines)
             {
-                if (!cursor.TryGotoNext(MoveType.AfterLabel, instr => instr.MatchLdstr(line)))
+                if (!cursor.TryGotoNext(MoveType.After, instr => instr.MatchLdstr(line)))
                 {
                     Logger.Log(LogLevel.Warn, "CelesteRanked", $"[CrashScreenHook] Crash text '{line}' not found :( gg getting fucked by hooking everest");
                     return;
                 }
 
+                // Right after the ldstr: the call takes the string it pushed and leaves the
+                // replacement in its place.
                 cursor.EmitDelegate<Func<string, string>>(RankedCrashText);
             }
         }

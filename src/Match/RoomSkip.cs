@@ -275,7 +275,7 @@ internal static class RoomSkip
         if (!RaceLive || !IsSkipped(roomName)) return false;
         // Only forward moves along the route trigger the warp; going back into
         // a skipped room leaves you there.
-        if (IndexOf(roomName) <= IndexOf(previous)) return false;
+        if (IndexOf(roomName) < IndexOf(previous)) return false;
 
         // Warp now if possible; otherwise Tick finishes it.
         if (!WarpPast(level, roomName)) _pendingWarpRoom = roomName;
@@ -311,7 +311,7 @@ internal static class RoomSkip
             return true;
         }
         // Permanent failures are ruled out first, so only conditions that can clear get retried.
-        if (level.Paused) return false; // paused - retry next frame
+        if (level.Paused || level.Transitioning) return false; // paused or still moving in - retry next frame
         Player player = level.Tracker.GetEntity<Player>();
         if (player == null)
         {

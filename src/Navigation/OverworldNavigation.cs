@@ -654,6 +654,8 @@ namespace Celeste.Mod.CelesteRanked.Navigation
             // Runs only on the ranked instance while the main menu has focus.
             if (!CelesteRankedModule.IsRankedInstance || !self.Focused)
                 return;
+            if (ModUpdateCheck.TryApply(self.Overworld))
+                return;
 
             SyncStartLabel();
             if (Input.MenuJournal.Pressed)

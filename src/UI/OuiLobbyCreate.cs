@@ -355,6 +355,7 @@ namespace Celeste.Mod.CelesteRanked.UI
 
             _finishTypeOption = new TextMenu.Option<string>(Dialog.Clean("RANKED_LOBBY_FINISH_TYPE"));
             _finishTypeOption.Add(Dialog.Clean("RANKED_LOBBY_FINISH_TYPE_FIRST"), "first_finish", lobby.PendingFinishType == "first_finish");
+            _finishTypeOption.Add(Dialog.Clean("RANKED_LOBBY_FINISH_TYPE_WAIT"), "wait_all", lobby.PendingFinishType == "wait_all");
             _finishTypeOption.Change(v =>
             {
                 lobby.PendingFinishType = v;

@@ -135,6 +135,12 @@ public class OuiRanked : Oui
         }
         menu.Add(_queueItem);
 
+        // The queue's own map pool: saved on the server, which sends it back in "connected".
+        var mapPool = new TextMenu.Button(Dialog.Clean("RANKED_SETTING_MAP_POOL"));
+        mapPool.Pressed(() => MapPoolMenu.Open(menu, MapPoolMenuMode.Queue, Generation.MapPools.Mine.ToList(),
+            excluded => CelesteRankedModule.Client.SendSetMapPool(excluded)));
+        menu.Add(mapPool);
+
         var casual = new TextMenu.Button(Dialog.Clean("RANKED_CASUAL_MODE"));
         casual.Pressed(OnCasualSelected);
         menu.Add(casual);
