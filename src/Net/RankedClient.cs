@@ -218,7 +218,7 @@ public sealed class RankedClient : IDisposable
                     break;
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }

@@ -34,7 +34,9 @@ app.MapGet("/link/status/{code}", (string code, string secret) =>
     lock (Server.Gate) { var (status, token) = Server.LinkStatus(code, secret); return Data(new { status, token }); }
 });
 
-app.MapGet("/config", () => Data(new { titleTextThing = new { enabled = false, text = "" }, modWhitelist = Array.Empty<object>() }));
+// The mod whitelist comes from configuration, e.g. --modWhitelist:0:name=X --modWhitelist:0:minVersion=2.0.0 --modWhitelist:0:required=true
+app.MapGet("/config", () => Data(new { titleTextThing = new { enabled = false, text = "" }, modWhitelist = app.Configuration.GetSection("modWhitelist").GetChildren()
+    .Select(e => new { name = e["name"], minVersion = e["minVersion"], required = e["required"] == "true" }) }));
 app.MapGet("/mod-whitelist", () => Data(new[] { "CelesteRanked" }));
 app.MapGet("/mods/helpers", () => Data(Array.Empty<string>()));
 app.MapGet("/mods/approved-skins", () => Data(Array.Empty<object>()));

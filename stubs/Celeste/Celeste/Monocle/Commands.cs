@@ -63,10 +63,14 @@ namespace Monocle {
                 } catch (ReflectionTypeLoadException e) {
                     types = e.Types.Where(t => t != null).ToArray();
                 }
-                foreach (Type type in types)
-                    foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                        if (method.GetCustomAttribute<Command>() is Command attr)
-                            commands[attr.Name] = method;
+                try {
+                    foreach (Type type in types)
+                        foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                            if (method.GetCustomAttribute<Command>() is Command attr)
+                                commands[attr.Name] = method;
+                } catch (TypeLoadException) {
+                    // An assembly whose attributes can't load (a test host's) holds no commands.
+                }
             }
         }
     }
