@@ -33,8 +33,11 @@ public static class MapPools
 {
     private static string[] _mine = Array.Empty<string>();
 
-    /// <summary>The player's own queue exclusions, as the server last sent them.</summary>
+    /// <summary>The player's own queue exclusions, as last saved or sent by the server.</summary>
     public static IEnumerable<string> Mine => _mine;
+
+    /// <summary>Keeps a pool the player saved, which the server sends back in the next "connected".</summary>
+    public static void Save(string[] excluded) => CelesteRankedModule.Client.SendSetMapPool(_mine = excluded);
 
     public static void OnConnected(S2C_ConnectedPayload p) => _mine = p.MapPoolExclusions ?? Array.Empty<string>();
 

@@ -138,7 +138,7 @@ public class OuiRanked : Oui
         // The queue's own map pool: saved on the server, which sends it back in "connected".
         var mapPool = new TextMenu.Button(Dialog.Clean("RANKED_SETTING_MAP_POOL"));
         mapPool.Pressed(() => MapPoolMenu.Open(menu, MapPoolMenuMode.Queue, Generation.MapPools.Mine.ToList(),
-            excluded => CelesteRankedModule.Client.SendSetMapPool(excluded)));
+            Generation.MapPools.Save));
         menu.Add(mapPool);
 
         var casual = new TextMenu.Button(Dialog.Clean("RANKED_CASUAL_MODE"));
