@@ -56,7 +56,7 @@ public sealed class FlowHost : IDisposable
         GenerationFixture.Ready();
         Engine.Instance = global::Celeste.Celeste.Instance = Game;
         Engine.Scene = null;
-        SwitchScene();
+        ReplayHost.SwitchScene();
 
         int port = ReplayHost.FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -191,10 +191,7 @@ public sealed class FlowHost : IDisposable
     public static void Type(string line) =>
         typeof(MatchChat).GetMethod("SubmitMatch", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [line]);
 
-    private static readonly FieldInfo SceneField = typeof(Engine).GetField("scene", BindingFlags.NonPublic | BindingFlags.Instance);
     private static readonly FieldInfo UpdateHooks = typeof(On.Monocle.Engine).GetField("_Update", BindingFlags.NonPublic | BindingFlags.Static);
-
-    private static void SwitchScene() => SceneField.SetValue(Engine.Instance, Engine.NextScene);
 
     /// <summary>One frame of the game loop, through the hooks on Engine.Update (errors are thrown, not sent to the crash screen).</summary>
     public static void Frame() => On.HookChain.Invoke((Delegate)UpdateHooks.GetValue(null),
@@ -223,7 +220,7 @@ public sealed class FlowHost : IDisposable
         typeof(CelesteRankedModule).GetProperty(nameof(CelesteRankedModule.IsRankedInstance)).SetValue(null, false);
         typeof(SteamLink).GetProperty(nameof(SteamLink.Token)).SetValue(null, null);
         Engine.Scene = null;
-        SwitchScene();
+        ReplayHost.SwitchScene();
         _listener.Close();
         Everest.PathGame = _oldGame;
         try { Directory.Delete(_game, true); } catch (IOException) { }

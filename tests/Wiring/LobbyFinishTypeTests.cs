@@ -4,6 +4,7 @@ using Celeste;
 using Celeste.Mod.CelesteRanked;
 using Celeste.Mod.CelesteRanked.UI;
 using Monocle;
+using CelesteRanked.Tests.Match;
 using Xunit;
 
 namespace CelesteRanked.Tests.Wiring;
@@ -18,9 +19,9 @@ public class LobbyFinishTypeTests
         using var host = new WiringHost();
         host.Start();
         Engine.Scene = new OverworldLoader(Overworld.StartMode.MainMenu);
-        WiringHost.WaitFor(() => Engine.Scene is Overworld { Current: OuiMainMenu { Focused: true } }, "the main menu");
+        FlowHost.WaitFor(() => Engine.Scene is Overworld { Current: OuiMainMenu { Focused: true } }, "the main menu");
         var create = ((Overworld)Engine.Scene).Goto<OuiLobbyCreate>();
-        WiringHost.WaitFor(() => create.Focused, "the lobby create screen");
+        FlowHost.WaitFor(() => create.Focused, "the lobby create screen");
 
         T Field<T>(string name) => (T)typeof(OuiLobbyCreate).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(create);
         var finish = Field<TextMenu.Option<string>>("_finishTypeOption");

@@ -9,6 +9,7 @@ using Celeste.Mod;
 using Celeste.Mod.CelesteRanked;
 using Celeste.Mod.CelesteRanked.Mods;
 using Monocle;
+using CelesteRanked.Tests.Match;
 using Xunit;
 
 namespace CelesteRanked.Tests.Wiring;
@@ -41,7 +42,7 @@ public class ModUpdateCheckTests
             using var host = new WiringHost("--modWhitelist:0:name=HelperB", "--modWhitelist:0:minVersion=2.0.0", "--modWhitelist:0:required=true");
             host.Start();
             Engine.Scene = new OverworldLoader(Overworld.StartMode.MainMenu);
-            WiringHost.WaitFor(() => (Engine.Scene as Overworld)?.Current?.GetType() == Downloader, "the dependency downloader");
+            FlowHost.WaitFor(() => (Engine.Scene as Overworld)?.Current?.GetType() == Downloader, "the dependency downloader");
 
             var planned = (List<EverestModuleMetadata>)Downloader.GetField("MissingDependencies").GetValue(null);
             Assert.Equal(["HelperB 2.0.0"], planned.Select(m => m.Name + " " + m.VersionString));

@@ -9,6 +9,7 @@ using Celeste.Mod.CelesteRanked.Net;
 using Celeste.Mod.CelesteRanked.UI;
 using CelesteRanked.Tests.Generation;
 using Monocle;
+using CelesteRanked.Tests.Match;
 using Xunit;
 
 namespace CelesteRanked.Tests.Wiring;
@@ -23,7 +24,7 @@ public class QueueMapPoolTests
         ((Task)typeof(RankedClient).GetField("_sendChain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(CelesteRankedModule.Client)).Wait();
         var ws = (ClientWebSocket)typeof(RankedClient).GetField("_ws", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(CelesteRankedModule.Client);
         ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default).Wait();
-        WiringHost.WaitFor(() => MapPools.Mine.SequenceEqual(expectedPool), "the pool in connected");
+        FlowHost.WaitFor(() => MapPools.Mine.SequenceEqual(expectedPool), "the pool in connected");
     }
 
     [Fact]
@@ -38,12 +39,12 @@ public class QueueMapPoolTests
         Reconnect(["Zz/Other", baseGameMap]);
 
         Engine.Scene = new OverworldLoader(Overworld.StartMode.MainMenu);
-        WiringHost.WaitFor(() => Engine.Scene is Overworld { Current: OuiMainMenu { Focused: true } }, "the main menu");
+        FlowHost.WaitFor(() => Engine.Scene is Overworld { Current: OuiMainMenu { Focused: true } }, "the main menu");
         var hub = ((Overworld)Engine.Scene).Goto<OuiRanked>();
-        WiringHost.WaitFor(() => hub.Focused, "the ranked hub");
+        FlowHost.WaitFor(() => hub.Focused, "the ranked hub");
         var menu = (TextMenu)typeof(OuiRanked).GetField("_menu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hub);
         menu.Items.OfType<TextMenu.Button>().Single(b => b.Label == Dialog.Clean("RANKED_SETTING_MAP_POOL")).OnPressed();
-        WiringHost.Frame();
+        FlowHost.Frame();
         TextMenu pool = Engine.Scene.Entities.OfType<TextMenu>().Single(m => m.Items.FirstOrDefault() is TextMenu.Header { Title: var t } && t == Dialog.Clean("RANKED_MAP_POOL_TITLE"));
         Assert.False(menu.Visible);
         pool.OnCancel();

@@ -11,6 +11,7 @@ using Celeste.Mod.CelesteRanked;
 using Celeste.Mod.CelesteRanked.Match;
 using Celeste.Mod.CelesteRanked.Net;
 using CelesteRanked.Tests.Generation;
+using CelesteRanked.Tests.Match;
 using CelesteRanked.Tests.Replay;
 using Microsoft.Xna.Framework;
 using Monocle;
@@ -55,9 +56,9 @@ public sealed class WiringHost : IDisposable
     {
         Module.Load();
         Module.Initialize();
-        WaitFor(() => CelesteRankedModule.Match.State == MatchState.Idle, "sign-in");
+        FlowHost.WaitFor(() => CelesteRankedModule.Match.State == MatchState.Idle, "sign-in");
         CelesteRankedModule.Client.SendSetUsername("Wiring" + Random.Shared.Next(100000));
-        WaitFor(() => CelesteRankedModule.Match.UsernameConfirmed, "the username");
+        FlowHost.WaitFor(() => CelesteRankedModule.Match.UsernameConfirmed, "the username");
     }
 
     /// <summary>Links a new account as the player does: /link/start, the link page opened, /link/status gives the token.</summary>
@@ -67,24 +68,6 @@ public sealed class WiringHost : IDisposable
         Http.GetStringAsync(start.GetProperty("url").GetString()).Wait();
         string code = start.GetProperty("code").GetString(), secret = start.GetProperty("pollSecret").GetString();
         return Http.GetFromJsonAsync<JsonElement>($"{Url}/link/status/{code}?secret={secret}").Result.GetProperty("data").GetProperty("token").GetString();
-    }
-
-    private static readonly FieldInfo UpdateHooks = typeof(On.Monocle.Engine).GetField("_Update", BindingFlags.NonPublic | BindingFlags.Static);
-
-    /// <summary>One frame of the game loop, through the hooks on Engine.Update.</summary>
-    public static void Frame() => On.HookChain.Invoke((Delegate)UpdateHooks.GetValue(null),
-        (On.Monocle.Engine.orig_Update)((self, gt) => self.orig_Update(gt)), Engine.Instance, new GameTime(TimeSpan.Zero, TimeSpan.FromTicks(166667)));
-
-    /// <summary>Runs frames until the condition holds.</summary>
-    public static void WaitFor(Func<bool> done, string what, int seconds = 15)
-    {
-        DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what);
-            Frame();
-            Thread.Sleep(5);
-        }
     }
 
     public void Dispose()
