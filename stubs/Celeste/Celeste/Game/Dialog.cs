@@ -12,7 +12,10 @@ namespace Celeste {
             ["options_on"] = "On", ["options_off"] = "Off", ["menu_begin"] = "Climb", ["menu_options"] = "Options", ["menu_credits"] = "Credits",
             ["menu_exit"] = "Exit", ["title_press_confirm"] = "Press Confirm", ["options_title"] = "Options", ["options_gameplay"] = "Gameplay",
             ["options_speedrun"] = "Speedrun Clock", ["options_disableflashes"] = "Disable Flashes", ["options_audio"] = "Audio",
-            ["options_music"] = "Music", ["options_sounds"] = "Sounds", ["KEY_CONFIG_TITLE"] = "Keyboard Config", ["BTN_CONFIG_TITLE"] = "Controller Config"
+            ["options_music"] = "Music", ["options_sounds"] = "Sounds", ["KEY_CONFIG_TITLE"] = "Keyboard Config", ["BTN_CONFIG_TITLE"] = "Controller Config",
+            ["menu_pause_resume"] = "Resume", ["menu_pause_retry"] = "Retry", ["menu_pause_savequit"] = "Save & Quit", ["menu_pause_options"] = "Options",
+            ["menu_pause_restartarea"] = "Restart Chapter", ["menu_pause_return"] = "Return to Map", ["menu_pause_modoptions"] = "Mod Options",
+            ["menu_pause_skip_cutscene"] = "Skip Cutscene", ["menu_restart_continue"] = "Continue"
         };
     }
 
