@@ -6,7 +6,7 @@ namespace Celeste {
     public static partial class Audio {
         public static bool ready = true;
         public static string CurrentMusic, CurrentAmbience;
-        public static bool PauseGameplaySfx, PauseMusic;
+        public static bool PauseGameplaySfx;
         public static float SfxVolume = 1f, MusicVolume = 1f;
 
         public static EventInstance Play(string path) =>

@@ -44,7 +44,6 @@ namespace Celeste {
 
     public partial class BloomRenderer : Renderer {
         public float Base;
-        public float Strength = 1f;
     }
 
     public partial class VertexLight : Component {

@@ -53,8 +53,6 @@ namespace Celeste {
         public List<Lightning> list = new List<Lightning>();
 
         public void Track(Lightning block) => list.Add(block);
-
-        public void Untrack(Lightning block) => list.Remove(block);
     }
 
     public partial class DreamMirror : Entity {

@@ -12,7 +12,6 @@ namespace Celeste.Mod {
     public static partial class Everest {
         /// <summary>The game folder (holds Mods/); set by the start program, else the program's folder.</summary>
         public static string PathGame { get; set; } = AppContext.BaseDirectory;
-        public static string PathEverest => PathGame;
         /// <summary>The save folder: $EVEREST_SAVEPATH (or the game folder) + "/Saves".</summary>
         public static string PathSettings => Path.Combine(Environment.GetEnvironmentVariable("EVEREST_SAVEPATH") is { Length: > 0 } p ? p : PathGame, "Saves");
 
