@@ -1,6 +1,7 @@
 // The start: what Everest and the game do for the mod, and no more. Game folder: --game DIR, else the current
-// folder; save folder: $EVEREST_SAVEPATH, else the game folder. Each stdin line is a host input (press, type,
-// wait, goto, screen, quit) or a line for the game's debug console. The game folder's executable starts this.
+// folder; save folder: $EVEREST_SAVEPATH, else the game folder; the mods in the game folder's Mods/ load as Everest
+// loads them (--blacklist / --whitelist name the list files there). Each stdin line is a host input (press, hold,
+// type, wait, goto, screen, quit) or a line for the game's debug console. The game folder's executable starts this.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Reflection;
@@ -12,11 +13,12 @@ using Microsoft.Xna.Framework.Input;
 using Monocle;
 
 string repo = typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RepoRoot").Value;
-int gameArg = Array.IndexOf(args, "--game");
-Everest.PathGame = Path.GetFullPath(gameArg >= 0 ? args[gameArg + 1] : ".");
+Everest.PathGame = Path.GetFullPath(Arg("--game") ?? ".");
+Everest.Loader.NameBlacklist = Arg("--blacklist");
+Everest.Loader.NameWhitelist = Arg("--whitelist");
 Directory.CreateDirectory(Path.Combine(Everest.PathGame, "Mods"));
 
-// The game's executable, which the mod's restart launches (with --blacklist/--whitelist, ignored here).
+// The game's executable, which the mod's restart launches (with --blacklist/--whitelist).
 string exe = Path.Combine(Everest.PathGame, "Celeste");
 const string Mark = "# CelesteRanked example: the game's executable";
 if (!OperatingSystem.IsWindows() && (!File.Exists(exe) || File.ReadLines(exe).Take(2).Contains(Mark))) {
@@ -28,6 +30,7 @@ if (!OperatingSystem.IsWindows() && (!File.Exists(exe) || File.ReadLines(exe).Ta
 var game = new Celeste.Celeste { InactiveSleepTime = TimeSpan.Zero };
 var shown = new Shown(game);
 game.Components.Add(shown);
+Everest.Loader.LoadMods();
 var module = new CelesteRankedModule { Metadata = Everest.Loader.ReadMetadata(repo)[0] };
 Everest.Register(module);
 module.Load();
@@ -40,7 +43,7 @@ new Thread(() => {
 }) { IsBackground = true }.Start();
 
 bool started = false;
-int wait = 0;
+int wait = 0, held = 0;
 Keys[] press = null;
 // The keyboard device's keys (MonoGame keeps them in one list that Keyboard.GetState reads).
 var keyboard = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -48,13 +51,16 @@ On.Monocle.Engine.Update += (orig, self, time) => {
     if (!started) {
         started = true;
         PlaceholderAreas.Register(Path.Combine(repo, "stubs", "Celeste", "Content"));
-        module.Initialize();
-        module.LoadContent(true);
+        foreach (EverestModule m in Everest.Modules.ToList())
+            m.Initialize();
+        foreach (EverestModule m in Everest.Modules.ToList())
+            m.LoadContent(true);
     }
-    // A pressed button is down for one frame.
-    if (press != null)
+    // A pressed button is down for one frame, a held one for its frames.
+    if (press != null && --held <= 0) {
         keyboard.RemoveAll(press.Contains);
-    press = null;
+        press = null;
+    }
     if (wait > 0)
         wait--;
     else
@@ -68,7 +74,8 @@ On.Monocle.Engine.Update += (orig, self, time) => {
 };
 
 game.Run();
-module.Unload();
+foreach (EverestModule m in Everest.Modules.ToList())
+    m.Unload();
 Logger.Log(LogLevel.Info, "example", "Unloaded");
 
 void Host(string line) {
@@ -77,9 +84,10 @@ void Host(string line) {
         return;
     switch (w[0]) {
         case "press":
+        case "hold":
             press = KeysOf(w[1]);
             keyboard.AddRange(press);
-            wait = 1;
+            held = wait = w[0] == "hold" ? int.Parse(w[2]) : 1;
             break;
         case "type":
             foreach (char c in System.Text.RegularExpressions.Regex.Unescape(line.Substring(5)))
@@ -110,6 +118,8 @@ void Host(string line) {
             break;
     }
 }
+
+string Arg(string name) => Array.IndexOf(args, name) is int i and >= 0 ? args[i + 1] : null;
 
 // A button of the game (Input), of the mod's settings, or a key by name.
 Keys[] KeysOf(string name) {

@@ -359,7 +359,7 @@ namespace Celeste {
         public void GiveUp(int returnIndex, bool restartArea, bool minimal, bool showHint) =>
             On.HookChain.Invoke(On.Celeste.Level._GiveUp, (On.Celeste.Level.orig_GiveUp)((s, r, a, m, h) => s.orig_GiveUp(r, a, m, h)), this, returnIndex, restartArea, minimal, showHint);
 
-        /// <summary>The "Restart?" / "Return to map?" confirmation (queued into Entities.ToAdd); cancel goes back to the pause menu.</summary>
+        /// <summary>The "Restart?" / "Return to map?" confirmation (queued into Entities.ToAdd); cancel goes back to the pause menu, ESC and pause close it and unpause.</summary>
         public void orig_GiveUp(int returnIndex, bool restartArea, bool minimal, bool showHint) {
             Paused = true;
             TextMenu menu = new TextMenu();
@@ -370,9 +370,14 @@ namespace Celeste {
                 Engine.Scene = new LevelExit(restartArea ? LevelExit.Mode.Restart : LevelExit.Mode.GiveUp, Session);
             }));
             menu.Add(new TextMenu.Button(Dialog.Clean(restartArea ? "menu_restart_cancel" : "menu_return_cancel")).Pressed(() => menu.OnCancel()));
-            menu.OnESC = menu.OnCancel = menu.OnPause = () => {
+            menu.OnCancel = () => {
                 menu.RemoveSelf();
                 Pause(returnIndex, minimal);
+            };
+            menu.OnESC = menu.OnPause = () => {
+                menu.RemoveSelf();
+                Paused = false;
+                unpauseTimer = 0.15f;
             };
             Add(menu);
         }

@@ -1,4 +1,4 @@
-// Stand-in for the game's own maps (Content/Maps/*.bin, loaded into AreaData.Areas at start): a few small placeholder areas read from Content/Maps/**.yaml, plus Content/Ranked (the room configs for them) as a content folder.
+// Stand-in for the game's own maps (Content/Maps/*.bin, loaded into AreaData.Areas at start): a few small placeholder areas read from Content/Maps/**.yaml (and a mod's from its Maps/**.bin, in the same form), plus Content/Ranked (the room configs for them) as a content folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,17 +8,20 @@ using YamlDotNet.Serialization;
 
 namespace Celeste {
     public static partial class PlaceholderAreas {
-        /// <summary>Registers every Content/Maps/&lt;SID&gt;.yaml not registered yet (A side only), in SID order.</summary>
+        /// <summary>Registers every Content/Maps/&lt;SID&gt;.yaml, then every mod folder's Maps/&lt;SID&gt;.bin (in the same
+        /// placeholder form), not registered yet (A side only), in SID order.</summary>
         public static void Register(string contentDirectory) {
-            string maps = Path.Combine(contentDirectory, "Maps");
-            foreach (string file in Directory.GetFiles(maps, "*.yaml", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)) {
+            var folders = Mod.Everest.Content.Mods.Select(m => (Maps: Path.Combine(m.PathDirectory, "Maps"), Pattern: "*.bin"))
+                .Where(f => Directory.Exists(f.Maps)).Prepend((Path.Combine(contentDirectory, "Maps"), "*.yaml")).ToList();
+            foreach (var (maps, pattern) in folders)
+            foreach (string file in Directory.GetFiles(maps, pattern, SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)) {
                 string sid = Path.ChangeExtension(Path.GetRelativePath(maps, file), null).Replace('\\', '/');
                 if (AreaData.Get(sid) != null) continue;
                 Area area = new DeserializerBuilder().Build().Deserialize<Area>(File.ReadAllText(file));
                 MapData map = new MapData(default);
                 int id = 0;
                 foreach (Room room in area.Rooms) map.Levels.Add(room.Level(ref id));
-                AreaData.Register(new AreaData { SID = sid, Name = area.Name, Mode = new[] { new ModeProperties { MapData = map }, null, null } });
+                AreaData.Register(new AreaData { SID = sid, Name = area.Name, LevelSet = sid.Contains('/') ? sid[..sid.LastIndexOf('/')] : "", Mode = new[] { new ModeProperties { MapData = map }, null, null } });
             }
             // The game ships no room configs: the placeholder ones are found like a mod's content.
             string configs = Path.Combine(contentDirectory, "Ranked");

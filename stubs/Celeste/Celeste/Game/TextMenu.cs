@@ -126,9 +126,12 @@ namespace Celeste {
                     MoveSelection(1);
                 else if (Input.MenuUp.Pressed)
                     MoveSelection(-1);
-                if (Current != null) {
-                    if (Input.MenuConfirm.Pressed)
-                        Current.ConfirmPressed();
+                if (Current is Item current) {
+                    if (Input.MenuConfirm.Pressed) {
+                        current.ConfirmPressed();
+                        if (!current.Disabled)
+                            current.OnPressed?.Invoke();
+                    }
                     else if (Input.MenuLeft.Pressed)
                         Current.LeftPressed();
                     else if (Input.MenuRight.Pressed)
@@ -207,10 +210,8 @@ namespace Celeste {
             public bool AlwaysCenter;
             public Button(string label) { Label = label; Selectable = true; }
             public override void ConfirmPressed() {
-                if (!Disabled) {
+                if (!Disabled)
                     Audio.Play(SFX.ui_main_button_select);
-                    OnPressed?.Invoke();
-                }
             }
             public override float LeftWidth() => ActiveFont.Measure(Label).X;
             public override void Render(Vector2 position, bool highlighted) {

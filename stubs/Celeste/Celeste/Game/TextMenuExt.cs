@@ -61,9 +61,12 @@ namespace Celeste {
                     Audio.Play(SFX.ui_main_button_back);
                     Exit();
                 }
-                else if (Current != null) {
-                    if (Input.MenuConfirm.Pressed)
-                        Current.ConfirmPressed();
+                else if (Current is TextMenu.Item current) {
+                    if (Input.MenuConfirm.Pressed) {
+                        current.ConfirmPressed();
+                        if (!current.Disabled)
+                            current.OnPressed?.Invoke();
+                    }
                     else if (Input.MenuLeft.Pressed)
                         Current.LeftPressed();
                     else if (Input.MenuRight.Pressed)

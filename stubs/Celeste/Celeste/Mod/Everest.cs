@@ -54,8 +54,44 @@ namespace Celeste.Mod {
         public static partial class Loader {
             private static List<string> blacklist;
 
+            /// <summary>The list files in Mods/ the game is started with: --blacklist NAME stands for blacklist.txt while loading;
+            /// with --whitelist NAME only what it lists loads.</summary>
+            public static string NameBlacklist, NameWhitelist;
+
             /// <summary>Archive / folder names listed in Mods/blacklist.txt (read once).</summary>
             public static List<string> Blacklist => blacklist ??= ReadList(Path.Combine(PathGame, "Mods", "blacklist.txt"));
+
+            /// <summary>Loads each zip or folder in Mods/ with an everest.yaml that the lists leave in: every entry is registered and
+            /// loaded as a module (its DLL's EverestModule, else one that does nothing); a zip is read from a copy unpacked into Mods/Cache.</summary>
+            public static void LoadMods() {
+                string mods = Path.Combine(PathGame, "Mods");
+                List<string> excluded = NameBlacklist == null ? Blacklist : ReadList(Path.Combine(mods, NameBlacklist));
+                List<string> only = NameWhitelist == null ? null : ReadList(Path.Combine(mods, NameWhitelist));
+                foreach (string entry in Directory.GetFileSystemEntries(mods).OrderBy(e => e, StringComparer.Ordinal)) {
+                    string name = Path.GetFileName(entry), dir = entry;
+                    bool zip = name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
+                    if (!zip && !Directory.Exists(entry) || excluded.Contains(name) || only?.Contains(name) == false)
+                        continue;
+                    if (zip)
+                        System.IO.Compression.ZipFile.ExtractToDirectory(entry, dir = Path.Combine(mods, "Cache", name), true);
+                    if (!File.Exists(Path.Combine(dir, "everest.yaml")))
+                        continue;
+                    foreach (EverestModuleMetadata meta in ReadMetadata(dir)) {
+                        meta.PathArchive = zip ? entry : "";
+                        Type type = string.IsNullOrEmpty(meta.DLL) ? null : System.Reflection.Assembly.LoadFrom(Path.Combine(dir, meta.DLL)).GetTypes()
+                            .FirstOrDefault(t => t.IsSubclassOf(typeof(EverestModule)) && !t.IsAbstract);
+                        EverestModule module = type != null ? (EverestModule)Activator.CreateInstance(type) : new NullModule();
+                        module.Metadata = meta;
+                        Register(module);
+                        module.Load();
+                    }
+                }
+            }
+
+            private sealed class NullModule : EverestModule {
+                public override void Load() { }
+                public override void Unload() { }
+            }
 
             private static List<string> ReadList(string path) => File.Exists(path)
                 ? File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToList()
