@@ -1,4 +1,4 @@
-// Stand-in for the game's Celeste.Level: the scene of one map — places the current room (bounds, solid tiles, its entities, player), pause and give-up menus, room transitions, session time; hooked methods run through On.Celeste.Level.
+// Stand-in for the game's Celeste.Level: the scene of one map — starts its music, places the current room (bounds, solid tiles, its entities and triggers, player), pause and give-up menus, room transitions, session time; hooked methods run through On.Celeste.Level.
 using System;
 using System.Collections;
 using System.Linq;
@@ -70,6 +70,7 @@ namespace Celeste {
             if (isFromLoader && map != null) {
                 Add(SolidTiles = new SolidTiles(map));
                 Add(BgTiles = new BackgroundTiles(map));
+                Session.Audio.Apply();
             }
             LevelData room = Session.LevelData;
             if (room == null) {
@@ -82,7 +83,7 @@ namespace Celeste {
             Lighting.Alpha = DarkRoom ? Session.DarkRoomAlpha : BaseLightingAlpha + Session.LightingAlphaAdd;
             Bloom.Base = (AreaData.Get(Session)?.BloomBase ?? 0f) + Session.BloomBaseAdd;
 
-            foreach (EntityData data in room.Entities) {
+            foreach (EntityData data in room.Entities.Concat(room.Triggers)) {
                 EntityID id = new EntityID(room.Name, data.ID);
                 if (!Session.DoNotLoad.Contains(id) && LoadEntity(data, room.Position, id) is Entity entity)
                     Add(entity);

@@ -18,7 +18,7 @@ namespace Celeste {
                 MapData map = new MapData(default);
                 int id = 0;
                 foreach (Room room in area.Rooms) map.Levels.Add(room.Level(ref id));
-                AreaData.Register(new AreaData { SID = sid, Name = area.Name, Mode = new[] { new ModeProperties { MapData = map }, null, null } });
+                AreaData.Register(new AreaData { SID = sid, Name = area.Name, Mode = new[] { new ModeProperties { MapData = map, AudioState = new AudioState(area.Music, null) }, null, null } });
             }
             // The game ships no room configs: the placeholder ones are found like a mod's content.
             string configs = Path.Combine(contentDirectory, "Ranked");
@@ -28,6 +28,7 @@ namespace Celeste {
 
         private sealed class Area {
             public string Name { get; set; }
+            public string Music { get; set; }
             public List<Room> Rooms { get; set; } = new List<Room>();
         }
 
@@ -37,6 +38,7 @@ namespace Celeste {
             public int Y { get; set; }
             public int Width { get; set; }
             public int Height { get; set; }
+            public Dictionary<string, object> Values { get; set; } = new Dictionary<string, object>();
         }
 
         /// <summary>A room: solid border and two-tile floor, cut open where listed ([from, to] tiles along a side).</summary>
@@ -49,6 +51,7 @@ namespace Celeste {
             public Dictionary<string, List<int[]>> Open { get; set; } = new Dictionary<string, List<int[]>>();
             public List<int[]> Spawns { get; set; } = new List<int[]>();
             public List<Entity> Entities { get; set; } = new List<Entity>();
+            public List<Entity> Triggers { get; set; } = new List<Entity>();
 
             public LevelData Level(ref int id) {
                 char[][] rows = Enumerable.Range(0, Height).Select(y => Enumerable.Range(0, Width)
@@ -68,8 +71,8 @@ namespace Celeste {
                     Solids = string.Join("\n", rows.Select(r => new string(r))),
                     Spawns = Spawns.Select(s => new Vector2(X + s[0], Y + s[1])).ToList(),
                 };
-                foreach (Entity e in Entities)
-                    level.Entities.Add(new EntityData { ID = ++id, Name = e.Name, Level = level, Position = new Vector2(e.X, e.Y), Width = e.Width, Height = e.Height, Values = new Dictionary<string, object>() });
+                foreach (Entity e in Entities.Concat(Triggers))
+                    (Triggers.Contains(e) ? level.Triggers : level.Entities).Add(new EntityData { ID = ++id, Name = e.Name, Level = level, Position = new Vector2(e.X, e.Y), Width = e.Width, Height = e.Height, Values = e.Values });
                 return level;
             }
         }

@@ -69,7 +69,7 @@ namespace Celeste {
         public override void Update() =>
             On.HookChain.Invoke(On.Celeste.Player._Update, (On.Celeste.Player.orig_Update)(s => s.orig_Update()), this);
 
-        /// <summary>Components (state machine, hair, sprite), touched PlayerColliders and the room bounds; nothing moves the player here.</summary>
+        /// <summary>Components (state machine, hair, sprite), touched PlayerColliders, triggers entered and left, and the room bounds; nothing moves the player here.</summary>
         public void orig_Update() {
             base.Update();
             if (Speed != Vector2.Zero) JustRespawned = false;
@@ -82,6 +82,12 @@ namespace Celeste {
                 bool hit = CollideCheck(entity);
                 entity.Collider = own;
                 if (hit) pc.OnCollide(this);
+            }
+            foreach (Trigger trigger in Scene.Tracker.GetEntities<Trigger>().ToArray()) {
+                if (CollideCheck(trigger)) {
+                    if (triggersInside.Add(trigger)) trigger.OnEnter(this);
+                    trigger.OnStay(this);
+                } else if (triggersInside.Remove(trigger)) trigger.OnLeave(this);
             }
             if (Scene is Level level && !Dead) level.EnforceBounds(this);
         }
