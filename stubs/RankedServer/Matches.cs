@@ -17,6 +17,11 @@ static partial class Server
                     Error(me, e.Type, "ALREADY_BUSY", "Leave your match or lobby first");
                     break;
                 }
+                if (me.Violations.Length > 0)
+                {
+                    Error(me, e.Type, "WHITELIST_VIOLATION", "Your mods don't match ranked: " + string.Join(", ", me.Violations));
+                    break;
+                }
                 if (!Queue.Contains(me)) Queue.Add(me);
                 me.Send("queue.joined", new S2C_QueueJoinedPayload(Queue.Count,
                     Ladder.Select(r => r.Tier).Distinct().Select(t => new TierEloMultiplier(t, 100, 100)).ToArray()));

@@ -8,6 +8,8 @@ sealed class Player
     public int Elo = 1000, PeakElo = 1000, Wins, Losses, Draws, Forfeits, Streak, BestStreak;
     public string[] MapPool = [], Avatar;
     public ModEntry[] Mods = [];
+    /// <summary>Whitelist violations of the mods sent on connect; any refuses the queue.</summary>
+    public string[] Violations = [];
     public readonly Dictionary<string, int> Achievements = [];
     public readonly Dictionary<string, long> Bests = [];
     public Conn Conn;

@@ -17,7 +17,7 @@ static IResult Data(object data) => Results.Json(new { data });
 app.Map("/ws", async ctx =>
 {
     if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
-    await new Conn(await ctx.WebSockets.AcceptWebSocketAsync(), Base(ctx.Request)).Run();
+    await new Conn(await ctx.WebSockets.AcceptWebSocketAsync(), Base(ctx.Request), app.Configuration).Run();
 });
 
 // Account link: /link/start gives a code and a page of this server; opening the page completes the link.
@@ -34,12 +34,15 @@ app.MapGet("/link/status/{code}", (string code, string secret) =>
     lock (Server.Gate) { var (status, token) = Server.LinkStatus(code, secret); return Data(new { status, token }); }
 });
 
-// The mod whitelist comes from configuration, e.g. --modWhitelist:0:name=X --modWhitelist:0:minVersion=2.0.0 --modWhitelist:0:required=true
-app.MapGet("/config", () => Data(new { titleTextThing = new { enabled = false, text = "" }, modWhitelist = app.Configuration.GetSection("modWhitelist").GetChildren()
+// The mod whitelist, title text, helper mods and approved skins come from configuration, e.g. --modWhitelist:0:name=X
+// --modWhitelist:0:minVersion=2.0.0 --modWhitelist:0:required=true --titleTextThing:enabled=true --titleTextThing:text=Hi
+// --helperMods:0=Y --approvedSkins:0=Z
+app.MapGet("/config", () => Data(new { titleTextThing = new { enabled = app.Configuration["titleTextThing:enabled"] == "true", text = app.Configuration["titleTextThing:text"] ?? "" },
+    modWhitelist = app.Configuration.GetSection("modWhitelist").GetChildren()
     .Select(e => new { name = e["name"], minVersion = e["minVersion"], required = e["required"] == "true" }) }));
-app.MapGet("/mod-whitelist", () => Data(new[] { "CelesteRanked" }));
-app.MapGet("/mods/helpers", () => Data(Array.Empty<string>()));
-app.MapGet("/mods/approved-skins", () => Data(Array.Empty<object>()));
+app.MapGet("/mod-whitelist", () => Data(app.Configuration.GetSection("modWhitelist").GetChildren().Select(e => e["name"])));
+app.MapGet("/mods/helpers", () => Data(app.Configuration.GetSection("helperMods").GetChildren().Select(e => e.Value)));
+app.MapGet("/mods/approved-skins", () => Data(app.Configuration.GetSection("approvedSkins").GetChildren().Select(e => new { name = e.Value })));
 app.MapPost("/mod/crash-report", async (HttpRequest r) =>
 {
     Server.Log("crash report: " + await new StreamReader(r.Body).ReadToEndAsync());
@@ -71,9 +74,10 @@ app.MapGet("/avatars/{file}", (string file) =>
 app.Run();
 
 /// <summary>One WebSocket: reads frames into Server (under its lock), writes queued frames in order.</summary>
-sealed class Conn(WebSocket ws, string baseUrl)
+sealed class Conn(WebSocket ws, string baseUrl, IConfiguration config)
 {
     public readonly string Base = baseUrl;
+    public readonly IConfiguration Config = config;
     public Player Player;
     private readonly Channel<(byte[] Data, WebSocketMessageType Kind)> _out = Channel.CreateUnbounded<(byte[], WebSocketMessageType)>();
 

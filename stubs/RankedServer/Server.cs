@@ -116,9 +116,28 @@ static partial class Server
         var exit = me.LobbyExit;
         me.LobbyExit = null;
         var (tier, subTier) = me.Rank;
+        me.Violations = Violations(c.Config, p, []);
+        string[] lobby = Violations(c.Config, p, p.ExtraKeep ?? []);
         me.Send("connected", new S2C_ConnectedPayload(me.Id, me.Username, me.Elo, tier, subTier, RankOf(me), 0,
-            true, [], true, [], me.UsernameConfirmed, me.Suggested, 1, 1, 1, GraceSeconds, activeMatchId, known, exit, me.MapPool));
+            me.Violations.Length == 0, me.Violations, lobby.Length == 0, lobby, me.UsernameConfirmed, me.Suggested, 1, 1, 1, GraceSeconds, activeMatchId, known, exit, me.MapPool));
         me.Send("season.status", new S2C_SeasonStatusPayload(new SeasonCurrent("Season 1", null), null, null, true, true, null, null));
+    }
+
+    /// <summary>
+    /// The client's mods against the configured whitelist, as it reads them: MISSING:name (a required mod not loaded),
+    /// OUTDATED:name (loaded below its minVersion), SETTING:LegacyXNA, and the bare name of a loaded mod that neither
+    /// the whitelist nor <paramref name="allowed"/> (a lobby's extra kept mods) names. Everest and the game are no mods to refuse.
+    /// </summary>
+    private static string[] Violations(IConfiguration config, C2S_ConnectPayload p, string[] allowed)
+    {
+        var list = config.GetSection("modWhitelist").GetChildren().ToList();
+        var mods = p.LoadedMods ?? [];
+        return list.Where(e => e["required"] == "true" && !mods.Any(m => m.Name == e["name"])).Select(e => "MISSING:" + e["name"])
+            .Concat(list.Where(e => e["minVersion"] != null && mods.Any(m => m.Name == e["name"] && Version.Parse(m.Version) < Version.Parse(e["minVersion"])))
+                .Select(e => "OUTDATED:" + e["name"]))
+            .Concat(p.LegacyXna ? ["SETTING:LegacyXNA"] : [])
+            .Concat(mods.Select(m => m.Name).Where(n => n is not ("Everest" or "Celeste") && !list.Any(e => e["name"] == n) && !allowed.Contains(n)))
+            .ToArray();
     }
 
     public static void Disconnected(Conn c)

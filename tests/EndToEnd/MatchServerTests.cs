@@ -26,7 +26,7 @@ public class MatchServerTests : IClassFixture<ReplayHost>
         if (_base != null) return _base;
         string url = $"http://127.0.0.1:{ReplayHost.FreePort()}";
         MethodInfo main = Assembly.Load("RankedServer").EntryPoint;
-        new Thread(() => main.Invoke(null, [new[] { "--urls", url }])) { IsBackground = true }.Start();
+        new Thread(() => main.Invoke(null, [new[] { "--urls", url, "--modWhitelist:0:name=CelesteRanked", "--modWhitelist:0:required=true" }])) { IsBackground = true }.Start();
         ReplayHost.WaitFor(() => { try { return Http.GetAsync(url + "/config").Result.IsSuccessStatusCode; } catch (AggregateException) { return false; } }, "the server");
         return _base = url;
     }
