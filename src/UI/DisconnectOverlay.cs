@@ -106,7 +106,7 @@ public static class DisconnectOverlay
             }, true);
         }
 
-        if (match != null && match.State == MatchState.Idle && match.WasMidMatchWhenDisconnected)
+        if (match != null && match.State == MatchState.Disconnected && match.WasMidMatchWhenDisconnected)
         {
             int grace = match.GraceSecondsRemaining;
             bool finishedDown = match.FinishedWhileDisconnected;
@@ -140,7 +140,7 @@ public static class DisconnectOverlay
                 ReturnToMenu();
             }, true);
         }
-        if (match != null && match.State == MatchState.Idle && match.WasQueuingWhenDisconnected)
+        if (match != null && match.State == MatchState.Disconnected && match.WasQueuingWhenDisconnected)
         {
             return ("DISCONNECTED", "Lost connection to the server.", ReturnToMenuLabel, () =>
             {

@@ -1,7 +1,9 @@
 using System;
 using Celeste.Mod.CelesteRanked;
 using Celeste.Mod.CelesteRanked.Match;
+using Celeste.Mod.CelesteRanked.Navigation;
 using Celeste.Mod.CelesteRanked.Net;
+using Monocle;
 using Xunit;
 
 namespace CelesteRanked.Tests.Match;
@@ -69,6 +71,20 @@ public class MatchFlowTests
         Assert.Equal(rooms[1], queued.GetProperty("completedRoom").GetString());
         string[] sent = host.SentTypes;
         Assert.True(Array.LastIndexOf(sent, "connect") < Array.LastIndexOf(sent, "match.room_complete"));
+    }
+
+    [Fact]
+    public void AQueueDropShowsTheDisconnectNotice()
+    {
+        using var host = new FlowHost();
+        OverworldNavigation.EnterQueue();
+        host.WaitSent("queue.join");
+        host.Drop();
+        FlowHost.WaitFor(() => Fsm.State == MatchState.Disconnected, "the drop");
+        // The notice blocks the game's input until the exit its confirm makes.
+        Assert.True(MInput.Disabled);
+        Assert.True(Fsm.ConfirmDisconnectExit());
+        FlowHost.WaitFor(() => !MInput.Disabled, "the notice gone");
     }
 
     [Fact]
