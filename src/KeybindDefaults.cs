@@ -111,10 +111,11 @@ public static class KeybindDefaults
             string path = UserIO.GetSaveFilePath($"modsettings-{moduleName}");
             if (!File.Exists(path)) return null;
             using var reader = new StreamReader(path);
-            var yaml = new DeserializerBuilder().Build().Deserialize<Dictionary<string, RawButtonBinding>>(reader);
-            if (yaml == null || !yaml.TryGetValue(propertyName, out var raw) || raw.Keys.Count == 0) return null;
+            // Other settings and the binding's other members (Buttons) are passed over.
+            var yaml = new DeserializerBuilder().Build().Deserialize<Dictionary<string, object>>(reader);
+            if (yaml?.GetValueOrDefault(propertyName) is not Dictionary<object, object> raw || raw.GetValueOrDefault("Keys") is not List<object> names) return null;
             var keys = new List<Microsoft.Xna.Framework.Input.Keys>();
-            foreach (string name in raw.Keys)
+            foreach (string name in names)
                 if (Enum.TryParse(name, out Microsoft.Xna.Framework.Input.Keys key)) keys.Add(key);
             return keys.Count > 0 ? keys : null;
         }
@@ -123,12 +124,6 @@ public static class KeybindDefaults
             Logger.Log(LogLevel.Warn, "CelesteRanked", $"[Keybinds] Failed reading {moduleName}'s settings: {ex.Message}");
             return null;
         }
-    }
-
-    // Minimal YAML shape of a saved ButtonBinding; only its key names are read.
-    private class RawButtonBinding
-    {
-        public List<string> Keys { get; set; } = new();
     }
 
     // Menu row index of the given binding, counting sub-headers; -1 when it has no row.

@@ -41,7 +41,7 @@ public sealed class KeybindDefaultsTests : IDisposable
     public void DefaultsAreSeededOnceFromTheChatModAndTheJournal()
     {
         Directory.CreateDirectory(UserIO.GetSaveFilePath());
-        File.WriteAllText(UserIO.GetSaveFilePath("modsettings-CelesteNet.Client"), "ButtonChat:\n  Keys:\n  - Y\n");
+        File.WriteAllText(UserIO.GetSaveFilePath("modsettings-CelesteNet.Client"), "Server: localhost\nButtonChat:\n  Buttons: []\n  Keys:\n  - Y\n");
         KeybindDefaults.ApplyIfNeeded();
         Assert.Equal([Keys.Y], S.ChatToggle.Keys);
         Assert.Equal([Keys.Tab], S.MatchJournal.Keys);
