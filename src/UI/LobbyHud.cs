@@ -227,7 +227,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             string myId = CelesteRankedModule.Match?.PlayerId;
             if (myId != null)
                 entries.Add(new StandingEntry(myId, CelesteRankedModule.Match.PlayerName ?? myId,
-                    lobby.RoomsCompleted, lobby.TotalRooms, false));
+                    lobby.RoomsCompleted, lobby.TotalRooms, lobby.LocalFinished));
             foreach (var c in lobby.Participants)
             {
                 if (c.PlayerId == myId) continue;
