@@ -60,10 +60,10 @@ public partial class CelesteRankedModule : EverestModule {
         }
 
         // Applied before any lobby field is read, so kept mods take effect even when no navigation
-        // is pending. The log reads ExtraKeep.Count, so ExtraKeep must be non-null whenever state
+        // is pending. SetForThisLaunch reads ExtraKeep, so ExtraKeep must be non-null whenever state
         // is.
         Restart.ExtraKeptMods.SetForThisLaunch(state.ExtraKeep);
-        Logger.Log(LogLevel.Info, "CelesteRanked", $"[Relaunch] Keeping {state.ExtraKeep.Count} extra mods: " + Restart.ExtraKeptMods.Summary);
+        Logger.Log(LogLevel.Info, "CelesteRanked", $"[Relaunch] Keeping {Restart.ExtraKeptMods.Names.Count} extra mods: " + Restart.ExtraKeptMods.Summary);
 
         // The join code and the detail ID are checked independently, so one saved state can set
         // both pending targets.
