@@ -28,8 +28,14 @@ public class LobbyFlowTests
     /// <summary>lobby.generating to the map entered: the build, the entry (its lead-in skipped) and map_ready with the rooms.</summary>
     private static string[] EnterMap(FlowHost host, int mapIndex, string seed)
     {
+        // A map without a lead-in may be built and entered in the frame that applies the message, so the
+        // Generating stage is seen as the FSM announces it, not between frames.
+        bool generating = false;
+        Action seen = () => generating |= Fsm.Stage == LobbyFsm.RaceStage.Generating && Fsm.CurrentMapIndex == mapIndex;
+        Fsm.Changed += seen;
         host.Push("lobby.generating", Generating(mapIndex, seed));
-        FlowHost.WaitFor(() => Fsm.Stage == LobbyFsm.RaceStage.Generating && Fsm.CurrentMapIndex == mapIndex, "generating " + mapIndex);
+        FlowHost.WaitFor(() => generating, "generating " + mapIndex);
+        Fsm.Changed -= seen;
         Assert.Equal(seed, Fsm.CurrentMapSeed);
         // The first map waits a lead-in before it is entered: that wait is skipped.
         FlowHost.WaitFor(() => GenerationFlow.Instance.LobbyEnterPending || host.Sent("lobby.map_ready").Length > mapIndex, "the build");

@@ -16,6 +16,8 @@ namespace Celeste {
         public static bool operator !=(AreaKey a, AreaKey b) => !(a == b);
         public override bool Equals(object obj) => obj is AreaKey k && k == this;
         public override int GetHashCode() => ID * 3 + (int)Mode;
+        /// <summary>The game's form: the SID, then "H" for a B-side or "HH" for a C-side.</summary>
+        public override string ToString() => SID + (Mode == AreaMode.BSide ? "H" : Mode == AreaMode.CSide ? "HH" : "");
     }
 
     /// <summary>One side of an area: its map and starting audio.</summary>

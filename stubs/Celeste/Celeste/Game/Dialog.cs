@@ -15,7 +15,8 @@ namespace Celeste {
             ["options_music"] = "Music", ["options_sounds"] = "Sounds", ["KEY_CONFIG_TITLE"] = "Keyboard Config", ["BTN_CONFIG_TITLE"] = "Controller Config",
             ["menu_pause_resume"] = "Resume", ["menu_pause_retry"] = "Retry", ["menu_pause_savequit"] = "Save & Quit", ["menu_pause_options"] = "Options",
             ["menu_pause_restartarea"] = "Restart Chapter", ["menu_pause_return"] = "Return to Map", ["menu_pause_modoptions"] = "Mod Options",
-            ["menu_pause_skip_cutscene"] = "Skip Cutscene", ["menu_restart_continue"] = "Continue"
+            ["menu_pause_skip_cutscene"] = "Skip Cutscene", ["menu_restart_title"] = "Restart Chapter?", ["menu_restart_continue"] = "Continue",
+            ["menu_restart_cancel"] = "Cancel", ["menu_return_title"] = "Return to Map?", ["menu_return_continue"] = "Continue", ["menu_return_cancel"] = "Cancel"
         };
     }
 
