@@ -22,7 +22,7 @@ public class InputPanel : Entity {
     private const float Gap = 8f;
     private const float PlusSquare = 36f;
     private const float PlusGap = 4f;
-    private const float PlusSize = 2 * PlusSquare + 2 * PlusGap;
+    private const float PlusSize = 3 * PlusSquare + 2 * PlusGap;
     private const float PaddingX = 20f;
     private const float PaddingY = 14f;
     private const float BoxAlpha = 0.5f;
@@ -120,14 +120,14 @@ public class InputPanel : Entity {
     private static float TopBar => _dashOnlyUpUsed && !Analog ? BarHeight + BarGap : 0;
 
     /// <summary>
-    /// Rows start 16 px right of the 80 px direction block. Four buttons give 80 + 16 + 4 * 60 - 8
-    /// = 328, and the feather ring adds one more 60 px slot, making 388.
+    /// Rows start 16 px right of the 116 px direction block. Four buttons give 116 + 16 + 4 * 60 - 8
+    /// = 364, and the feather ring adds one more 60 px slot, making 424.
     /// </summary>
     private static float RowRightEdge(int count, bool ring) =>
         PlusSize + 16f + (count + (ring ? 1 : 0)) * (Square + Gap) - Gap;
 
     /// <summary>
-    /// This is the wider row plus padding: 368 without the ring and 428 with it.
+    /// This is the wider row plus padding: 404 without the ring and 464 with it.
     /// </summary>
     private static float PanelWidth =>
         (float)Math.Max(RowRightEdge(NormalRow.Length, RingShown),
@@ -137,8 +137,8 @@ public class InputPanel : Entity {
     private static float BottomRowTop => BlockBottom - Square;
     private static float NormalRowTop => BottomRowTop - Square - Gap;
     /// <summary>
-    /// With these constants BlockTop is -40, which leaves room for the press bar above the normal
-    /// row. PanelHeight is 14 + 120 + 14 = 148.
+    /// With these constants BlockTop is -4, or -8 with the top bar, which leaves room for the press
+    /// bar above the normal row. PanelHeight is 14 + 120 + 14 = 148 without the top bar.
     /// </summary>
     private static float BlockTop => Math.Min(-TopBar, NormalRowTop - BarGap - BarHeight);
     private static float PanelHeight => (float)PaddingY + (BlockBottom - BlockTop) + PaddingY;
@@ -160,7 +160,7 @@ public class InputPanel : Entity {
     static Vector2 _dragOrigin;
     public InputPanel() {
         Tag = Tags.HUD | Tags.Persistent | Tags.TransitionUpdate | Tags.FrozenUpdate;
-        // Even the widest panel (428x148) fits inside this 900x220 layer.
+        // Even the widest panel (464x152) fits inside this 900x220 layer.
         _idleLayer = new FadeBuffer("ranked-input-display", LayerWidth, LayerHeight, DrawIdle) { Alpha = IdleAlpha };
         Add(_idleLayer);
     }
@@ -366,7 +366,7 @@ public class InputPanel : Entity {
     }
 
     private static void FillCircle(Vector2 center, float radius, Color color) {
-        // This draws one 1 px strip per row. A radius of 40 takes 80 rects.
+        // This draws one 1 px strip per row. A radius of 58 takes 116 rects.
         for (float dy = -radius; dy < radius; dy += 1f) {
             float dx = MathF.Sqrt(radius * radius - dy * dy);
             Draw.Rect(center.X - dx, center.Y + dy, dx * 2, 1f, color);
@@ -413,8 +413,8 @@ public class InputPanel : Entity {
                 CelesteRankedModule.Instance.SaveSettings();
             }
         }
-        // The clamps keep at least 60 px of the panel on a 1920x1080 screen. For a 368 px wide
-        // panel, X stays within -308 to 1860.
+        // The clamps keep at least 60 px of the panel on a 1920x1080 screen. For a 404 px wide
+        // panel, X stays within -344 to 1860.
         settings.ReplayInputHudX = Math.Clamp(settings.ReplayInputHudX, 60 - width, 1920 - 60);
         settings.ReplayInputHudY = Math.Clamp(settings.ReplayInputHudY, 60 - height, 1080 - 60);
 
