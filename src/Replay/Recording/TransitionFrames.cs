@@ -56,6 +56,8 @@ internal static class TransitionFrames
             // noise.
             while (Math.Abs(lighting - to) > 1E-06f)
             {
+                // A zero DeltaTime never moves the lighting, so the length can't be counted.
+                if (Engine.DeltaTime <= 0f) return int.MaxValue;
                 lighting = Calc.Approach(lighting, to, 2f * Engine.DeltaTime);
                 frames++;
             }
