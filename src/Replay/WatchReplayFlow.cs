@@ -205,8 +205,8 @@ namespace Celeste.Mod.CelesteRanked.Replay
                 return;
             }
 
-            // If primary hasn't arrived yet, just store the files until later
-            if (_watchFlowPrimaryFile == null)
+            // Until the primary is here and playback has started, just store the files for Launch
+            if (_watchFlowPrimaryFile == null || IsWaiting)
             {
                 _watchFlowGhostFilesWaiting[playerId] = file;
                 return;
