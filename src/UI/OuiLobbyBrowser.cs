@@ -886,7 +886,7 @@ public class OuiLobbyBrowser : Oui {
                 Vector2.One * 0.5f, JournalBase.Ink * a);
             return;
         }
-        if (_previewError != null || _preview == null)
+        if (_preview == null)
         {
             ActiveFont.Draw(_previewError ?? "-", new Vector2(x, y), Vector2.Zero,
                 Vector2.One * 0.42f, Color.OrangeRed * a);
