@@ -347,9 +347,9 @@ public class OuiLobbyCustomMapBrowser : Oui
             Overworld.Goto<OuiLobbyCreate>();
         };
 
-        // Index 0 is the title and 1 the Done button, so with no matches the highlight starts on
-        // Done.
-        menu.Selection = shown > 0 ? 2 : 1;
+        // Index 0 is the title, 1 the Done button and 2 the first level-set header, so the first
+        // map is 3; with no matches the highlight starts on Done.
+        menu.Selection = shown > 0 ? 3 : 1;
 
         return menu;
     }
