@@ -10,6 +10,7 @@ using Celeste.Mod.CelesteRanked.Replay;
 using Celeste.Mod.CelesteRanked.Replay.Playback;
 using Celeste.Mod.CelesteRanked.Replay.Recording;
 using Microsoft.Xna.Framework;
+using Monocle;
 using Xunit;
 
 namespace CelesteRanked.Tests.Replay;
@@ -101,6 +102,51 @@ public class ReplayFlowTests : IClassFixture<ReplayHost>
         finally
         {
             ReplayPlayer.StopPlayback();
+        }
+    }
+
+    /// <summary>A ghost that arrives while the map is still being looked up waits, and joins the playback that Launch starts.</summary>
+    [Fact]
+    public void GhostArrivingDuringTheMapLookupJoinsThePlaybackLaunchStarts()
+    {
+        ReplayFile run = RecordRun();
+        var flow = new WatchReplayFlow(new ReplayFetcher(), () => { });
+        flow.Watch("m5", "CR-LOOKUP", "p1", "Madeline", [("p2", "Badeline")], null);
+        Assert.True(flow.IsWaiting);
+        flow.OnReplayReady("m5", "p1", run);
+        flow.OnReplayReady("m5", "p2", run);
+        Assert.Equal(0, ReplayPlayer.GhostCount);
+
+        try
+        {
+            flow.Launch();
+            Assert.Equal(("p2", "Badeline"), (ReplayPlayer.Ghosts.Single().Path, ReplayPlayer.Ghosts.Single().Label));
+        }
+        finally
+        {
+            ReplayPlayer.StopPlayback();
+        }
+    }
+
+    /// <summary>A move into a dark room while the game's clock stands still can't be counted: it is marked so, and the game goes on.</summary>
+    [Fact]
+    public void DarkRoomTransitionWithTheClockStoppedIsMarkedUncounted()
+    {
+        Level level = ReplayHost.Enter("a-00");
+        LevelData next = level.Session.MapData.Get("a-01");
+        TransitionFrames.Load();
+        next.Dark = true;
+        Engine.DeltaTime = 0f;
+        try
+        {
+            Assert.True(Task.Run(() => level.TransitionTo(next, Vector2.UnitX)).Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(int.MaxValue, TransitionFrames.Remaining);
+        }
+        finally
+        {
+            Engine.DeltaTime = 1 / 60f;
+            next.Dark = false;
+            TransitionFrames.Unload();
         }
     }
 
