@@ -147,9 +147,9 @@ public partial class CelesteRankedModule : EverestModule
     {
         if (!Mirror.Room(self.Scene as Level))
             return orig(self, dir);
-        // State 19 prefers -1 and every other state prefers 1. For the preferred side, the check
+        // Star fly (state 19) prefers -1 and every other state prefers 1. For the preferred side, the check
         // fails when the opposite side also allows a wall jump, so the opposite side wins.
-        int preferred = self.StateMachine.State == 19 ? -1 : 1;
+        int preferred = self.StateMachine.State == Player.StStarFly ? -1 : 1;
         return (dir != preferred || !orig(self, -dir)) && orig(self, dir);
     }
 

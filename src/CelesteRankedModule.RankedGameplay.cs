@@ -156,9 +156,9 @@ public partial class CelesteRankedModule : EverestModule
     }
 
     internal static void MakeFrankenTilesets(RankedSettings settings) {
-        var foregroundDecals = new List<string>();
-        var backgroundDecals = new List<string>();
-        var animDecals = new List<string>();
+        var foregroundTilesets = new List<string>();
+        var backgroundTilesets = new List<string>();
+        var animatedTilesets = new List<string>();
         var spriteBanks = new List<string>();
         foreach (AreaKey area in settings.EnabledMaps)
         {
@@ -167,17 +167,17 @@ public partial class CelesteRankedModule : EverestModule
             {
                 // Duplicate paths are skipped so a tileset shared by several maps counts once and
                 // doesn't get extra odds in the random pick.
-                if (!string.IsNullOrEmpty(meta.ForegroundTiles) && !foregroundDecals.Contains(meta.ForegroundTiles))
+                if (!string.IsNullOrEmpty(meta.ForegroundTiles) && !foregroundTilesets.Contains(meta.ForegroundTiles))
                 {
-                    foregroundDecals.Add(meta.ForegroundTiles);
+                    foregroundTilesets.Add(meta.ForegroundTiles);
                 }
-                if (!string.IsNullOrEmpty(meta.BackgroundTiles) && !backgroundDecals.Contains(meta.BackgroundTiles))
+                if (!string.IsNullOrEmpty(meta.BackgroundTiles) && !backgroundTilesets.Contains(meta.BackgroundTiles))
                 {
-                    backgroundDecals.Add(meta.BackgroundTiles);
+                    backgroundTilesets.Add(meta.BackgroundTiles);
                 }
-                if (!string.IsNullOrEmpty(meta.AnimatedTiles) && !animDecals.Contains(meta.AnimatedTiles))
+                if (!string.IsNullOrEmpty(meta.AnimatedTiles) && !animatedTilesets.Contains(meta.AnimatedTiles))
                 {
-                    animDecals.Add(meta.AnimatedTiles);
+                    animatedTilesets.Add(meta.AnimatedTiles);
                 }
                 if (!string.IsNullOrEmpty(meta.Sprites) && !spriteBanks.Contains(meta.Sprites))
                 {
@@ -185,9 +185,9 @@ public partial class CelesteRankedModule : EverestModule
                 }
             }
         }
-        CombineAutotilers(GFX.FGAutotiler, foregroundDecals, settings);
-        CombineAutotilers(GFX.BGAutotiler, backgroundDecals, settings);
-        CombineAnimatedTiles(GFX.AnimatedTilesBank, animDecals, settings);
+        CombineAutotilers(GFX.FGAutotiler, foregroundTilesets, settings);
+        CombineAutotilers(GFX.BGAutotiler, backgroundTilesets, settings);
+        CombineAnimatedTiles(GFX.AnimatedTilesBank, animatedTilesets, settings);
         CombineSprites(GFX.SpriteBank, spriteBanks, settings);
     }
 
@@ -201,7 +201,7 @@ public partial class CelesteRankedModule : EverestModule
     private static void CombineAutotilers(Autotiler basic, List<string> additions, RankedSettings settings)
     {
         Dictionary<char, int> idCounts = [];
-        Random rng = new Random((int)settings.IntSeed);
+        Random rng = new Random(settings.IntSeed);
 
         IDictionary dictionary = (IDictionary)typeof(Autotiler).GetField("lookup", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(basic);
         foreach (char id in dictionary.Keys)
@@ -237,7 +237,7 @@ public partial class CelesteRankedModule : EverestModule
     private static void CombineAnimatedTiles(AnimatedTilesBank bankOrig, List<string> additions, RankedSettings settings)
     {
         Dictionary<string, int> idCounts = [];
-        Random rng = new Random((int)settings.IntSeed);
+        Random rng = new Random(settings.IntSeed);
 
         foreach (string name in bankOrig.AnimationsByName.Keys)
         {
@@ -303,7 +303,7 @@ public partial class CelesteRankedModule : EverestModule
     private static void CombineSprites(SpriteBank bankOrig, List<string> additions, RankedSettings settings)
     {
         Dictionary<string, int> idCounts = [];
-        Random rng = new Random((int)settings.IntSeed);
+        Random rng = new Random(settings.IntSeed);
 
         foreach (string name in bankOrig.SpriteData.Keys)
         {

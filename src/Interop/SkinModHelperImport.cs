@@ -19,7 +19,7 @@ public static class SkinModHelperImport
     /// Both the newer and the older module are looked up, newer first.
     /// </summary>
     private static readonly string[] ModuleNames =
-        ["SkinModHelperPlus", "SkinModHelper"];
+        [PlusName, OldName];
     private const string PlusName = "SkinModHelperPlus";
     private const string OldName = "SkinModHelper";
 

@@ -88,7 +88,6 @@ public static class RankedRestart
     {
         var gameDir = Everest.PathGame;
         var exeName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "Celeste.exe" : "Celeste";
-        const string savePathVar = "EVEREST_SAVEPATH";
         // This can create and seed the ranked save folder on disk. A null result stops the launch.
         var rankedSaveRoot = PrepareRankedSaveRoot(gameDir);
         if (rankedSaveRoot == null)
@@ -97,7 +96,7 @@ public static class RankedRestart
             new List<string> { "--blacklist", blacklistFile, "--whitelist", whitelistFile },
             new Dictionary<string, string>
             {
-                [RankedMarkerEnvVar] = "1", [savePathVar] = rankedSaveRoot,
+                [RankedMarkerEnvVar] = "1", [SavePathEnv] = rankedSaveRoot,
             });
     }
 
