@@ -30,7 +30,7 @@ public partial class CelesteRankedModule : EverestModule
     // QoL detours (disposed on unload)
     private List<IDisposable> _qolDetours = new();
 
-    // Hooks that mirror Steam achievement unlocks to backend (tracked for cleanup)
+    // Room-mirroring hooks (disposed in UnloadRoomMirrorHooks)
     private readonly List<IDisposable> _mirrorHooks = new();
 
     public CelesteRankedModule()

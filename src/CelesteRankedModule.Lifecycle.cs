@@ -253,13 +253,13 @@ public partial class CelesteRankedModule : EverestModule {
     private static readonly List<Point> _tilesTurnedOn = [];
 
     [System.Serializable]
-    private sealed partial class CachedLambdas
+    private sealed partial class ClientEventHandlers
     {
         /// <summary>
         /// The one shared instance. The handlers below are instance methods, so delegates made from
         /// them bind to this object. The static delegate fields stay null until assigned.
         /// </summary>
-        public static readonly CelesteRankedModule.CachedLambdas Instance = new CelesteRankedModule.CachedLambdas();
+        public static readonly CelesteRankedModule.ClientEventHandlers Instance = new CelesteRankedModule.ClientEventHandlers();
         public static System.Action Action1;
 
         public static System.Action Action2;

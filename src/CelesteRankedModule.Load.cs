@@ -111,20 +111,20 @@ public partial class CelesteRankedModule : EverestModule
         Client.OnConnected += Match.HandleConnected;
         Client.OnConnected += Lobby.HandleConnected;
 
-        Client.OnConnected += CachedLambdas.Instance.RetryUploadsOnConnected;
+        Client.OnConnected += ClientEventHandlers.Instance.RetryUploadsOnConnected;
         Client.OnConnected += MapPools.OnConnected;
-        Client.OnQueueStats += CachedLambdas.Instance.StoreQueueStats;
+        Client.OnQueueStats += ClientEventHandlers.Instance.StoreQueueStats;
         Client.OnQueueStats += QueuePause.OnQueueStats;
-        Client.OnConnected += CachedLambdas.Instance.CheckWhitelistOnConnected;
+        Client.OnConnected += ClientEventHandlers.Instance.CheckWhitelistOnConnected;
         Client.OnUsernameSet += Match.HandleUsernameSet;
         Client.OnDisconnected += Match.HandleDisconnected;
         Client.OnDisconnected += Lobby.HandleDisconnected;
         Client.OnMatchFound += Match.HandleMatchFound;
-        Client.OnMatchFound += CachedLambdas.Instance.PlayMatchFoundSound;
+        Client.OnMatchFound += ClientEventHandlers.Instance.PlayMatchFoundSound;
         Client.OnMatchStart += Match.HandleMatchStart;
         Client.OnOpponentProgress += Match.HandleOpponentProgress;
         Client.OnOpponentFinished += Match.HandleOpponentFinished;
-        Client.OnOpponentForfeited += CachedLambdas.Instance.AnnounceOpponentForfeit;
+        Client.OnOpponentForfeited += ClientEventHandlers.Instance.AnnounceOpponentForfeit;
         Client.OnOpponentDisconnected += Match.HandleOpponentDisconnected;
         Client.OnOpponentReconnected += Match.HandleOpponentReconnected;
         Client.OnChatMessage += Match.HandleChatMessage;
@@ -137,7 +137,7 @@ public partial class CelesteRankedModule : EverestModule
         Client.OnSkipRoomOffered += RoomSkip.OnOffered;
         Client.OnSkipRoomResolved += RoomSkip.OnResolved;
         Client.OnSkipRoomRefused += RoomSkip.OnRefused;
-        Client.OnOpponentLeftResults += CachedLambdas.Instance.AnnounceOpponentLeftResults;
+        Client.OnOpponentLeftResults += ClientEventHandlers.Instance.AnnounceOpponentLeftResults;
         Client.OnLobbySkipRoomOffered += RoomSkip.OnLobbyOffered;
         Client.OnLobbySkipRoomResolved += RoomSkip.OnLobbyResolved;
         Client.OnMatchAbandoned += Match.HandleMatchAbandoned;
@@ -146,7 +146,7 @@ public partial class CelesteRankedModule : EverestModule
         Client.OnMatchVoid += ServerEventHandlers.OnMatchVoid;
         Client.OnLobbyCreated += Lobby.HandleLobbyCreated;
         Client.OnLobbyJoined += Lobby.HandleLobbyJoined;
-        Client.OnLobbyJoined += CachedLambdas.Instance.EnterLobbyOnJoined;
+        Client.OnLobbyJoined += ClientEventHandlers.Instance.EnterLobbyOnJoined;
         Client.OnLobbyPlayerJoined += Lobby.HandlePlayerJoined;
         Client.OnLobbyPlayerLeft += Lobby.HandlePlayerLeft;
         Client.OnLobbyPlayerBanned += Lobby.HandlePlayerBanned;

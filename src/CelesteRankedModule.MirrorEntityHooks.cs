@@ -227,15 +227,15 @@ namespace Celeste.Mod.CelesteRanked {
             Sprite s = self.sprite;
             // True only when the sprite has no rotation. Then negating Scale.X mirrors it; when it
             // has a rotation, Scale.Y is negated instead.
-            bool rotated = s.Rotation == 0f;
-            if (rotated) s.Scale.X = -s.Scale.X;
+            bool unrotated = s.Rotation == 0f;
+            if (unrotated) s.Scale.X = -s.Scale.X;
             else s.Scale.Y = -s.Scale.Y;
             // Restored in finally so the stored scale is unchanged after every render, even if
             // orig throws.
             try {
                 orig(self);
             } finally {
-                if (rotated) s.Scale.X = -s.Scale.X;
+                if (unrotated) s.Scale.X = -s.Scale.X;
                 else s.Scale.Y = -s.Scale.Y;
             }
         }

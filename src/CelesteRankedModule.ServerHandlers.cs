@@ -30,9 +30,9 @@ public partial class CelesteRankedModule : EverestModule
         {
             // TakeResume consumes the resume flag, so only the first join after a pause counts as
             // a resume and skips navigating to the queue room again.
-            bool flag = QueuePause.TakeResume();
-            QueueTierPick.OnQueueJoined(p, flag);
-            if (!flag)
+            bool resuming = QueuePause.TakeResume();
+            QueueTierPick.OnQueueJoined(p, resuming);
+            if (!resuming)
             {
                 OverworldNavigation.OnQueueJoined();
             }
@@ -67,7 +67,7 @@ public partial class CelesteRankedModule : EverestModule
     {
         // Read before SeasonStatus is overwritten, so the new restart can be compared with the one
         // already announced.
-        RestartNotice restart = CelesteRankedModule.SeasonStatus?.Restart;
+        RestartNotice previousRestart = CelesteRankedModule.SeasonStatus?.Restart;
         CelesteRankedModule.SeasonStatus = p;
         if (QueuePause.Paused)
         {
@@ -78,25 +78,23 @@ public partial class CelesteRankedModule : EverestModule
             }
         }
 
-        RestartNotice restart2 = p.Restart;
-        if (restart2 == null)
+        RestartNotice newRestart = p.Restart;
+        if (newRestart == null)
         {
             return;
         }
 
-        long closesAt = restart2.ClosesAt;
-        long? obj = restart?.ClosesAt;
         // A ClosesAt equal to the previous one has already been announced. A first notice (no
         // previous restart) or a changed time is announced again.
-        if (closesAt == obj.GetValueOrDefault() && obj.HasValue)
+        if (previousRestart?.ClosesAt == newRestart.ClosesAt)
         {
             return;
         }
 
-        string text2 = DateTimeOffset.FromUnixTimeMilliseconds(restart2.ClosesAt).ToLocalTime().ToString("t");
+        string restartTime = DateTimeOffset.FromUnixTimeMilliseconds(newRestart.ClosesAt).ToLocalTime().ToString("t");
         if (CelesteRankedModule.Lobby.LobbyId != null)
         {
-            CelesteRankedModule.Lobby.AddSystemMessage("Server restart planned at " + text2 + ", we will wait for you to finish current map");
+            CelesteRankedModule.Lobby.AddSystemMessage("Server restart planned at " + restartTime + ", we will wait for you to finish current map");
         }
 
         switch (CelesteRankedModule.Match.State)
@@ -105,7 +103,7 @@ public partial class CelesteRankedModule : EverestModule
             case MatchState.Countdown:
             case MatchState.Active:
             case MatchState.Finishing:
-                ServerEventHandlers.AddSystemChatMessage("Server restart planned at " + text2 + ", we will wait for you to finish your match");
+                ServerEventHandlers.AddSystemChatMessage("Server restart planned at " + restartTime + ", we will wait for you to finish your match");
                 break;
         }
     }

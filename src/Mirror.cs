@@ -46,12 +46,12 @@ internal static class Mirror
     {
         // Any entity with source data decides by whether the key is present, whatever its value.
         // Only entities without source data fall back to the room.
-        bool? flag = entity.SourceData?.Values?.ContainsKey("rankedMirrored");
-        if (!flag.HasValue)
+        bool? hasMirrorKey = entity.SourceData?.Values?.ContainsKey("rankedMirrored");
+        if (!hasMirrorKey.HasValue)
         {
             return Room(entity.Scene as Level);
         }
-        return flag.GetValueOrDefault();
+        return hasMirrorKey.GetValueOrDefault();
     }
 
     public static float X(float v)

@@ -337,8 +337,8 @@ internal static class TestMaps
 
         // Lookup order is shorthand, then the name with "Celeste/" prefixed, then the exact SID,
         // then a unique pool SID equal to the name or ending in "/name".
-        AreaData? map = Chapters.TryGetValue(name, out string? sid2)
-            ? AreaData.Get("Celeste/" + sid2)
+        AreaData? map = Chapters.TryGetValue(name, out string? chapterFolder)
+            ? AreaData.Get("Celeste/" + chapterFolder)
             : AreaData.Get("Celeste/" + name) ?? AreaData.Get(name);
 
         if (map == null)

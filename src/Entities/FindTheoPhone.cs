@@ -24,7 +24,7 @@ public class FindTheoPhone : TheoPhone
         ID = id;
     }
 
-    private void OnTalk(Player obj)
+    private void OnTalk(Player player)
     {
         Scene.Add(new CS_FindTheoPhone(Scene.Tracker.GetEntity<Player>(), this));
     }

@@ -210,7 +210,7 @@ public static class DiscordPresence {
             return;
         }
         // States not listed here, and the case of no match, fall through to "In Menus".
-        if (match?.State is MatchState state2) switch (state2) {
+        if (match?.State is MatchState matchState) switch (matchState) {
             case MatchState.Queuing:
                 state = "In Queue";
                 return;

@@ -69,19 +69,19 @@ public static class InputOverlayImport {
             return orig(button);
         // The replay bit order differs from the button numbers: Left 0, Right 1, Up 2, Down 3,
         // Jump 4, Dash 5, Grab 6, Demo 7, Talk 8. A bitmask of 0x11 means Left and Jump are held.
-        ushort frame = ReplayPlayer.CurrentPlayerFrame.InputBitmask;
+        ushort inputBits = ReplayPlayer.CurrentPlayerFrame.InputBitmask;
         // Pause, Confirm, Cancel and unknown numbers fall through to the original, so they show
         // live input even during a replay.
         return (VanillaButton) button switch {
-            VanillaButton.Jump => (frame & (1 << 4)) != 0,
-            VanillaButton.Dash => (frame & (1 << 5)) != 0,
-            VanillaButton.Demo => (frame & (1 << 7)) != 0,
-            VanillaButton.Grab => (frame & (1 << 6)) != 0,
-            VanillaButton.Talk => (frame & (1 << 8)) != 0,
-            VanillaButton.Up => (frame & (1 << 2)) != 0,
-            VanillaButton.Down => (frame & (1 << 3)) != 0,
-            VanillaButton.Left => (frame & (1 << 0)) != 0,
-            VanillaButton.Right => (frame & (1 << 1)) != 0,
+            VanillaButton.Jump => (inputBits & (1 << 4)) != 0,
+            VanillaButton.Dash => (inputBits & (1 << 5)) != 0,
+            VanillaButton.Demo => (inputBits & (1 << 7)) != 0,
+            VanillaButton.Grab => (inputBits & (1 << 6)) != 0,
+            VanillaButton.Talk => (inputBits & (1 << 8)) != 0,
+            VanillaButton.Up => (inputBits & (1 << 2)) != 0,
+            VanillaButton.Down => (inputBits & (1 << 3)) != 0,
+            VanillaButton.Left => (inputBits & (1 << 0)) != 0,
+            VanillaButton.Right => (inputBits & (1 << 1)) != 0,
             _ => orig(button),
         };
     };
