@@ -52,7 +52,7 @@ public partial class CelesteRankedModule : EverestModule
             if (level == null || Match?.IsRacing != true)
                 return 0;
 
-            return level.Session.Time / 10000;
+            return level.Session.Time / TimeSpan.TicksPerMillisecond;
         }
     }
 

@@ -193,7 +193,7 @@ public static class GameplayHooks
             long wallMs = RaceClock.Freeze();
             // A wall time of 0 falls back to session ticks: 1,234,560,000 ticks / 10000 = 123,456
             // ms.
-            long igtMs = wallMs > 0 ? wallMs : level.Session.Time / 10000;
+            long igtMs = wallMs > 0 ? wallMs : level.Session.Time / TimeSpan.TicksPerMillisecond;
             CelesteRankedModule.Lobby.MarkLocalFinished(igtMs);
             CelesteRankedModule.Client.SendLobbyFinish(
                 CelesteRankedModule.Lobby.LobbyId, igtMs, RaceClock.FrozenWallMs);

@@ -814,7 +814,7 @@ public sealed class MatchFsm
 
         // The server's void reason crosses the wire as a bare string. Anything outside the known
         // vocabulary reads as a server-side problem, unless an admin reason was given.
-        VoidReason reason = p.Reason switch
+        PendingVoidReason = p.Reason switch
         {
             "timeout" => VoidReason.Timeout,
             "both_disconnected" => VoidReason.BothDisconnected,
@@ -822,7 +822,6 @@ public sealed class MatchFsm
             _ when !string.IsNullOrEmpty(p.AdminReason) => VoidReason.Admin,
             _ => VoidReason.ServerError,
         };
-        PendingVoidReason = reason;
         PendingVoidAdminReason = p.AdminReason;
         Transition(MatchState.Idle, "match voided by server (reason=" + p.Reason + ")");
     }

@@ -193,9 +193,8 @@ internal static class RoomSkip
         if (p.MatchId != CelesteRankedModule.Match?.MatchId) return;
         AwaitingResponse = false;
         Logger.Log(LogLevel.Info, "CelesteRanked", $"[Skip] Request refused by the server: {p.Reason}");
-        MatchFsm match = CelesteRankedModule.Match;
         // An unknown reason code falls back to the generic text.
-        match?.AddSystemMessage(
+        CelesteRankedModule.Match?.AddSystemMessage(
             p.Reason switch
             {
                 "already_skipped" => "That room was already skipped",

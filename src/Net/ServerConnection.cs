@@ -105,7 +105,7 @@ public static class ServerConnection
 
         // Only the first m_cubTicket bytes are the ticket; for example, bytes 0x0A, 0xFF give
         // "0aff".
-        tcs.TrySetResult(Convert.ToHexString(response.m_rgubTicket, 0, (int)response.m_cubTicket).ToLower());
+        tcs.TrySetResult(Convert.ToHexString(response.m_rgubTicket, 0, response.m_cubTicket).ToLower());
     }
 
     /// <summary>Current Steam persona name, or an empty string if Steam isn't running.</summary>
