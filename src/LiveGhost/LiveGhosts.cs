@@ -702,11 +702,11 @@ public static class LiveGhosts
         {
             foreach (var kvp in _ghosts)
             {
-                var g = kvp.Value.Puppet;
-                if (g == null || !g.Visible) continue;
+                var puppet = kvp.Value.Puppet;
+                if (puppet == null || !puppet.Visible) continue;
 
                 // A peer with no known name gets an empty label, not a null.
-                UI.GhostLabel.Draw(level, g.Position, LabelFor(kvp.Key) ?? "", Color.White, 1f);
+                UI.GhostLabel.Draw(level, puppet.Position, LabelFor(kvp.Key) ?? "", Color.White, 1f);
             }
         }
         finally

@@ -220,10 +220,10 @@ public static class GameplayPoller
         }
 
         // In every state except Countdown, the player is reactivated on each frame.
-        if (Engine.Scene is Level level2)
+        if (Engine.Scene is Level currentLevel)
         {
-            global::Celeste.Player? player2 = level2.Tracker.GetEntity<global::Celeste.Player>();
-            if (player2 != null) player2.Active = true;
+            global::Celeste.Player? player = currentLevel.Tracker.GetEntity<global::Celeste.Player>();
+            if (player != null) player.Active = true;
         }
     }
 
@@ -299,10 +299,10 @@ public static class GameplayPoller
 
     internal static void StopCutscenesAndDialog(Level level)
     {
-        foreach (global::Celeste.Textbox entity in level.Entities.FindAll<global::Celeste.Textbox>())
-            entity.RemoveSelf();
-        foreach (global::Celeste.CutsceneEntity entity2 in level.Entities.FindAll<global::Celeste.CutsceneEntity>())
-            entity2.RemoveSelf();
+        foreach (global::Celeste.Textbox textbox in level.Entities.FindAll<global::Celeste.Textbox>())
+            textbox.RemoveSelf();
+        foreach (global::Celeste.CutsceneEntity cutscene in level.Entities.FindAll<global::Celeste.CutsceneEntity>())
+            cutscene.RemoveSelf();
         // Removing the entities does not clear these flags.
         level.InCutscene = false;
         level.SkippingCutscene = false;
@@ -334,7 +334,7 @@ public static class GameplayPoller
         // Loaded more than 500 ms after GO: the clock counts from GO, including the lateness. Late
         // by 1200 gives RaceClock.Start(1200). Otherwise the clock waits until the player has
         // control.
-        if (late > 500)
+        if (late > LateGoMs)
         {
             lobby.ClockStartAtMs = lobby.CountdownStartAtMs;
             RaceClock.Start(late);

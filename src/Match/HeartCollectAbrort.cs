@@ -26,19 +26,19 @@ internal static class HeartCollectAbrort
     public static bool Abort(Level level, bool resumePlay)
     {
         bool aborted = false;
-        foreach (HeartGem entity in level.Entities.FindAll<HeartGem>())
-            if (IsCollecting(entity))
+        foreach (HeartGem heart in level.Entities.FindAll<HeartGem>())
+            if (IsCollecting(heart))
             {
                 aborted = true;
-                Abort(entity);
+                Abort(heart);
             }
 
-        foreach (Poem entity5 in level.Entities.FindAll<Poem>())
-            if (entity5 is not MatchOverScreen.MatchPoem) entity5.RemoveSelf();
+        foreach (Poem poem in level.Entities.FindAll<Poem>())
+            if (poem is not MatchOverScreen.MatchPoem) poem.RemoveSelf();
         // Poems added this frame are still in ToAdd, not the entity list. The match's own poem is
         // kept in both places.
-        foreach (Poem entity6 in level.Entities.ToAdd.OfType<Poem>())
-            if (entity6 is not MatchOverScreen.MatchPoem) entity6.RemoveSelf();
+        foreach (Poem poem in level.Entities.ToAdd.OfType<Poem>())
+            if (poem is not MatchOverScreen.MatchPoem) poem.RemoveSelf();
         Engine.TimeRate = 1f;
         // The backdrop is hidden only if a collect was cut short or play resumes.
         if (aborted || resumePlay) level.FormationBackdrop.Display = false;

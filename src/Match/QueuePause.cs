@@ -66,8 +66,8 @@ public static class QueuePause
     public static void Tick()
     {
         MatchFsm? fsm = CelesteRankedModule.Match;
-        var room = (Monocle.Engine.Scene as global::Celeste.Level)?.Session;
-        bool roomIsQueue = QLWaitingRoom.IsQueue(room);
+        var session = (Monocle.Engine.Scene as global::Celeste.Level)?.Session;
+        bool roomIsQueue = QLWaitingRoom.IsQueue(session);
         if (fsm is not { State: MatchState.Queuing })
         {
             if (Paused || _leaveGymToResume) Reset();
@@ -99,12 +99,12 @@ public static class QueuePause
         }
         // Reaching a waiting room ends the gym phase and clears the pause flag. The read below
         // then sees an unpause on the same tick and rejoins the queue.
-        if (_leaveGymToResume && room.Level.StartsWith(WaitingRoomPrefix)) { _leaveGymToResume = false; room.SetFlag(Flag, false); }
+        if (_leaveGymToResume && session.Level.StartsWith(WaitingRoomPrefix)) { _leaveGymToResume = false; session.SetFlag(Flag, false); }
         // Flag changes are ignored for up to 10 s while a leave or join is unanswered; after that
         // the next change goes out anyway.
         if (_awaitingAck && DateTime.UtcNow - _ackSentAt < AckTimeout) return; // answer transition first
         _awaitingAck = false;
-        bool pausedFlag = room.GetFlag(Flag);
+        bool pausedFlag = session.GetFlag(Flag);
         // Only a change of the flag sends a leave or join.
         if (pausedFlag == Paused) return;
         Paused = pausedFlag;

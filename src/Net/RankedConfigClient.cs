@@ -23,7 +23,7 @@ public static class RankedConfigClient {
     // ------------------------------------------------------------------ //
     //  Internal deserialization records (match actual API shapes)         //
     // ------------------------------------------------------------------ //
-    private record ModWhiteListEnvelop([property: JsonPropertyName("data")] List<string>? Data);
+    private record StringListEnvelope([property: JsonPropertyName("data")] List<string>? Data);
     private record ConfigEnvelope([property: JsonPropertyName("data")] PublicConfig? Data);
 
     public record ModWhiteListEntry(
@@ -77,7 +77,7 @@ public static class RankedConfigClient {
         try {
             string json = await Http.GetStringAsync(
                 CelesteRankedModule.ApiBaseUrl + "/mod-whitelist").ConfigureAwait(false);
-            ModWhiteListEnvelop? envelope = JsonSerializer.Deserialize<ModWhiteListEnvelop>(json);
+            StringListEnvelope? envelope = JsonSerializer.Deserialize<StringListEnvelope>(json);
             // A missing "data" gives null, but an empty array gives an empty set, which callers
             // can tell apart.
             if (envelope?.Data == null) return null;
@@ -105,7 +105,7 @@ public static class RankedConfigClient {
         try {
             string json = await Http.GetStringAsync(
                 CelesteRankedModule.ApiBaseUrl + "/mods/helpers").ConfigureAwait(false);
-            ModWhiteListEnvelop? envelope = JsonSerializer.Deserialize<ModWhiteListEnvelop>(json);
+            StringListEnvelope? envelope = JsonSerializer.Deserialize<StringListEnvelope>(json);
             if (envelope?.Data == null) return null;
             return new HashSet<string>(envelope.Data, StringComparer.OrdinalIgnoreCase);
         } catch (Exception ex) {

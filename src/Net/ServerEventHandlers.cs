@@ -51,9 +51,9 @@ public static class ServerEventHandlers
         }
 
         var detail = p.Message;
-        var zipped = ModHashReporter.UnzippedMods();
-        if (zipped.Count > 0)
-            detail += "\nInstalled as folders instead of .zip: " + string.Join(", ", zipped);
+        var unzippedMods = ModHashReporter.UnzippedMods();
+        if (unzippedMods.Count > 0)
+            detail += "\nInstalled as folders instead of .zip: " + string.Join(", ", unzippedMods);
 
         // The overlay needs the overworld, so elsewhere the notice is stored for later.
         if (Engine.Scene is Overworld overworld)
