@@ -509,7 +509,7 @@ public sealed class RankedClient : IDisposable
         // The frame is the tag byte followed by the body. Example: a 10-byte body becomes an
         // 11-byte frame with byte 0 set to 1.
         var frame = new byte[body.Length + 1];
-        frame[0] = 1;
+        frame[0] = LiveGhost.GhostFrameCodec.PayloadTag;
         System.Buffer.BlockCopy(body, 0, frame, 1, body.Length);
         SendBinary(frame);
     }
@@ -519,7 +519,7 @@ public sealed class RankedClient : IDisposable
     {
         if (_ws?.State != System.Net.WebSockets.WebSocketState.Open) return;
         var frame = new byte[body.Length + 1];
-        frame[0] = 2;
+        frame[0] = LiveGhost.GhostEventCodec.PayloadTag;
         System.Buffer.BlockCopy(body, 0, frame, 1, body.Length);
         SendBinary(frame);
     }
@@ -568,14 +568,14 @@ public sealed class RankedClient : IDisposable
         if (frame.Length < 2) return;
         var tag = frame[0];
         // Binary frames with any other prefix are ignored.
-        if (tag != 1 && tag != 2) return;
+        if (tag != LiveGhost.GhostFrameCodec.PayloadTag && tag != LiveGhost.GhostEventCodec.PayloadTag) return;
         var payload = new byte[frame.Length - 1];
         System.Buffer.BlockCopy(frame, 1, payload, 0, payload.Length);
         // Only the handler call is deferred to the game thread. The payload has already been
         // copied out of the received frame.
         _queue.Enqueue(() =>
         {
-            if (tag == 1)
+            if (tag == LiveGhost.GhostFrameCodec.PayloadTag)
             {
                 LiveGhost.LiveGhosts.HandleIncomingFrame(payload);
             }
