@@ -317,7 +317,7 @@ namespace Celeste.Mod.CelesteRanked.Generation {
             switch (value) {
                 case bool boolValue: return !boolValue;
                 // Strings that parse as booleans come back as "True" or "False".
-                case string stringValue when bool.TryParse(stringValue, out bool defaultValue): return (!defaultValue).ToString();
+                case string stringValue when bool.TryParse(stringValue, out bool parsed): return (!parsed).ToString();
                 default: return value;
             }
         }
@@ -328,8 +328,8 @@ namespace Celeste.Mod.CelesteRanked.Generation {
                 case int intValue: return -intValue;
                 // Invariant culture keeps values such as "1.5" from being read or written with a
                 // comma.
-                case string stringValue when float.TryParse(stringValue, NumberStyles.Float, CultureInfo.InvariantCulture, out float defaultValue):
-                    return (-defaultValue).ToString(CultureInfo.InvariantCulture);
+                case string stringValue when float.TryParse(stringValue, NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed):
+                    return (-parsed).ToString(CultureInfo.InvariantCulture);
                 default: return value;
             }
         }

@@ -37,7 +37,7 @@ internal sealed class ReplayCompatibility
 
     public static ReplayCompatibility Check(ReplayFile file)
     {
-        var para = new ReplayCompatibility
+        var result = new ReplayCompatibility
         {
             MapSid = file.MapSID,
             // The map counts as available if the game knows it, or if the replay's
@@ -57,7 +57,7 @@ internal sealed class ReplayCompatibility
         {
             // Required mods are checked only for presence. Versions are compared from Dependencies
             // below.
-            if (!installed.ContainsKey(dep.Name)) para.Missing.Add(dep.Name);
+            if (!installed.ContainsKey(dep.Name)) result.Missing.Add(dep.Name);
         }
         foreach (var dep in file.Dependencies)
         {
@@ -66,9 +66,9 @@ internal sealed class ReplayCompatibility
             if (installed.TryGetValue(dep.Name, out string installedVersion)
                 && !string.IsNullOrEmpty(dep.Version) && installedVersion != dep.Version)
             {
-                para.VersionMismatch.Add($"{dep.Name} recorded {dep.Version}, installed {installedVersion}");
+                result.VersionMismatch.Add($"{dep.Name} recorded {dep.Version}, installed {installedVersion}");
             }
         }
-        return para;
+        return result;
     }
 }

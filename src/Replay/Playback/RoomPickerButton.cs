@@ -26,10 +26,10 @@ internal sealed class RoomPickerButton : TextMenu.Button
 
     public override float LeftWidth()
     {
-        float w = ActiveFont.Measure(_left).X, tw = ActiveFont.Measure(_right).X;
+        float leftWidth = ActiveFont.Measure(_left).X, rightWidth = ActiveFont.Measure(_right).X;
         // The middle column is centred, so each side must fit the wider of left and right. For
         // example, widths 300/100/200 give (600 + 100) * 0.7 + 120 = 610.
-        return _middle == null ? (w + tw) * Scale + ColumnGap : (2 * System.Math.Max(w, tw) + ActiveFont.Measure(_middle).X) * Scale + 2 * ColumnGap;
+        return _middle == null ? (leftWidth + rightWidth) * Scale + ColumnGap : (2 * System.Math.Max(leftWidth, rightWidth) + ActiveFont.Measure(_middle).X) * Scale + 2 * ColumnGap;
     }
 
     public override float Height() => ActiveFont.LineHeight * Scale;
