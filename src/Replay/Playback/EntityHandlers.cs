@@ -226,8 +226,7 @@ public static class EntityHandlers
         // With bit 2 set the gate shrinks to 4 px, otherwise it grows to full height. Either way
         // it moves at 200 px per second and never goes below 4.
         var target = (flags & 2) != 0 ? 4f : Math.Max(4f, entity.Height);
-        var h = Calc.Approach(gate.drawHeight, target, 200f * Engine.DeltaTime);
-        gate.drawHeight = h;
+        gate.drawHeight = Calc.Approach(gate.drawHeight, target, 200f * Engine.DeltaTime);
     }
 
     private static void FinalBossHandler(Entity entity, byte flags, Vector2 puppetPos, bool puppetVisible)

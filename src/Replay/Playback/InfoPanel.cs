@@ -116,13 +116,12 @@ public static class InfoPanel {
         vel = _lastVel * 60f;
         texts.Add($"Vel:   {F(vel.X, velDecimals)}, {F(vel.Y, velDecimals)}");
         if (pf.StateMachineState == Player.StStarFly) {
-            Vector2 flyVel = vel;
-            double flyAngle = 180.0 / Math.PI * Math.Atan2(flyVel.Y, flyVel.X);
+            double flyAngle = 180.0 / Math.PI * Math.Atan2(vel.Y, vel.X);
             // The angle is clockwise from straight up, in [0, 360): up gives 0, right 90, down
             // 180, left 270, up-left (-135) gives 315. The -90.01 cutoff keeps near-vertical
             // upward values close to 0 rather than close to 360.
             flyAngle = flyAngle < -90.01 ? 450 + flyAngle : 90 + flyAngle;
-            texts.Add($"Fly:   {F(flyVel.Length(), velDecimals)}, {F(flyAngle, 5)}°");
+            texts.Add($"Fly:   {F(vel.Length(), velDecimals)}, {F(flyAngle, 5)}°");
         }
         if (pf.RetainFrames > 0) {
             texts.Add($"Retained({pf.RetainFrames}): {F(Unit(pf.RetainedSpeed), speedDecimals)}");

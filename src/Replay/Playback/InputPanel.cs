@@ -130,7 +130,7 @@ public class InputPanel : Entity {
     /// This is the wider row plus padding: 404 without the ring and 464 with it.
     /// </summary>
     private static float PanelWidth =>
-        (float)Math.Max(RowRightEdge(NormalRow.Length, RingShown),
+        Math.Max(RowRightEdge(NormalRow.Length, RingShown),
                         RowRightEdge(DetailedRow.Length, false)) + 2 * PaddingX;
 
     private static float BlockBottom => PlusSize;
@@ -141,7 +141,7 @@ public class InputPanel : Entity {
     /// bar above the normal row. PanelHeight is 14 + 120 + 14 = 148 without the top bar.
     /// </summary>
     private static float BlockTop => Math.Min(-TopBar, NormalRowTop - BarGap - BarHeight);
-    private static float PanelHeight => (float)PaddingY + (BlockBottom - BlockTop) + PaddingY;
+    private static float PanelHeight => PaddingY + (BlockBottom - BlockTop) + PaddingY;
 
     /// <summary>
     /// Block Y 0 is the top of the direction block. BlockTop lands PaddingY below the panel's top

@@ -122,14 +122,14 @@ public sealed class PlaybackHud : Entity
 
     private static void DrawPanels()
     {
-        var (roomIdx, roomTotal) = ReplayPlayer.PrimaryRoomProgress;
+        var (roomsDone, roomTotal) = ReplayPlayer.PrimaryRoomProgress;
         RaceHud.DrawOwnProgress(ReplayPlayer.PrimaryLabel,
-            roomIdx, roomTotal, ReplayPlayer.PrimaryDeathsSoFar,
+            roomsDone, roomTotal, ReplayPlayer.PrimaryDeathsSoFar,
             Color.White);
-        if (ReplayPlayer.SingleVisibleGhostInfo is (var gl, var gi, var gn, var gd))
+        if (ReplayPlayer.SingleVisibleGhostInfo is (var ghostLabel, var ghostRoomsDone, var ghostRoomsTotal, var ghostDeaths))
         {
             RaceHud.DrawOpponentProgress(
-                gl, gi, gn, gd, Color.White);
+                ghostLabel, ghostRoomsDone, ghostRoomsTotal, ghostDeaths, Color.White);
         }
     }
 
@@ -384,8 +384,7 @@ public sealed class PlaybackHud : Entity
         {
             if (file.Rooms[i].PlayerFrames.Count > 0)
             {
-                var pf = file.Rooms[i].PlayerFrames;
-                return pf[^1].SessionTimeMs;
+                return file.Rooms[i].PlayerFrames[^1].SessionTimeMs;
             }
         }
         return 0;

@@ -87,7 +87,7 @@ public static class ReplayIconRow
         // Draw tooltips last so they always sit on top of cells and the strip.
         foreach (var (cell, rect) in laid)
             if (!string.IsNullOrEmpty(cell.Tooltip) && Cursor.IsHovering(rect))
-            { DrawTooltip(new Vector2(rect.Center.X, RowCenterY - 38f), cell.Tooltip); break; }
+            { DrawTooltip(new Vector2(rect.Center.X, RowCenterY - StripHalfHeight), cell.Tooltip); break; }
 
         Cursor.Render();
     }

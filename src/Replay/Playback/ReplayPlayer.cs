@@ -37,7 +37,7 @@ public static class ReplayPlayer
         _cassetteFile = _file;
         _cassetteBeats.Clear();
         _cassetteSongSpans.Clear();
-        _cassetteMarkerSfx = _file.SfxNames.IndexOf("celesteranked:cassette_beat");
+        _cassetteMarkerSfx = _file.SfxNames.IndexOf(CassetteAudioRecorder.BeatMarker);
         _cassetteSongPath = level != null ? AreaData.Areas[level.Session.Area.ID].CassetteSong : null;
         _cassetteSongSfx = string.IsNullOrEmpty(_cassetteSongPath) ? -1 : _file.SfxNames.IndexOf(_cassetteSongPath);
         foreach (SfxEvent ev in _file.Sfx)
@@ -742,8 +742,7 @@ public static class ReplayPlayer
 
     private static Player MakeParkedPlayer(Vector2 pos)
     {
-        Player p = new(pos, PlayerSpriteMode.Madeline) { Active = false, Visible = false, Collidable = true };
-        return p;
+        return new(pos, PlayerSpriteMode.Madeline) { Active = false, Visible = false, Collidable = true };
     }
 
     /// <summary>The crystal heart pickup sounds, which trigger the collect burst on the nearest heart.</summary>
@@ -1207,13 +1206,13 @@ public static class ReplayPlayer
             foreach (EntityFrame ef in block.EntityFrames[local]) ApplyEntityFrame(ef);
 
         Vector2 target = new(pf.X, pf.Y);
-        bool final = pf.Visible != 0;
+        bool puppetVisible = pf.Visible != 0;
         if (_parked != null && _parked.Scene != null) _parked.Position = target;
         foreach (Binding b in _bound.Values)
         {
             // Handlers run after the frame's entity data, so they see this frame's flags and
             // player position.
-            b.Handler?.Invoke(b.Entity, b.LastFlags, target, final);
+            b.Handler?.Invoke(b.Entity, b.LastFlags, target, puppetVisible);
             if (animate && b.Entity.Visible && b.Entity.Scene != null) b.Sprite?.Update();
         }
 
@@ -1356,13 +1355,13 @@ public static class ReplayPlayer
         // Triggers only take the inside edge and are never moved.
         if (b.Entity is Trigger t) { ReplayTrigger(t, prevFlags, ef.Flags); return; }
 
-        if ((ef.Flags & 32) != 0)
+        if ((ef.Flags & EntityFrame.FlagHasHair) != 0)
         {
             PlayerHair hair = b.Entity.Get<PlayerHair>();
             if (hair != null) hair.Color = new Color(ef.HairR, ef.HairG, ef.HairB);
         }
         if (b.Sprite != null)
-            b.Sprite.Color = (ef.Flags & 64) != 0
+            b.Sprite.Color = (ef.Flags & EntityFrame.FlagHasTint) != 0
                 ? new Color(ef.TintR, ef.TintG, ef.TintB) : Color.White;
 
         // Self-driven entities keep their own position and animation; only the extra value is
@@ -1639,7 +1638,7 @@ public static class ReplayPlayer
     {
         // 0 when the current block has no frames.
         uint activeFirstMs = (_file != null && _blockIndex < _file.Rooms.Count && _file.Rooms[_blockIndex].PlayerFrames.Count > 0)
-            ? (uint)_file.Rooms[_blockIndex].PlayerFrames[0].SessionTimeMs : 0;
+            ? _file.Rooms[_blockIndex].PlayerFrames[0].SessionTimeMs : 0;
         foreach (GhostStream g in _ghosts)
         {
             g.BlockIndex = -1;
@@ -1754,25 +1753,25 @@ public static class ReplayPlayer
             Color recorded = new(frame.HairR, frame.HairG, frame.HairB);
             // The Playback look paints trails, rings and the death burst in the ghost's tint;
             // other looks keep the recorded colors, faded.
-            Color wear = (showPlayback ? g.Tint : recorded) * fade;
+            Color effectColor = (showPlayback ? g.Tint : recorded) * fade;
 
             if (g.TrailsByFrame.TryGetValue(g.CurrentAbsFrame, out List<TrailEvent> trails))
                 foreach (TrailEvent t in trails)
                     TrailManager.Add(new Vector2(t.X, t.Y), ghost.Sprite, ghost.Hair,
                         new Vector2(t.ScaleX, t.ScaleY),
-                        showPlayback ? wear : new Color(t.R, t.G, t.B) * fade,
+                        showPlayback ? effectColor : new Color(t.R, t.G, t.B) * fade,
                         t.Depth, t.Duration, false, false);
 
             if (g.SpeedRingsByFrame.TryGetValue(g.CurrentAbsFrame, out List<SpeedRingEvent> rings))
                 foreach (SpeedRingEvent r in rings)
                     level.Add(Engine.Pooler.Create<SpeedRing>().Init(new Vector2(r.X, r.Y), r.Angle,
-                        showPlayback ? wear : new Color(r.R, r.G, r.B) * fade));
+                        showPlayback ? effectColor : new Color(r.R, r.G, r.B) * fade));
 
             // Ghost death bursts are skipped while seeking.
             if (!_seeking && g.DeathsByFrame.TryGetValue(g.CurrentAbsFrame, out Vector2 deathAt))
             {
                 Entity burst = new(deathAt) { Depth = -1000000 };
-                DeathEffect fx = new(wear, null) { OnEnd = burst.RemoveSelf };
+                DeathEffect fx = new(effectColor, null) { OnEnd = burst.RemoveSelf };
                 burst.Add(fx);
                 level.Add(burst);
             }
@@ -2005,7 +2004,7 @@ public static class ReplayPlayer
     internal static void JumpToDeath(int direction)
     {
         if (_file == null) return;
-        const uint SeekInHence = 60;
+        const uint DeathLeadInFrames = 60;
         long target = -1;
         foreach (ReplayEvent e in _file.Events)
         {
@@ -2015,9 +2014,9 @@ public static class ReplayPlayer
                 // Backward takes the last death whose 60-frame lead-in plus the 30-frame wipe
                 // ended before the cursor. Example: at 940 after landing for a death at 1,000,
                 // 1,090 is not below 940, so an earlier death is chosen.
-                if (e.FrameIndex + SeekInHence + WipeOutFrames < _cursor) target = e.FrameIndex;
+                if (e.FrameIndex + DeathLeadInFrames + WipeOutFrames < _cursor) target = e.FrameIndex;
             }
-            else if (e.FrameIndex > _cursor + SeekInHence)
+            else if (e.FrameIndex > _cursor + DeathLeadInFrames)
             {
                 // Forward takes the first death more than 60 frames ahead, so from 940 a death at
                 // 1,000 is passed over. The break relies on events being in frame order.
@@ -2028,7 +2027,7 @@ public static class ReplayPlayer
         if (target < 0) return;
         Audio.Play("event:/ui/main/rollover_down");
         // A target under 60 goes negative, and SeekTo clamps it to frame 0.
-        SeekTo(target - SeekInHence);
+        SeekTo(target - DeathLeadInFrames);
     }
 
     internal static void OpenGhostPanel(Level level)
@@ -2222,7 +2221,7 @@ public static class ReplayPlayer
             bestDist = d;
             best = i;
         }
-        bool newbie = best >= 0;
+        bool sameRoom = best >= 0;
         if (best < 0) best = _blockIndex;
         Logger.Log(LogLevel.Debug, "CelesteRanked", $"[Player] Practice -> replay at {best} ({_file.Rooms[best].RoomName})");
         _practice = false;
@@ -2235,7 +2234,7 @@ public static class ReplayPlayer
         // A seek target makes CutRoom unload in either case and makes Bind skip the first frame's
         // events.
         _postBindSeekTarget = _file.Rooms[best].StartFrame;
-        QueueRoomCut(level, _file.Rooms[best], sameRoom: newbie);
+        QueueRoomCut(level, _file.Rooms[best], sameRoom: sameRoom);
     }
 
     public static void SeekToRoomOnNextBind(string roomName)
@@ -2259,26 +2258,26 @@ public static class ReplayPlayer
         if (clamped == _cursor) return;
         Level level = Engine.Scene as Level;
         if (level == null) return;
-        int newBlock = FindBlockIndex(clamped);
-        if (newBlock < 0) return;
+        int newBlockIndex = FindBlockIndex(clamped);
+        if (newBlockIndex < 0) return;
         StopAllSfx();
         HeartCollectAbrort.Abort(level, true);
         _finished = false;
         _wipeOutAtFrame = -1;
 
         // Crossing blocks cuts the room, and Bind finishes the seek.
-        if (newBlock != _blockIndex)
+        if (newBlockIndex != _blockIndex)
         {
-            RoomBlock target2 = _file.Rooms[newBlock];
-            bool sameRoom = _file.Rooms[newBlock].RoomName == _file.Rooms[_blockIndex].RoomName;
-            _blockIndex = newBlock;
-            _cursor = _file.Rooms[newBlock].StartFrame;
+            RoomBlock targetBlock = _file.Rooms[newBlockIndex];
+            bool sameRoom = _file.Rooms[newBlockIndex].RoomName == _file.Rooms[_blockIndex].RoomName;
+            _blockIndex = newBlockIndex;
+            _cursor = _file.Rooms[newBlockIndex].StartFrame;
             _postBindSeekTarget = (long)clamped;
-            QueueRoomCut(level, target2, sameRoom, now: _inFrameEnd);
+            QueueRoomCut(level, targetBlock, sameRoom, now: _inFrameEnd);
             return;
         }
 
-        RoomBlock block = _file.Rooms[newBlock];
+        RoomBlock block = _file.Rooms[newBlockIndex];
         // Seeking back within the block only needs a rebuild when a bound entity has left the scene.
         if (clamped < _cursor && LostBoundEntity(level))
         {
@@ -2572,7 +2571,7 @@ public static class ReplayPlayer
                     // 65535 on either side is not counted as an animation change.
                     bool animChanged = prev.AnimIndex != 65535 && ef.AnimIndex != 65535 && prev.AnimIndex != ef.AnimIndex;
                     bool tintChanged = prev.TintR != ef.TintR || prev.TintG != ef.TintG || prev.TintB != ef.TintB
-                        || ((prev.Flags ^ ef.Flags) & 64) != 0;
+                        || ((prev.Flags ^ ef.Flags) & EntityFrame.FlagHasTint) != 0;
                     if (moved || gfxChanged || visChanged || animChanged || tintChanged)
                     {
                         dynamicIds.Add(ef.EntityId);

@@ -191,13 +191,13 @@ public static class ReplayRecorder
         // Maps under "ranked/" add no required mod.
         if (!_file.MapSID.StartsWith("ranked/"))
         {
-            var meta = Mods.ScanInstalledMods.Find(_file.MapSID)?.ModName;
+            var modName = Mods.ScanInstalledMods.Find(_file.MapSID)?.ModName;
             // Maps without an owning mod name are not recorded as a requirement.
-            if (!string.IsNullOrEmpty(meta))
+            if (!string.IsNullOrEmpty(modName))
                 _file.RequiredMods.Add(new ModDependency
                 {
-                    Name = meta,
-                    Version = Mods.ScanInstalledMods.InstalledVersion(meta) ?? "0.0.0",
+                    Name = modName,
+                    Version = Mods.ScanInstalledMods.InstalledVersion(modName) ?? "0.0.0",
                 });
         }
 
@@ -410,7 +410,7 @@ public static class ReplayRecorder
         _file.Sfx.Add(new SfxEvent
         {
             FrameIndex = _absoluteFrame,
-            SfxIndex = _file.GetSfxIndex("celesteranked:cassette_beat"),
+            SfxIndex = _file.GetSfxIndex(CassetteAudioRecorder.BeatMarker),
             X = sixteenthNote, Y = 0,
             HasPosition = 1, StopFrameIndex = uint.MaxValue,
         });
@@ -456,7 +456,7 @@ public static class ReplayRecorder
         _currentRoom.EntityFrames.Add(entityFrame);
 
         // Keyframe every 300 frames (5 sec) as fallback re-sync
-        if ((_absoluteFrame - _currentRoom.StartFrame) % 300 == 0)
+        if ((_absoluteFrame - _currentRoom.StartFrame) % Keyframe.Interval == 0)
             _currentRoom.Keyframes.Add(CaptureKeyframe());
 
         // The increment comes last, so every event and frame captured in this call shares one
@@ -575,12 +575,11 @@ public static class ReplayRecorder
             {
                 _despawned.Add(entity);
                 despawnFrames ??= new();
-                var fr = new EntityFrame
+                despawnFrames.Add(new EntityFrame
                 {
                     EntityId = te.Id, X = entity.X, Y = entity.Y,
                     Flags = 0, AnimIndex = ushort.MaxValue,
-                };
-                despawnFrames.Add(fr);
+                });
                 // Drop the last state so a re-created entity isn't compared against a dead one.
                 _lastEntityState.Remove(te.Id);
             }
@@ -631,7 +630,7 @@ public static class ReplayRecorder
         frame.SpeedX = p.Speed.X;
         frame.SpeedY = p.Speed.Y;
         // States above 255 are stored as 255.
-        frame.StateMachineState = (byte)Math.Min((int)byte.MaxValue, (int)p.StateMachine.State);
+        frame.StateMachineState = (byte)Math.Min((int)byte.MaxValue, p.StateMachine.State);
         frame.Stamina = p.Stamina;
         frame.Dashes = (byte)p.Dashes;
         // This is 0 when no file is being recorded, for example when called through CaptureLive.
@@ -681,25 +680,25 @@ public static class ReplayRecorder
         frame.LiftFrames = lift == Vector2.Zero ? (byte)0 : CeilFrames(p.liftSpeedTimer);
 
         // Alive is always set, even together with Dead.
-        ushort bits = (ushort)StatusBit.Alive;
+        ushort bits = StatusBit.Alive;
         // InControl and CanDash both require the player in control, no room transition and no
         // unpause timer.
         bool fairPlay = p.InControl && !level.Transitioning && noControl <= 0f;
-        if (fairPlay) bits |= (ushort)StatusBit.InControl;
-        if (fairPlay && dashCooldown <= 0f && p.Dashes > 0) bits |= (ushort)StatusBit.CanDash;
-        if (p.Dead) bits |= (ushort)StatusBit.Dead;
-        if (level.InCutscene) bits |= (ushort)StatusBit.InCutscene;
-        if (p.Holding is { SlowFall: true }) bits |= (ushort)StatusBit.HoldingSlowFall;
-        if (level.Wipe != null && !level.InCutscene && p.InControl) bits |= (ushort)StatusBit.Dying;
-        if (p.WallJumpCheck(-1)) bits |= (ushort)StatusBit.WallLeft;
-        if (p.WallJumpCheck(1)) bits |= (ushort)StatusBit.WallRight;
+        if (fairPlay) bits |= StatusBit.InControl;
+        if (fairPlay && dashCooldown <= 0f && p.Dashes > 0) bits |= StatusBit.CanDash;
+        if (p.Dead) bits |= StatusBit.Dead;
+        if (level.InCutscene) bits |= StatusBit.InCutscene;
+        if (p.Holding is { SlowFall: true }) bits |= StatusBit.HoldingSlowFall;
+        if (level.Wipe != null && !level.InCutscene && p.InControl) bits |= StatusBit.Dying;
+        if (p.WallJumpCheck(-1)) bits |= StatusBit.WallLeft;
+        if (p.WallJumpCheck(1)) bits |= StatusBit.WallRight;
         // The grab check runs only with empty hands and stops at the first holdable that accepts
         // the player.
         if (p.Holding == null)
         {
             foreach (Holdable h in level.Tracker.GetComponents<Holdable>())
             {
-                if (h.Check(p)) { bits |= (ushort)StatusBit.CanGrabHoldable; break; }
+                if (h.Check(p)) { bits |= StatusBit.CanGrabHoldable; break; }
             }
         }
 
@@ -885,13 +884,13 @@ public static class ReplayRecorder
             frame.TintG = tint.G;
             frame.TintB = tint.B;
         }
-        if (entity.Get<PlayerHair>() is { } mhair)
+        if (entity.Get<PlayerHair>() is { } playerHair)
         {
-            var hair = mhair.GetHairColor(0);
+            var hairColor = playerHair.GetHairColor(0);
             frame.Flags |= EntityFrame.FlagHasHair;
-            frame.HairR = hair.R;
-            frame.HairG = hair.G;
-            frame.HairB = hair.B;
+            frame.HairR = hairColor.R;
+            frame.HairG = hairColor.G;
+            frame.HairB = hairColor.B;
         }
 
         return frame;

@@ -1077,7 +1077,7 @@ public static class ReplaySerializer
         room.PlayerFrames.Capacity = n;
         for (int i = 0; i < n; i++)
         {
-            var p = new PlayerFrame
+            room.PlayerFrames.Add(new PlayerFrame
             {
                 X = r.ReadSingle(),
                 Y = r.ReadSingle(),
@@ -1118,8 +1118,7 @@ public static class ReplaySerializer
                 LiftBoostY = r.ReadSingle(),
                 MaxFall = r.ReadSingle(),
                 Status = r.ReadUInt16(),
-            };
-            room.PlayerFrames.Add(p);
+            });
         }
     }
 
