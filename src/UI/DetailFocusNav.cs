@@ -309,9 +309,9 @@ public sealed class DetailFocusNav
 		float textWidth = Math.Max(ActiveFont.Measure("Watch Replay").X, ActiveFont.Measure("Download Replay").X) * 0.5f * OuiRankedJournal.SelScale(true);
 		if (!hasDL)
 		{
-			Rectangle backHitbox = Padded(tableRight - textWidth, y, textWidth, textHeight);
-			JournalCursor.AddPage(backHitbox, JournalCursor.Kind.DetailWatch, 0);
-			ActiveFont.Draw(text, new Vector2(tableRight, y), new Vector2(1f, 0f), Vector2.One * 0.5f * OuiRankedJournal.SelScale(focused), (focused || JournalCursor.HoverPage(backHitbox) ? HighlightColor : OuiRankedJournal.LbInkSoft) * a);
+			Rectangle watchOnlyHitbox = Padded(tableRight - textWidth, y, textWidth, textHeight);
+			JournalCursor.AddPage(watchOnlyHitbox, JournalCursor.Kind.DetailWatch, 0);
+			ActiveFont.Draw(text, new Vector2(tableRight, y), new Vector2(1f, 0f), Vector2.One * 0.5f * OuiRankedJournal.SelScale(focused), (focused || JournalCursor.HoverPage(watchOnlyHitbox) ? HighlightColor : OuiRankedJournal.LbInkSoft) * a);
 			return;
 		}
 		float leftWidth = ActiveFont.Measure(">").X * 0.5f;

@@ -624,9 +624,9 @@ public sealed class LobbyDetailOverlay
         ActiveFont.Draw(dateText, new Vector2(midX, RY), new Vector2(0.5f, 0), Vector2.One * 0.30f * 1f, OuiRankedJournal.LbInkFaint * a);
         if (hasSecondary)
         {
-            bool sw = secondary!.Placement == 1;
+            bool secondaryWon = secondary!.Placement == 1;
             ActiveFont.Draw(secondary.PlayerId == myPlayerId ? $"{secondary.Username} (you)" : secondary.Username,
-                new Vector2(rightX, RY), new Vector2(1, 0), Vector2.One * 0.42f * 1f, (sw ? OuiRankedJournal.SpWinColor : OuiRankedJournal.LbInk) * a);
+                new Vector2(rightX, RY), new Vector2(1, 0), Vector2.One * 0.42f * 1f, (secondaryWon ? OuiRankedJournal.SpWinColor : OuiRankedJournal.LbInk) * a);
         }
         RY += 78;
         Draw.Rect(RX, RY, RW, 1f, OuiRankedJournal.LbInkFaint * a);

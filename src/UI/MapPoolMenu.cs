@@ -145,9 +145,9 @@ internal sealed class MapPoolMenu
         foreach ((SubMenu menu, string label, List<MapPoolNode> maps, MapPoolNode set) in _sections)
         {
             // Shown next to the name: how many maps of this section are still in.
-            int actually = maps.Count(m => !Excluded(m));
+            int enabledCount = maps.Count(m => !Excluded(m));
             // With 5 maps and 2 excluded, the label reads "label  (3/5)".
-            menu.Label = $"{label}  ({actually}/{maps.Count})";
+            menu.Label = $"{label}  ({enabledCount}/{maps.Count})";
 
             // A set switched off disables its sections.
             menu.Disabled = _off.Contains(set.Path);

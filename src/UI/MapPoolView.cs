@@ -122,8 +122,8 @@ internal sealed class MapPoolView
             var row = _rows[i];
             var col = row.Off ? JournalBase.InkFaint : sel ? JournalBase.Ink : JournalBase.InkSoft;
             // Each level indents 28; depth 2 starts at x + 68.
-            float xo = x + 12f + row.Depth * IndentW;
-            ActiveFont.Draw(row.Label, new Vector2(xo, y + RowH / 2), new Vector2(0, 0.5f),
+            float labelX = x + 12f + row.Depth * IndentW;
+            ActiveFont.Draw(row.Label, new Vector2(labelX, y + RowH / 2), new Vector2(0, 0.5f),
                 Vector2.One * (row.Depth == 0 ? 0.42f : 0.38f), col * alpha);
             ActiveFont.Draw(row.Value, new Vector2(x + width - 12f, y + RowH / 2), new Vector2(1, 0.5f),
                 Vector2.One * 0.36f, (row.Off ? Color.OrangeRed : JournalBase.InkFaint) * alpha);

@@ -551,8 +551,8 @@ public static class MatchChat
 
         // Shows the second-to-last path segment, e.g. "a/b/c" gives "b". An id with no slash is
         // shown whole.
-        var parts2 = level_id.Split('/');
-        var roomName = isLobby ? "waiting room" : (parts2.Length > 1 ? parts2[^2] : level_id);
+        var levelIdParts = level_id.Split('/');
+        var roomName = isLobby ? "waiting room" : (levelIdParts.Length > 1 ? levelIdParts[^2] : level_id);
         AddLocalSystemMessage(ctx, $"suggestion saved for {roomName}");
         return true;
     }
@@ -901,20 +901,20 @@ public static class MatchChat
             return;
         }
 
-        var level_ = Monocle.Engine.Scene is Level l ? l.Session.Level : "";
-        if (string.IsNullOrEmpty(level_))
+        var roomId = Monocle.Engine.Scene is Level l ? l.Session.Level : "";
+        if (string.IsNullOrEmpty(roomId))
         {
             lobby.AddSystemMessage("You're not in a room right now");
             return;
         }
-        var room = MapNames.RoomNameHere(level_);
-        if (!RoomSkip.CanRequest(level_))
+        var room = MapNames.RoomNameHere(roomId);
+        if (!RoomSkip.CanRequest(roomId))
         {
             lobby.AddSystemMessage($"{room} can't be skipped");
             return;
         }
 
-        RoomSkip.Request(level_);
+        RoomSkip.Request(roomId);
         lobby.AddSystemMessage(lobby.RaceType == "head_to_head"
             ? $"Asked to skip {room}. Waiting for your opponent"
             : $"Skipping {room}");
@@ -961,9 +961,9 @@ public static class MatchChat
     /// </summary>
     private static void OnRenderCore(On.Monocle.Engine.orig_RenderCore orig, Engine self)
     {
-        var hc = CurrentContext();
-        if (_bigChatOpen && hc != ChatContext.None)
-            BuildBigChatPage(hc);
+        var contextBeforeOrig = CurrentContext();
+        if (_bigChatOpen && contextBeforeOrig != ChatContext.None)
+            BuildBigChatPage(contextBeforeOrig);
 
         orig(self);
 

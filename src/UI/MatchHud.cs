@@ -199,10 +199,10 @@ namespace Celeste.Mod.CelesteRanked.UI
             if (_roomToastTimer > 0f) _roomToastTimer -= (float)gameTime.ElapsedGameTime.TotalSeconds;
 
             // Assist or Variant Mode switched on during a live ranked match forfeits it.
-            MatchFsm? FsmW = CelesteRankedModule.Match;
+            MatchFsm? fsm = CelesteRankedModule.Match;
             // Checked every frame while Active; the warning is logged only when TryForfeit reports
             // true.
-            if (FsmW != null && FsmW.State == MatchState.Active && RaceIntegrityGuard.HasNonDefaultAssists())
+            if (fsm != null && fsm.State == MatchState.Active && RaceIntegrityGuard.HasNonDefaultAssists())
             {
                 if (MatchActions.TryForfeit())
                 {

@@ -117,9 +117,9 @@ internal class MatchOverScreen : Entity
 
         if (_heart is not null && _poem is null)
         {
-            if (HeartStuck(dt) && Scene is Level blingBling)
+            if (HeartStuck(dt) && Scene is Level level)
             {
-                TakeOverStuckHeart(blingBling);
+                TakeOverStuckHeart(level);
             }
             else if (!TakeOverHeartPoem())
                 return;

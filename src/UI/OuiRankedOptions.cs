@@ -27,16 +27,16 @@ public class OuiRankedOptions : Oui
             Scene.Remove(menu);
 
         // rebuilt from scratch each time, the old selection and position are put back below
-        TextMenu frosument = MenuOptions.Create(inGame: false);
+        TextMenu newMenu = MenuOptions.Create(inGame: false);
 
         if (old >= 0)
         {
-            frosument.Selection = old;
-            frosument.Position = oldPos;
+            newMenu.Selection = old;
+            newMenu.Position = oldPos;
         }
 
-        menu = frosument;
-        Scene.Add(frosument);
+        menu = newMenu;
+        Scene.Add(newMenu);
     }
 
     public override IEnumerator Enter(Oui from)

@@ -400,13 +400,13 @@ namespace Celeste.Mod.CelesteRanked.UI {
                 if (char.IsWhiteSpace(text[i])) continue;
                 // Each glyph's x comes from measuring the text before it, which keeps kerning
                 // consistent with the full draw.
-                float width2 = topLeft.X + ActiveFont.Measure(text[..i]).X * LabelScale;
+                float glyphX = topLeft.X + ActiveFont.Measure(text[..i]).X * LabelScale;
                 float glyph = ActiveFont.Measure(text[i].ToString()).X * LabelScale;
                 // Brightness falls linearly to zero at GlimmerBand from the band centre and is
                 // squared when drawn.
-                float strength = 1f - Math.Min(1f, Math.Abs(width2 + glyph / 2f - sweep) / GlimmerBand);
+                float strength = 1f - Math.Min(1f, Math.Abs(glyphX + glyph / 2f - sweep) / GlimmerBand);
                 if (strength <= 0f) continue;
-                ActiveFont.Draw(text[i].ToString(), new Vector2(width2, topLeft.Y),
+                ActiveFont.Draw(text[i].ToString(), new Vector2(glyphX, topLeft.Y),
                     Vector2.Zero, Vector2.One * LabelScale,
                     Color.White * (strength * strength * GlimmerStrength * alpha));
             }

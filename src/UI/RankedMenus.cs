@@ -120,23 +120,23 @@ public static class RankedMenus
         }));
         subMenuHud.Add(new TextMenu.Slider(Dialog.Clean("RANKED_SETTING_HUD_ROOM_NAME", null), delegate (int i)
         {
-            string userDisplayString;
+            string dialogKey;
 
             // The default branch covers Always and any other out-of-range value.
             switch ((RoomNameDisplay)i)
             {
                 case RoomNameDisplay.Brief:
-                    userDisplayString = "RANKED_SETTING_HUD_ROOM_NAME_BRIEF";
+                    dialogKey = "RANKED_SETTING_HUD_ROOM_NAME_BRIEF";
                     break;
                 case RoomNameDisplay.Off:
-                    userDisplayString = "RANKED_OFF";
+                    dialogKey = "RANKED_OFF";
                     break;
                 default:
-                    userDisplayString = "RANKED_SETTING_HUD_ROOM_NAME_ALWAYS";
+                    dialogKey = "RANKED_SETTING_HUD_ROOM_NAME_ALWAYS";
                     break;
             }
 
-            return Dialog.Clean(userDisplayString, null);
+            return Dialog.Clean(dialogKey, null);
         }, 0, 2, (int)settings.RoomName).Change(delegate (int v)
         {
             settings.RoomName = (RoomNameDisplay)v;
@@ -178,20 +178,20 @@ public static class RankedMenus
         }));
 		menu.Add(new TextMenu.Slider(Dialog.Clean("RANKED_REPLAY_INPUT_DISPLAY", null), delegate (int i)
 		{
-			string userDisplayString;
+			string dialogKey;
 			switch ((ReplayInputMode)i)
 			{
 				case ReplayInputMode.Hidden:
-					userDisplayString = "RANKED_OFF";
+					dialogKey = "RANKED_OFF";
 					break;
 				case ReplayInputMode.Analog:
-					userDisplayString = "RANKED_REPLAY_INPUT_ANALOG";
+					dialogKey = "RANKED_REPLAY_INPUT_ANALOG";
 					break;
 				default:
-					userDisplayString = "RANKED_REPLAY_INPUT_BUTTONS";
+					dialogKey = "RANKED_REPLAY_INPUT_BUTTONS";
 					break;
 			}
-			return Dialog.Clean(userDisplayString, null);
+			return Dialog.Clean(dialogKey, null);
 		}, 0, 2, (int)settings.ReplayInputDisplay).Change(delegate (int v)
 		{
 			settings.ReplayInputDisplay = (ReplayInputMode)v;
@@ -208,7 +208,7 @@ public static class RankedMenus
 
         menu.Add(new TextMenu.Slider(Dialog.Clean("RANKED_SETTING_DISCORD_PRESENCE", null), delegate (int i)
         {
-            string userDisplayString;
+            string dialogKey;
 
             DiscordPresenceMode discordPresenceMode = (DiscordPresenceMode)i;
 
@@ -216,13 +216,13 @@ public static class RankedMenus
             if (discordPresenceMode != DiscordPresenceMode.On)
             {
                 if (discordPresenceMode != DiscordPresenceMode.Off)
-                    userDisplayString = "RANKED_SETTING_DISCORD_PRESENCE_EVEREST";
+                    dialogKey = "RANKED_SETTING_DISCORD_PRESENCE_EVEREST";
                 else
-                    userDisplayString = "RANKED_OFF";
+                    dialogKey = "RANKED_OFF";
             } else
-                userDisplayString = "RANKED_ON";
+                dialogKey = "RANKED_ON";
 
-            return Dialog.Clean(userDisplayString, null);
+            return Dialog.Clean(dialogKey, null);
         }, 0, 2, (int)settings.DiscordPresenceMode).Change(delegate (int v)
         {
             settings.DiscordPresenceMode = (DiscordPresenceMode)v;

@@ -1734,8 +1734,8 @@ namespace Celeste.Mod.CelesteRanked.UI
         {
             // The teens take "th": 11 gives 11th and 112 gives 112th, while 21 gives 21st and 102
             // gives 102nd.
-            int hundred = n % 100;
-            if (hundred >= 11 && hundred <= 13) return $"{n}th";
+            int lastTwoDigits = n % 100;
+            if (lastTwoDigits >= 11 && lastTwoDigits <= 13) return $"{n}th";
             return (n % 10) switch
             {
                 1 => $"{n}st",
