@@ -295,8 +295,7 @@ public sealed class DetailFocusNav
 		DrawBack(x, y, a, back, JournalCursor.Kind.DetailBack);
 		if (!hasWatch) return;
 
-		bool hasDL = hasDownload;
-		bool downloadOn = hasDL && current == Focus.Download;
+		bool downloadOn = hasDownload && current == Focus.Download;
 		bool focused = current == Focus.Watch || current == Focus.Download;
 		// Arrows are dimmed to 60% unless a header action is focused.
 		Color ArrowColor(Rectangle r) => (JournalCursor.HoverPage(r) ? HighlightColor : OuiRankedJournal.LbInkSoft) * a * (focused ? 1f : 0.6f);
@@ -307,22 +306,22 @@ public sealed class DetailFocusNav
 		// The slot is sized to the wider label at selected scale, so the arrows and hitboxes stay
 		// in place when the text or the focus changes.
 		float textWidth = Math.Max(ActiveFont.Measure("Watch Replay").X, ActiveFont.Measure("Download Replay").X) * 0.5f * OuiRankedJournal.SelScale(true);
-		if (!hasDL)
+		if (!hasDownload)
 		{
 			Rectangle watchOnlyHitbox = Padded(tableRight - textWidth, y, textWidth, textHeight);
 			JournalCursor.AddPage(watchOnlyHitbox, JournalCursor.Kind.DetailWatch, 0);
 			ActiveFont.Draw(text, new Vector2(tableRight, y), new Vector2(1f, 0f), Vector2.One * 0.5f * OuiRankedJournal.SelScale(focused), (focused || JournalCursor.HoverPage(watchOnlyHitbox) ? HighlightColor : OuiRankedJournal.LbInkSoft) * a);
 			return;
 		}
-		float leftWidth = ActiveFont.Measure(">").X * 0.5f;
+		float arrowWidth = ActiveFont.Measure(">").X * 0.5f;
 		// Laid out right to left from tableRight: ">", a 20 gap, the text slot, a 20 gap, then
 		// "<". The width of ">" is used for both arrows.
-		float leftX = tableRight - (leftWidth + 20f + textWidth + 20f + leftWidth);
-		float textX = leftX + leftWidth + 20f;
+		float leftX = tableRight - (arrowWidth + 20f + textWidth + 20f + arrowWidth);
+		float textX = leftX + arrowWidth + 20f;
 		float rightX = textX + textWidth + 20f;
-		Rectangle leftHitbox = Padded(leftX, y, leftWidth, textHeight);
+		Rectangle leftHitbox = Padded(leftX, y, arrowWidth, textHeight);
 		Rectangle watchHitbox = Padded(textX, y, textWidth, textHeight);
-		Rectangle rightHitbox = Padded(rightX, y, leftWidth, textHeight);
+		Rectangle rightHitbox = Padded(rightX, y, arrowWidth, textHeight);
 		JournalCursor.AddPage(leftHitbox, JournalCursor.Kind.DetailWatchPrev, 0);
 		JournalCursor.AddPage(watchHitbox, JournalCursor.Kind.DetailWatch, 0);
 		JournalCursor.AddPage(rightHitbox, JournalCursor.Kind.DetailWatchNext, 0);
