@@ -99,7 +99,7 @@ internal static class Achievements
     private static void OnLoadLevel(Level level, Player.IntroTypes intro, bool isFromLoader)
     {
         // One toast entity per level; a load into the same level keeps it.
-        if (_toast?.Scene == (Scene)level) return;
+        if (_toast?.Scene == level) return;
         // A new level gets a fresh toast. The queue and shown list are static, so pending toasts
         // carry over.
         _toast = new AchievementToast();

@@ -80,7 +80,7 @@ internal static class JournalBase
         MTN.Journal[pageTexture].Draw(new(PageX, PageY), Vector2.Zero, Color.White * a, Scale);
 
         if (!string.IsNullOrEmpty(title))
-            ActiveFont.Draw(title, new(PageX + 64f, PageY + 44f), Vector2.Zero, Vector2.One * 0.68f * Scale, Color.Black * 0.7f * a);
+            ActiveFont.Draw(title, new(PageX + Pad, PageY + TitleY), Vector2.Zero, Vector2.One * 0.68f * Scale, Color.Black * 0.7f * a);
     }
 
     public static void DrawFooterHint(string text, float a, Color color) => ActiveFont.Draw(text, new(PageX + Pad, FooterY), Vector2.Zero, Vector2.One * 0.42f, color * a);

@@ -369,7 +369,7 @@ public sealed class LeaderboardPage
         y += 34f;
         Draw.Rect(x, y, 1111.5f, 1f, OuiRankedJournal.LbInkFaint * a);
         // Adds 16 units of space below the rule before the first row.
-        y += FlagLeftMove;
+        y += 16f;
 
         float rowH = 48f;
         // The first row sits at y = 270 + 34 + 16 = 320, so (1022 - 320) / 48 gives 14 visible
@@ -390,7 +390,7 @@ public sealed class LeaderboardPage
             // Shading alternates from the first visible row, not from the list's start, so the
             // stripes shift as the window scrolls.
             bool hover = JournalRow.DrawBackground(
-                new Rectangle((int)(x - RankFlagGap), (int)(y - 4), 1121, (int)(rowH - 2)),
+                new Rectangle((int)(x - 10f), (int)(y - 4), 1121, (int)(rowH - 2)),
                 a, sel, (i - start) % 2 == 1, JournalCursor.Kind.LeaderboardRow, i);
 
             float scale = OuiRankedJournal.SelScale(sel | hover);

@@ -596,8 +596,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             // Switching text below 0.5s means Ceiling never shows 0: remaining 3.2 shows "Starting
             // in  4".
             string countdownText = remaining < 0.5 ? "Entering map..." : $"Starting in  {Math.Ceiling(remaining):0}";
-            Color countdownColor = Color.White;
-            DrawCenteredText(countdownText, new Vector2(960f, 540f), 0.66f, countdownColor);
+            DrawCenteredText(countdownText, new Vector2(960f, 540f), 0.66f, Color.White);
         }
 
         /// <summary>Own IGT clock plus both players' progress panels. A finished opponent is shown
@@ -683,20 +682,20 @@ namespace Celeste.Mod.CelesteRanked.UI
                     new Vector2(0f, 0.5f), Vector2.One * 0.42f, color * 0.9f * alpha, 1.5f, Color.Black * 0.6f * alpha);
                 float doneW = ActiveFont.Measure(donePart).X * 0.42f;
                 HudBanner.DrawMonospaceText(totalPart, new Vector2(x + 22f + doneW, midY),
-                    0.42f, color * BannerSlideTime * alpha, new Vector2(0f, 0.5f));
+                    0.42f, color * 0.9f * alpha, new Vector2(0f, 0.5f));
                 return;
             }
 
             // Right-aligned: the fraction sits flush at the panel's inner edge and the
             // label grows leftward from it, with the same padding as the left panel.
             HudBanner.DrawMonospaceText(totalPart, new Vector2(x + width - 22f, midY),
-                0.42f, color * BannerSlideTime * alpha, new Vector2(1f, 0.5f));
+                0.42f, color * 0.9f * alpha, new Vector2(1f, 0.5f));
             float totalFracW = HudBanner.MeasureMonospaceText(totalPart, 0.42f);
             float labelW = ActiveFont.Measure(donePart).X * 0.42f;
             // The label's left edge is placed so that label plus fraction end 22px from the inner
             // edge.
             ActiveFont.DrawOutline(donePart, new Vector2(x + width - 22f - totalFracW - labelW, midY),
-                new Vector2(0f, 0.5f), Vector2.One * 0.42f, color * BannerSlideTime * alpha, 1.5f, Color.Black * 0.6f * alpha);
+                new Vector2(0f, 0.5f), Vector2.One * 0.42f, color * 0.9f * alpha, 1.5f, Color.Black * 0.6f * alpha);
         }
 
         /// <summary>The deaths row of a player panel: the <see cref="SkullIcon"/> at the inner edge,
@@ -713,7 +712,7 @@ namespace Celeste.Mod.CelesteRanked.UI
 
             float textX = rightAlign ? iconX - 20f : iconX + 20f;
             HudBanner.DrawMonospaceText(deaths.ToString(), new Vector2(textX, midY),
-                0.44f, color * BannerSlideTime * alpha, rightAlign ? new Vector2(1f, 0.5f) : new Vector2(0f, 0.5f));
+                0.44f, color * 0.9f * alpha, rightAlign ? new Vector2(1f, 0.5f) : new Vector2(0f, 0.5f));
         }
 
         /// <summary>Width of the timer banner: the monospace text plus padding on both sides.
@@ -927,7 +926,7 @@ namespace Celeste.Mod.CelesteRanked.UI
         private static void DrawResultButton(string label, Vector2 pos, float w, float h, bool selected, float alpha, bool disabled)
         {
             Color fill = selected ? new Color(0.1f, 0.1f, 0.3f) * alpha : Color.Black * 0.4f * alpha;
-            Color border = selected ? Color.White * alpha : Color.White * StepFailedGraceSeconds * alpha;
+            Color border = selected ? Color.White * alpha : Color.White * 0.25f * alpha;
             Color textColor = disabled ? Color.White * 0.35f * alpha : Color.White * alpha;
 
             DrawRect(pos, w, h, fill);

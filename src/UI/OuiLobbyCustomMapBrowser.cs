@@ -314,14 +314,12 @@ public class OuiLobbyCustomMapBrowser : Oui
                 menu.Add(header);
             }
 
-            Candidate candidate1 = candidate;
-
             // The pick's position in the pending list gives its number: the third pick shows as
             // "3. Name".
-            int pendingIndex = fsm.PendingCustomMaps.FindIndex(m => m.Sid == candidate1.Sid && m.Side == candidate1.Side);
+            int pendingIndex = fsm.PendingCustomMaps.FindIndex(m => m.Sid == candidate.Sid && m.Side == candidate.Side);
             string label = pendingIndex >= 0
-                ? $"{pendingIndex + 1}. {candidate1.DisplayName}"
-                : candidate1.DisplayName;
+                ? $"{pendingIndex + 1}. {candidate.DisplayName}"
+                : candidate.DisplayName;
 
             // The asterisk ties to the restart note drawn under the summary.
             if (candidate.NeedsRestart)
@@ -330,7 +328,7 @@ public class OuiLobbyCustomMapBrowser : Oui
             }
 
             TextMenu.Button button = new TextMenu.Button(label) { IncludeWidthInMeasurement = false, AlwaysCenter = true };
-            button.Pressed(() => OnToggle(candidate1));
+            button.Pressed(() => OnToggle(candidate));
 
             menu.Add(button);
             shown++;

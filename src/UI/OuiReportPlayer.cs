@@ -163,7 +163,7 @@ public class OuiReportPlayer : Oui
                 // a char is only added under 500 chars and if the wrapped text still fits the box,
                 // 724 = 760 - 2*18 is the same width Render wraps at
                 if (_reason.Length < ReasonMaxLength
-                    && JournalBase.WrapLines(_reason.ToString() + typed, 724f, ReasonScale).Count <= MaxReasonLines)
+                    && JournalBase.WrapLines(_reason.ToString() + typed, FieldW - 2 * ReasonTextX0, ReasonScale).Count <= MaxReasonLines)
                     _reason.Append(typed);
             }
         }
@@ -201,38 +201,33 @@ public class OuiReportPlayer : Oui
         ActiveFont.DrawOutline("Please describe what happened. Our mods will review it.", new Vector2(960f, 265f), new Vector2(0.5f, 0.5f), Vector2.One * 0.4f, Color.White * 0.7f * a, 1.5f, Color.Black * 0.6f * a);
 
         // box showing the player being reported
-        const float fieldW = 760f;
-        const float fieldX = 960f - fieldW / 2f;
+        const float fieldX = 960f - FieldW / 2f;
 
         float userY = 340f;
-        DrawFieldBox("REPORTING", fieldX, userY, fieldW, 64f, focused: false, dim: true, a);
+        DrawFieldBox("REPORTING", fieldX, userY, FieldW, 64f, focused: false, dim: true, a);
         ActiveFont.Draw(_targetUsername.Length > 0 ? _targetUsername : "(unknown player)", new Vector2(fieldX + ReasonTextX0, userY + 32f), new Vector2(0f, 0.5f), Vector2.One * ReasonScale, Color.White * 0.85f * a);
 
-        const float reasonH = 220f;
-        const float textX0 = 18f;
-        const float textY0 = 22f;
-        const float scale = 0.46f;
-        float textW = fieldW - textX0 * 2f;
+        float textW = FieldW - ReasonTextX0 * 2f;
         float reasonY = 470f;
-        float reasonW = fieldW;
+        float reasonW = FieldW;
         float reasonX = fieldX;
         bool reasonFocused = _focus == Field.Reason;
 
-        DrawFieldBox("REASON", reasonX, reasonY, reasonW, reasonH, reasonFocused, dim: false, a);
+        DrawFieldBox("REASON", reasonX, reasonY, reasonW, ReasonFieldH, reasonFocused, dim: false, a);
 
         string lastLine = "";
         int lineCount;
         if (_reason.Length > 0)
         {
-            List<string> lines = JournalBase.WrapLines(_reason.ToString(), textW, scale);
-            float ty = reasonY + textY0;
-            JournalBase.DrawLines(lines, reasonX + textX0, ref ty, scale, Color.White * a, LineHeight(scale));
+            List<string> lines = JournalBase.WrapLines(_reason.ToString(), textW, ReasonScale);
+            float ty = reasonY + ReasonTextY0;
+            JournalBase.DrawLines(lines, reasonX + ReasonTextX0, ref ty, ReasonScale, Color.White * a, LineHeight(ReasonScale));
             lineCount = lines.Count;
             lastLine = lines[^1];
         }
         else
         {
-            ActiveFont.Draw("Please describe what happened...", new Vector2(reasonX + textX0, reasonY + textY0), Vector2.Zero, Vector2.One * scale, Color.White * 0.4f * a);
+            ActiveFont.Draw("Please describe what happened...", new Vector2(reasonX + ReasonTextX0, reasonY + ReasonTextY0), Vector2.Zero, Vector2.One * ReasonScale, Color.White * 0.4f * a);
             // empty text counts as one line so the cursor sits at the start of the box
             lineCount = 1;
         }
@@ -241,10 +236,10 @@ public class OuiReportPlayer : Oui
         if (reasonFocused && Scene.BetweenInterval(0.5f))
         {
             // cursor goes after the last wrapped line, one line height down per line
-            float cy = reasonY + textY0 + (lineCount - 1) * LineHeight(scale);
-            float measured = ActiveFont.Measure(lastLine).X * scale;
-            float cx = reasonX + textX0 + measured + 2f;
-            Draw.Rect(cx, cy, 2f, LineHeight(scale), Color.White * a);
+            float cy = reasonY + ReasonTextY0 + (lineCount - 1) * LineHeight(ReasonScale);
+            float measured = ActiveFont.Measure(lastLine).X * ReasonScale;
+            float cx = reasonX + ReasonTextX0 + measured + 2f;
+            Draw.Rect(cx, cy, 2f, LineHeight(ReasonScale), Color.White * a);
         }
 
         // submit button
@@ -256,7 +251,7 @@ public class OuiReportPlayer : Oui
                 ? new Color(0.95f, 0.8f, 0.3f)
                 : Color.White * 0.7f;
         string prefix = confirmFocused ? "> " : "";
-        ActiveFont.DrawOutline(prefix + "Submit Report", new Vector2(960f, reasonY + reasonH + 70f), new Vector2(0.5f, 0.5f), Vector2.One * 0.55f, confirmColor * a, 2f, Color.Black * a);
-        ActiveFont.DrawOutline(_submitting ? "Submitting..." : "", new Vector2(960f, reasonY + reasonH + 130f), new Vector2(0.5f, 0.5f), Vector2.One * 0.4f, Color.White * 0.6f * a, 1.5f, Color.Black * 0.6f * a);
+        ActiveFont.DrawOutline(prefix + "Submit Report", new Vector2(960f, reasonY + ReasonFieldH + 70f), new Vector2(0.5f, 0.5f), Vector2.One * 0.55f, confirmColor * a, 2f, Color.Black * a);
+        ActiveFont.DrawOutline(_submitting ? "Submitting..." : "", new Vector2(960f, reasonY + ReasonFieldH + 130f), new Vector2(0.5f, 0.5f), Vector2.One * 0.4f, Color.White * 0.6f * a, 1.5f, Color.Black * 0.6f * a);
     }
 }

@@ -584,38 +584,38 @@ public class OuiUsernamePicker : Oui
         var shown = buffer.Length > 0 ? buffer : placeholder;
 
         // Width fits the text plus the flag's slot, if any, within the field's bounds.
-        var flagWidth = flagCode != null ? CountryFlag.SlotWidth(0.46f) : 0f;
+        var flagWidth = flagCode != null ? CountryFlag.SlotWidth(FieldTextScale) : 0f;
         // Text width at scale 0.46, plus the flag slot, plus 18 px padding each side, clamped to
         // 520–900. Example: text measuring 1000 px gives 460 + 36 = 496, which is clamped to 520.
-        var inputW = Math.Clamp(ActiveFont.Measure(shown).X * 0.46f + flagWidth + 36f, 520f, 900f);
+        var inputW = Math.Clamp(ActiveFont.Measure(shown).X * FieldTextScale + flagWidth + 2 * FieldPadX, FieldW, FieldMaxW);
         var left = centerX - inputW / 2;
         ActiveFont.Draw(label, new Vector2(left, y - 30), Vector2.Zero,
             Vector2.One * 0.4f, Color.White * 0.5f * a);
         var border = (locked ? Color.White * 0.15f
             : focused ? new Color(0.95f, 0.8f, 0.3f)
             : Color.White * 0.35f) * a;
-        Draw.Rect(left, y, inputW, 64, Color.Black * (locked ? 0.5f : 0.35f) * a);
+        Draw.Rect(left, y, inputW, FieldH, Color.Black * (locked ? 0.5f : 0.35f) * a);
         Draw.Rect(left, y, inputW, 2, border);
-        Draw.Rect(left, y + 62, inputW, 2, border);
-        Draw.Rect(left, y, 2, 64, border);
-        Draw.Rect(left + inputW - 2, y, 2, 64, border);
-        var inputSize = buffer.Length > 0 ? ActiveFont.Measure(buffer).X * 0.46f : 0f;
+        Draw.Rect(left, y + FieldH - 2, inputW, 2, border);
+        Draw.Rect(left, y, 2, FieldH, border);
+        Draw.Rect(left + inputW - 2, y, 2, FieldH, border);
+        var inputSize = buffer.Length > 0 ? ActiveFont.Measure(buffer).X * FieldTextScale : 0f;
         // Once text is wider than the inner width, it shifts left so its end stays in view.
         // Example: inputW 900 gives an inner width of 864, so text measuring 2100 px (966 scaled)
         // scrolls by 102.
-        var scroll = Math.Max(0f, inputSize - (inputW - 36f));
+        var scroll = Math.Max(0f, inputSize - (inputW - 2 * FieldPadX));
 
         // The flag goes first, in the slot left of the text.
         if (flagCode != null)
-            CountryFlag.RenderBeforeText(flagCode, left + 18f, y + (64f - ActiveFont.LineHeight * 0.46f) / 2f, 0.46f, a);
+            CountryFlag.RenderBeforeText(flagCode, left + FieldPadX, y + (FieldH - ActiveFont.LineHeight * FieldTextScale) / 2f, FieldTextScale, a);
 
         var color = locked ? Color.White * 0.6f
             : buffer.Length > 0 ? Color.White : Color.White * 0.4f;
         ActiveFont.Draw(shown,
-            new Vector2(left + 18f + flagWidth - scroll, y + 32),
-            new Vector2(0f, 0.5f), Vector2.One * 0.46f, color * a);
+            new Vector2(left + FieldPadX + flagWidth - scroll, y + 32),
+            new Vector2(0f, 0.5f), Vector2.One * FieldTextScale, color * a);
         if (caret && focused && !locked && Scene.BetweenInterval(0.5f))
-            Draw.Rect(left + 18 + inputSize - scroll + 2, y + 10, 2, 44, Color.White * a);
+            Draw.Rect(left + FieldPadX + inputSize - scroll + 2, y + 10, 2, 44, Color.White * a);
         // The rectangle is returned for click and hover tests in Update and Render.
         return new Rectangle((int)left, (int)y, (int)inputW, 64);
     }

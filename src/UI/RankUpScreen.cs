@@ -280,7 +280,7 @@ namespace Celeste.Mod.CelesteRanked.UI {
                 Math.Min(1f, (_time - ShakeAt) / (BreakAt - ShakeAt)));
             return new Vector2(
                 MathF.Sin(_time * 55f),
-                MathF.Cos(_time * 47f) * CombineTime) * amount;
+                MathF.Cos(_time * 47f) * 0.6f) * amount;
         }
 
         private Vector2 SeedPosition(int i) {

@@ -76,7 +76,7 @@ public static class RankedMenus
 		global::System.Collections.Generic.List<TextMenu.Item> items = menu.Items;
 		// Matching is done on localized text, so it depends on the Dialog language currently
 		// loaded.
-		string speedrunLabel = global::Celeste.Dialog.Clean("options_speedrun", (global::Celeste.Language)null);
+		string speedrunLabel = global::Celeste.Dialog.Clean("options_speedrun", null);
 		global::System.Int32 sliderIndex = items.FindIndex(new System.Predicate<global::Celeste.TextMenu.Item>((global::Celeste.TextMenu.Item it) => {
 			global::Celeste.TextMenu.Slider a = it as global::Celeste.TextMenu.Slider;
 			return (a != null) && (a.Label == speedrunLabel);
@@ -91,7 +91,7 @@ public static class RankedMenus
 		global::Celeste.TextMenu.SubHeader sub = header as global::Celeste.TextMenu.SubHeader;
 		// The item above is removed only if it is the gameplay subheader; any other item there
 		// stays.
-		if (sub != null && (sub.Title == global::Celeste.Dialog.Clean("options_gameplay", (global::Celeste.Language)null)))
+		if (sub != null && (sub.Title == global::Celeste.Dialog.Clean("options_gameplay", null)))
 		{
 			menu.Remove(header);
 		}

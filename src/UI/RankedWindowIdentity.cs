@@ -22,16 +22,16 @@ internal static class RankedWindowIdentity
         {
             return;
         }
-        Engine.Instance.Window.Title = "Celeste Ranked";
+        Engine.Instance.Window.Title = Title;
         // If the icon is missing, the title is still set and the default icon stays.
-        if (!GFX.Gui.Has("window_icon_ranked"))
+        if (!GFX.Gui.Has(IconPath))
         {
             Logger.Log(LogLevel.Warn, nameof(CelesteRanked), "[Window] window_icon_ranked missing, keeping celeste's icon");
             return;
         }
         try
         {
-            SetIcon(Engine.Instance.Window.Handle, GFX.Gui["window_icon_ranked"]);
+            SetIcon(Engine.Instance.Window.Handle, GFX.Gui[IconPath]);
         } catch (Exception ex)
         {
             Logger.Log(LogLevel.Warn, nameof(CelesteRanked), "[Window] Couldn't set the window icon: " + ex.Message);

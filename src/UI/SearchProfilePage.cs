@@ -2078,8 +2078,8 @@ namespace Celeste.Mod.CelesteRanked.UI
                 var icon = Achievements.Icon(achievements[s]);
                 // The icon is centred 14 units below the tile's top at four times its size, the
                 // same factor as AchievementIconScale.
-                var center = new Vector2(at.X + 101, at.Y + 14f + icon.Height * 4f / 2f);
-                JournalBase.DrawSharpCentered(icon, center, 4f, Color.White * a);
+                var center = new Vector2(at.X + 101, at.Y + 14f + icon.Height * AchievementIconScale / 2f);
+                JournalBase.DrawSharpCentered(icon, center, AchievementIconScale, Color.White * a);
             }
         }
 

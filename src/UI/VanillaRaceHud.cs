@@ -115,7 +115,7 @@ internal static class VanillaRaceHud
         string totalText = roomsTotal > 0 ? roomsTotal.ToString() : "";
         float textW = SpeedrunTimerDisplay.GetTimeWidth(doneText, SecondRowScale);
         if (totalText.Length > 0)
-            textW += ActiveFont.Measure("/").X * SecondRowScale + 2 * 2f +
+            textW += ActiveFont.Measure("/").X * SecondRowScale + 2 * SlashPad +
                 SpeedrunTimerDisplay.GetTimeWidth(totalText, SecondRowScale);
         string deathText = deaths.ToString();
         // Skull at 0.7 of the row's line height.
