@@ -13,7 +13,7 @@ using TypeAttributes = Mono.Cecil.TypeAttributes;
 namespace CelesteRanked.Tests.Wiring;
 
 /// <summary>
-/// The crash screen's text patch (J16), run on a small method built with Mono.Cecil that loads Everest's two lines as
+/// The crash screen's text patch, run on a small method built with Mono.Cecil that loads Everest's two lines as
 /// CriticalErrorHandler.Render does (the stand-in keeps IL manipulators without running them): the patched method
 /// must be valid IL and draw the ranked lines.
 /// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CelesteRanked.Tests.Wiring;
 
-/// <summary>A lobby's finish type (J8): "Wait for All" is offered beside "First to Finish", and picking it brings its timeout.</summary>
+/// <summary>A lobby's finish type: "Wait for All" is offered beside "First to Finish", and picking it brings its timeout.</summary>
 [Collection("Flows")]
 public class LobbyFinishTypeTests
 {

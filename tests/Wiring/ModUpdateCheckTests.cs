@@ -14,7 +14,7 @@ using Xunit;
 
 namespace CelesteRanked.Tests.Wiring;
 
-/// <summary>The startup mod update check (J15): started at load, applied on the main menu, and the reboot after it.</summary>
+/// <summary>The startup mod update check: started at load, applied on the main menu, and the reboot after it.</summary>
 [Collection("Flows")]
 public class ModUpdateCheckTests
 {

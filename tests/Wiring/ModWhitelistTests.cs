@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CelesteRanked.Tests.Wiring;
 
-/// <summary>The server's verdict on the mods the module reports (J16), as the module reads it: in "connected" and as a queue refusal.</summary>
+/// <summary>The server's verdict on the mods the module reports, as the module reads it: in "connected" and as a queue refusal.</summary>
 [Collection("Flows")]
 public class ModWhitelistTests
 {

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace CelesteRanked.Tests.Wiring;
 
-/// <summary>The player's own queue map pool (J3): edited from the ranked hub, kept by the server, back in "connected".</summary>
+/// <summary>The player's own queue map pool: edited from the ranked hub, kept by the server, back in "connected".</summary>
 [Collection("Flows")]
 public class QueueMapPoolTests
 {
