@@ -130,7 +130,7 @@ public class ReplayFlowTests : IClassFixture<ReplayHost>
 
     /// <summary>A move into a dark room while the game's clock stands still can't be counted: it is marked so, and the game goes on.</summary>
     [Fact]
-    public void DarkRoomTransitionWithTheClockStoppedIsMarkedUncounted()
+    public async Task DarkRoomTransitionWithTheClockStoppedIsMarkedUncounted()
     {
         Level level = ReplayHost.Enter("a-00");
         LevelData next = level.Session.MapData.Get("a-01");
@@ -139,7 +139,7 @@ public class ReplayFlowTests : IClassFixture<ReplayHost>
         Engine.DeltaTime = 0f;
         try
         {
-            Assert.True(Task.Run(() => level.TransitionTo(next, Vector2.UnitX)).Wait(TimeSpan.FromSeconds(10)));
+            await Task.Run(() => level.TransitionTo(next, Vector2.UnitX)).WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(int.MaxValue, TransitionFrames.Remaining);
         }
         finally
