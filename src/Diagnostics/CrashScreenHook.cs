@@ -157,10 +157,10 @@ namespace Celeste.Mod.CelesteRanked.Diagnostics
         {
             try
             {
-                if (context == "match")
+                // When the forfeit is handled, the state-specific cleanup below is skipped; the
+                // lobby, replay and generation cleanup after it still runs.
+                if (context == "match" && !MatchActions.ForceForfeitDueToSceneExit())
                 {
-                    // When the forfeit is handled, the state-specific cleanup below is skipped.
-                    if (MatchActions.ForceForfeitDueToSceneExit()) return;
                     MatchFsm fsm = CelesteRankedModule.Match;
                     if (fsm.State == MatchState.Generating && fsm.MatchId != null)
                     {

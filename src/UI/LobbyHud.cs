@@ -218,8 +218,9 @@ namespace Celeste.Mod.CelesteRanked.UI
         }
 
         /// <summary>
-        /// Sorts the participants (finished first, then by rooms completed) and windows them to
-        /// the top two plus me and my neighbours. The progress map is keyed by PlayerId.
+        /// Sorts the participants (finished first by finish time, then by rooms completed) and
+        /// windows them to the top two plus me and my neighbours. The progress map is keyed by
+        /// PlayerId.
         /// </summary>
         private static List<StandingsDisplayRow> BuildStandingsRows(LobbyFsm lobby, out int myIndex)
         {
@@ -227,20 +228,21 @@ namespace Celeste.Mod.CelesteRanked.UI
             string myId = CelesteRankedModule.Match?.PlayerId;
             if (myId != null)
                 entries.Add(new StandingEntry(myId, CelesteRankedModule.Match.PlayerName ?? myId,
-                    lobby.RoomsCompleted, lobby.TotalRooms, lobby.LocalFinished));
+                    lobby.RoomsCompleted, lobby.TotalRooms, lobby.LocalFinished, lobby.LocalFinishTimeMs ?? long.MaxValue));
             foreach (var c in lobby.Participants)
             {
                 if (c.PlayerId == myId) continue;
                 if (lobby.Progress.TryGetValue(c.PlayerId, out var p))
-                    entries.Add(new StandingEntry(c.PlayerId, c.Username, p.RoomsCompleted, p.TotalRooms, p.FinishTimeMs != null));
+                    entries.Add(new StandingEntry(c.PlayerId, c.Username, p.RoomsCompleted, p.TotalRooms, p.FinishTimeMs != null, p.FinishTimeMs ?? long.MaxValue));
                 else
                     entries.Add(new StandingEntry(c.PlayerId, c.Username, 0, 0, false));
             }
-            // Finished racers always sort above unfinished ones; within each group more rooms
-            // ranks higher. List.Sort is unstable, so racers tied on rooms can swap order between
-            // frames.
+            // Finished racers always sort above unfinished ones, the faster finish first; among
+            // unfinished racers more rooms ranks higher. List.Sort is unstable, so unfinished racers
+            // tied on rooms can swap order between frames.
             entries.Sort((a, b) => a.Finished == b.Finished
-                ? b.RoomsCompleted.CompareTo(a.RoomsCompleted) : a.Finished ? -1 : 1);
+                ? (a.Finished ? a.FinishTimeMs.CompareTo(b.FinishTimeMs) : b.RoomsCompleted.CompareTo(a.RoomsCompleted))
+                : a.Finished ? -1 : 1);
             int myEntry = myId != null ? entries.FindIndex(e => e.PlayerId == myId) : -1;
             // Windowed: up to 5 rows, me always among them. Rank is the list position + 1.
             var indices = myEntry < 0 || myEntry <= 1
@@ -259,7 +261,8 @@ namespace Celeste.Mod.CelesteRanked.UI
             return rows;
         }
 
-        private readonly record struct StandingEntry(string PlayerId, string Username, int RoomsCompleted, int TotalRooms, bool Finished);
+        private readonly record struct StandingEntry(string PlayerId, string Username, int RoomsCompleted, int TotalRooms, bool Finished,
+            long FinishTimeMs = long.MaxValue);
         private readonly record struct StandingsDisplayRow(int Rank, string Username, int RoomsCompleted, int TotalRooms, bool Finished);
     }
 }

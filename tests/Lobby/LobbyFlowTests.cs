@@ -1,11 +1,14 @@
 using System;
+using System.Collections;
 using System.Linq;
+using System.Reflection;
 using Celeste;
 using Celeste.Mod.CelesteRanked;
 using Celeste.Mod.CelesteRanked.Generation;
 using Celeste.Mod.CelesteRanked.Lobby;
 using Celeste.Mod.CelesteRanked.Navigation;
 using Celeste.Mod.CelesteRanked.Net;
+using Celeste.Mod.CelesteRanked.UI;
 using CelesteRanked.Tests.Match;
 using Monocle;
 using Xunit;
@@ -75,13 +78,20 @@ public class LobbyFlowTests
         Assert.Equal(2, progress.GetProperty("roomIndex").GetInt32());
         Assert.Equal(rooms[0], progress.GetProperty("completedRoom").GetString());
 
+        // The host finishes first, in 1 ms.
+        host.Push("lobby.player_finished", new S2C_LobbyPlayerFinishedPayload("l-1", "player-2", 1));
+        FlowHost.WaitFor(() => Fsm.Progress.ContainsKey("player-2"), "the host's finish");
         host.RunToHeart(rooms);
         var finish = host.WaitSent("lobby.finish");
         Assert.Equal(Fsm.LocalFinishTimeMs, finish.GetProperty("timeMs").GetInt64());
         Assert.True(Fsm.LevelFrozen);
+        // Both finished: the standings rank the faster finish first.
+        var standings = (IList)typeof(LobbyHud).GetMethod("BuildStandingsRows", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, [Fsm, 0]);
+        Assert.Equal(["Host", "Me"], standings.Cast<object>().Select(r => r.GetType().GetProperty("Username").GetValue(r)));
 
         host.Push("lobby.map_over", new S2C_LobbyMapOverPayload("l-1", 0, "Map 1", false, false,
-            [new LobbyMapResultEntry("player-1", "Me", 1, Fsm.LocalFinishTimeMs, 0, 0, 2), new LobbyMapResultEntry("player-2", "Host", null, null, 0, 0, 0)]));
+            [new LobbyMapResultEntry("player-1", "Me", 2, Fsm.LocalFinishTimeMs, 0, 0, 2), new LobbyMapResultEntry("player-2", "Host", 1, 1, 0, 0, 3)]));
         FlowHost.WaitFor(() => Fsm.Stage == LobbyFsm.RaceStage.MapOver, "the map over");
         Assert.Equal(2, Fsm.CumulativePoints["player-1"]);
         Assert.Single(Fsm.MapHistory);
