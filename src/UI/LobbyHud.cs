@@ -228,12 +228,12 @@ namespace Celeste.Mod.CelesteRanked.UI
             string myId = CelesteRankedModule.Match?.PlayerId;
             if (myId != null)
                 entries.Add(new StandingEntry(myId, CelesteRankedModule.Match.PlayerName ?? myId,
-                    lobby.RoomsCompleted, lobby.TotalRooms, lobby.LocalFinished, lobby.LocalFinishTimeMs ?? long.MaxValue));
+                    lobby.RoomsCompleted, lobby.TotalRooms, lobby.LocalFinished, lobby.LocalFinishTimeMs));
             foreach (var c in lobby.Participants)
             {
                 if (c.PlayerId == myId) continue;
                 if (lobby.Progress.TryGetValue(c.PlayerId, out var p))
-                    entries.Add(new StandingEntry(c.PlayerId, c.Username, p.RoomsCompleted, p.TotalRooms, p.FinishTimeMs != null, p.FinishTimeMs ?? long.MaxValue));
+                    entries.Add(new StandingEntry(c.PlayerId, c.Username, p.RoomsCompleted, p.TotalRooms, p.FinishTimeMs != null, p.FinishTimeMs));
                 else
                     entries.Add(new StandingEntry(c.PlayerId, c.Username, 0, 0, false));
             }
@@ -241,7 +241,7 @@ namespace Celeste.Mod.CelesteRanked.UI
             // unfinished racers more rooms ranks higher. List.Sort is unstable, so unfinished racers
             // tied on rooms can swap order between frames.
             entries.Sort((a, b) => a.Finished == b.Finished
-                ? (a.Finished ? a.FinishTimeMs.CompareTo(b.FinishTimeMs) : b.RoomsCompleted.CompareTo(a.RoomsCompleted))
+                ? (a.Finished ? Nullable.Compare(a.FinishTimeMs, b.FinishTimeMs) : b.RoomsCompleted.CompareTo(a.RoomsCompleted))
                 : a.Finished ? -1 : 1);
             int myEntry = myId != null ? entries.FindIndex(e => e.PlayerId == myId) : -1;
             // Windowed: up to 5 rows, me always among them. Rank is the list position + 1.
@@ -262,7 +262,7 @@ namespace Celeste.Mod.CelesteRanked.UI
         }
 
         private readonly record struct StandingEntry(string PlayerId, string Username, int RoomsCompleted, int TotalRooms, bool Finished,
-            long FinishTimeMs = long.MaxValue);
+            long? FinishTimeMs = null);
         private readonly record struct StandingsDisplayRow(int Rank, string Username, int RoomsCompleted, int TotalRooms, bool Finished);
     }
 }
